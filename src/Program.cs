@@ -84,7 +84,7 @@ namespace ZaldeDor
               : args.Contains("--notepad")  ? App.Panel.Notepad
               : args.Contains("--openapps") ? App.Panel.OpenApps
               : args.Contains("--bindings") ? App.Panel.Bindings
-              : App.Panel.None;
+              : App.Panel.Dot;
 
             // Reached only when neither --selftest nor --caps was given; this call blocks until
             // the last window closes.

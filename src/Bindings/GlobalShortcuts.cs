@@ -130,7 +130,7 @@ public static class GlobalShortcuts
         int grabbed = 0;
 
         // Keyboard bindings with no key are skipped silently and are never listed in Problems.
-        foreach (var b in bindings.Where(b => b.Type == ShortcutType.Keyboard && b.Key.Length > 0))
+        foreach (var b in bindings.Where(b => b.Type == ShortcutType.KeyboardCombo && b.Key.Length > 0))
         {
             X11Hotkey.Mod mods = X11Hotkey.Mod.None;
             if (b.ModCtrl) mods |= X11Hotkey.Mod.Ctrl;

@@ -87,7 +87,7 @@ namespace ZaldeDor.Capture
                 top.SubmenuOpened += refreshStatus;
                 // Only the webcam item uses its own feature; every screen-based item shares the
                 // screenshot gate.
-                FeatureGate.Gate(top, top == webcam ? Feature.CaptureWebcam : Feature.CaptureScreenshot);
+                FeatureGate.Gate(top, top == webcam ? Feature.Webcam : Feature.ScreenRecorder);
             }
             // Sets the initial check and header state before the menu is first shown.
             RefreshStatus();

@@ -134,8 +134,8 @@ internal sealed class RegionSelectorWindow : Window
         {
             // Devices are appended after the four fixed entries, so any index of 4 or more is a
             // specific microphone.
-            if (Tools.PactlDevices.IsAvailable)
-                foreach (var mic in Tools.PactlDevices.Get(outputs: false))
+            if (ZaldeDor.Tools.PactlDevices.IsAvailable)
+                foreach (var mic in ZaldeDor.Tools.PactlDevices.Get(outputs: false))
                     combo.Items.Add(new ComboBoxItem { Content = "🎤  " + mic.Name, Tag = (2, mic.Id) });
         }
         catch (Exception ex)

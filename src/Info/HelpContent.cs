@@ -35,8 +35,8 @@ public static class HelpContent
 
         // Which AI models the development-time code review used.
         cx(new HelpSection { Id = "Section_Safety", Title = "AI Models Used for Safety & Quality Control (development-time code review)",
-            DetailTitle = "AI Models Used for Safety & Quality Control", Detail = safety.Detail })
-            .Items.Add(new HelpItem(safety.Name, safety.Tier));
+            DetailTitle = "AI Models Used for Safety & Quality Control", Detail = safety.Body })
+            .Items.Add(new HelpItem(safety.Heading, safety.Summary));
 
         // CymeRex itself is AI-free; the review above refers only to development-time tooling.
         cx(new HelpSection { Id = "Section_AiFree", Title = "CymeRex Is AI-Free", Detail =
@@ -500,11 +500,11 @@ public static class HelpContent
         List<HelpItem> items;
         try
         {
-            // Reads AppSettings.Current at call time. Rows with the Nothing action, or with an
+            // Reads AppSettings.Current at call time. Rows with the None action, or with an
             // action FeatureGate reports unavailable, are left out. Rows are sorted by modifiers
             // and then button, so gestures with the same modifier set sit together.
             items = ZaldeDor.Settings.AppSettings.Current.Clicks.All
-                .Where(b => b.Panel == kind && b.Action != Bindings.PanelAction.Nothing
+                .Where(b => b.Panel == kind && b.Action != Bindings.PanelAction.None
                             && Platform.FeatureGate.IsActionAvailable(b.Action))
                 .OrderBy(b => b.Modifiers).ThenBy(b => b.Button)
                 .Select(b => new HelpItem(Settings.BindingRow.Describe(b.Panel, b.Button, b.Modifiers),

@@ -64,7 +64,7 @@ public static class ManualHelper
             return;
         }
 
-        if (!Tools.OnPath("xdg-open"))
+        if (!Capture.Tools.OnPath("xdg-open"))
         {
             await NetworkDialogs.MessageAsync("CymeRex",
                 "Opening the manual needs xdg-open, which is not installed. "
@@ -72,7 +72,7 @@ public static class ManualHelper
             return;
         }
 
-        if (!Tools.Open(pdfPath))
+        if (!Capture.Tools.Open(pdfPath))
         {
             await NetworkDialogs.MessageAsync("CymeRex", "The manual could not be opened:\n\n" + pdfPath);
             return;

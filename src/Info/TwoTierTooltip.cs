@@ -64,8 +64,8 @@ public static class TwoTierTooltip
         // wiring.
         ToolTip.ToolTipOpeningEvent.AddClassHandler<Control>(
             OnOpening, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        ToolTip.ToolTipClosingEvent.AddClassHandler<Control>(
-            OnClosing, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        ToolTip.ToolTipClosingEvent.AddClassHandler(typeof(Control),
+            (s, e) => OnClosing((Control)s!, e), RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         ZaldeDor.Platform.X11RawKeys.RawInput += e =>
         {

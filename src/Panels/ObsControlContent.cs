@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ZaldeDor.Settings;
-using ZaldeDor.Updates;
 using System;
 using System.Net.Http;
 using System.Net.WebSockets;

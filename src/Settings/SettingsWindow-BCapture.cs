@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using ZaldeDor.Media;
 using System.Collections.Generic;
 namespace ZaldeDor.Settings {
     public partial class SettingsWindow : Window {

@@ -5,8 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using ZaldeDor.Net;
-using ZaldeDor.Themes;
-using ZaldeDor.UI;
 
 namespace ZaldeDor.Settings
 {

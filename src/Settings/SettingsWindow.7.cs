@@ -91,9 +91,9 @@ public partial class SettingsWindow : Window
         Buttons(diagSec, Btn("🔎 View Log", "Show the diagnostic log inside CymeRex: filter it, follow new lines, copy or export it.", Info.DiagnosticLogWindow.ShowViewer, 110),
             Btn("📂 Open Log Folder", "Open the folder containing the diagnostic log and select it.", OpenDiagnosticFolder, 140),
             Btn("📋 Copy Log Path", "Copy the full path of the diagnostic log to the clipboard.",
-                () => Clipboard((TopLevel.GetTopLevel(this) as Window)??this, Diag.LogPath), 130),
+                () => Clipboard((TopLevel.GetTopLevel(this) as Window)??this, Info.DiagnosticLog.LogPath), 130),
             Btn("🗑 Clear Log", "Delete the current diagnostic log so the next run starts clean.",
-                () => { Diag.Clear(); RefreshDiagStatus(); }, 110));
+                () => { Info.DiagnosticLog.Clear(out _); RefreshDiagStatus(); }, 110));
         // Quick Reference on top; Legal at the bottom.
         var quick = new TextBlock { Text = "Quick Reference", FontSize = 13, FontWeight = FontWeight.Bold, Foreground = Brush("#29A8E8"), Margin = new Thickness(0, 12, 0, 10) };
         // The Quick Reference heading is added before its sections so that it sits directly above

@@ -13,7 +13,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using ZaldeDor.Bindings;
-using ZaldeDor.Core;
 using ZaldeDor.Net;
 
 namespace ZaldeDor.Settings;

@@ -17,8 +17,6 @@ using ZaldeDor.Behaviour;
 using ZaldeDor.Bindings;
 using ZaldeDor.Clipboard;
 using ZaldeDor.Info;
-using ZaldeDor.Input;
-using ZaldeDor.Model;
 using ZaldeDor.Net;
 using ZaldeDor.Panels;
 using ZaldeDor.Platform;
