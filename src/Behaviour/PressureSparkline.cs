@@ -69,10 +69,10 @@ internal sealed class PressureSparkline : Control
         if (_values.Length < 2) return;
 
         // Samples are right-aligned in a 60-second window (ticks accumulate from t=0).
-        var stepX = w / Math.Max(1, MemoryHub.HistoryLength - 1);
+        var stepX = w / Math.Max(1, SystemPressureMonitor.HistoryLength - 1);
         // Right-aligns the samples, so a partly filled history starts part-way across and ends at
         // the right edge.
-        var first = MemoryHub.HistoryLength - _values.Length;
+        var first = SystemPressureMonitor.HistoryLength - _values.Length;
 
         // Uses a one-pixel inset top and bottom so the 1.6 px stroke is not cut by the clip. With
         // h = 34, 0 maps to y = 33 and 100 maps to y = 1.

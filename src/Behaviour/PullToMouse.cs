@@ -124,7 +124,7 @@ namespace ZaldeDor.Behaviour
             // recorded.
             if (at is not var (px, py)) return;
             // Only the middle element of MonitorAt's result is used as the target rectangle.
-            var (_, monitor, _) = X11Behaviour.MonitorAt(px, py);
+            var (_, monitor) = X11Behaviour.MonitorAt(px, py);
             // Percentage-sized box: a fixed portion of the monitor, centred on the pointer and kept on it.
             double pct = Math.Clamp(AppSettings.Current.OappsPullResizePercentage, 0.2, 1.0);
             // For example, a 1920×1080 monitor at 0.6 gives a 1152×648 box; the clamp keeps the
@@ -264,7 +264,7 @@ namespace ZaldeDor.Behaviour
             // Maximised: also remember the monitor the window is maximised on.
             var c = p.Rect;
             // The monitor is looked up from the frame's centre point.
-            var (_, mon, _) = X11Behaviour.MonitorAt(c.X + c.Width / 2, c.Y + c.Height / 2);
+            var (_, mon) = X11Behaviour.MonitorAt(c.X + c.Width / 2, c.Y + c.Height / 2);
             return p with { MaximisedMonitorWork = mon };
         }
 

@@ -148,7 +148,7 @@ public static class WaitWatchdog
         if (!_enabled || pid <= 0) return null;
         // Windows that already exist are recorded first. Any window outside this set then counts
         // as the launch finishing.
-        var st = new LaunchState([.. X11Behaviour.ClientWindows().Select(w => w.Window)]);
+        var st = new LaunchState([.. X11Behaviour.ClientWindows().Select(w => w.Win)]);
         return Begin("Opening " + DescribeTarget(label), WaitKind.Launch,
             () => LaunchLooksDone(pid, st),
             () => { try { if (!X11Behaviour.ClientWindows().Any(w => w.Pid == pid)) Process.GetProcessById(pid).Kill(); } catch { } });
@@ -464,7 +464,7 @@ public static class WaitWatchdog
         st.LastWindowScanTick = now;
         var windows = X11Behaviour.ClientWindows();
         if (windows.Any(w => w.Pid == pid)) return true;              // its window is up
-        if (windows.Any(w => !st.WindowsBefore.Contains(w.Window))) // or something else's
+        if (windows.Any(w => !st.WindowsBefore.Contains(w.Win))) // or something else's
             return true;
         if (X11Behaviour.Pid(X11Behaviour.ActiveWindow()) == pid) return true; // it took focus
         // It is quiet when CPU time grew by at most 3 ticks since the last probe, which is about
@@ -701,8 +701,8 @@ public static class WaitWatchdog
                 var h = Bounds.Height > 0 ? Bounds.Height : 92;
                 // Work is in device pixels, so the logical size plus the 16 margin is scaled. At
                 // scale 2, the 360 width becomes 752px from the right edge.
-                Position = new PixelPoint(mon.Work.Right - (int)((Width + 16) * scale),
-                    mon.Work.Bottom - (int)((h + 16) * scale));
+                Position = new PixelPoint(mon.WorkArea.Right - (int)((Width + 16) * scale),
+                    mon.WorkArea.Bottom - (int)((h + 16) * scale));
             }
             catch { }
         }

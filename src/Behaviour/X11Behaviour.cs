@@ -35,6 +35,12 @@ internal static class X11Behaviour
     [DllImport(LibX11)] private static extern int XDefaultScreen(nint d);
     [DllImport(LibX11)] private static extern nint XRootWindow(nint d, int s);
     [DllImport(LibX11)] private static extern int XFree(nint p);
+    [DllImport(LibX11)] private static extern int XCloseDisplay(nint d);
+    [DllImport(LibX11)] private static extern nint XSetErrorHandler(nint handler);
+
+    private delegate int XErrorHandler(nint display, nint error);
+    /// <summary>Kept in a field so the collector never frees the native thunk.</summary>
+    private static readonly XErrorHandler _quietErrors = (_, _) => 0;
 
     [DllImport(LibX11, CharSet = CharSet.Ansi)]
     private static extern nint XInternAtom(
@@ -68,16 +74,51 @@ internal static class X11Behaviour
         if (_display != nint.Zero) return true;
         try { _display = XOpenDisplay(nint.Zero); }
         catch { _display = nint.Zero; }
-        return _display != nint.Zero;
+        if (_display == nint.Zero) return false;
+        try
+        {
+            // Xlib's default error handler exits the process, and a window that closes between
+            // a listing and a read of its properties raises BadWindow. A handler someone else
+            // set (Avalonia sets its own) is put back.
+            var prev = XSetErrorHandler(Marshal.GetFunctionPointerForDelegate(_quietErrors));
+            if (prev != NativeLibrary.GetExport(NativeLibrary.Load(LibX11), "_XDefaultError"))
+                XSetErrorHandler(prev);
+        }
+        catch { }
+        return true;
     }
 
-    private static nint Root() => XRootWindow(_display, XDefaultScreen(_display));
+    /// <summary>
+    /// Runs <paramref name="f"/> on the shared connection under _gate, for the Platform classes
+    /// that share it; <paramref name="fallback"/> when there is no connection or f throws.
+    /// </summary>
+    internal static T With<T>(Func<nint, T> f, T fallback)
+    {
+        lock (_gate)
+        {
+            if (!Open()) return fallback;
+            try { return f(_display); }
+            catch { return fallback; }
+        }
+    }
+
+    /// <summary>Closes the shared connection; the next call opens a new one.</summary>
+    internal static void Close()
+    {
+        lock (_gate)
+        {
+            if (_display != nint.Zero) XCloseDisplay(_display);
+            _display = nint.Zero;
+        }
+    }
+
+    internal static nint Root() => XRootWindow(_display, XDefaultScreen(_display));
 
     /// <summary>
     /// Callers hold _gate. Zero results are cached too, so an atom that failed to intern is not
     /// retried.
     /// </summary>
-    private static nint Atom(string name)
+    internal static nint Atom(string name)
     {
         if (_atoms.TryGetValue(name, out var a)) return a;
         try { a = XInternAtom(_display, name, false); }
@@ -90,7 +131,7 @@ internal static class X11Behaviour
 
     /// <summary>Reads a CARDINAL/WINDOW property as 32-bit server values (format-32 properties
     /// are arrays of machine longs regardless of word size).</summary>
-    private static long[] Cardinals(nint window, string property)
+    internal static long[] Cardinals(nint window, string property, long offset = 0, long length = 1024)
     {
         var atom = Atom(property);
         if (window == nint.Zero || atom == nint.Zero) return Array.Empty<long>();
@@ -98,9 +139,9 @@ internal static class X11Behaviour
         nint data = nint.Zero;
         try
         {
-            // The length argument counts 32-bit units, so at most 1024 values are read. A reqType
-            // of zero accepts any property type, which is why WM_STATE's own type passes.
-            if (XGetWindowProperty(_display, window, atom, nint.Zero, new nint(1024), false,
+            // Offset and length count 32-bit units, so by default at most 1024 values are read. A
+            // reqType of zero accepts any property type, which is why WM_STATE's own type passes.
+            if (XGetWindowProperty(_display, window, atom, new nint(offset), new nint(length), false,
                     nint.Zero, out var type, out var fmt, out var n, out _, out data) != 0
                 || data == nint.Zero || type == nint.Zero || fmt != 32)
                 return Array.Empty<long>();
@@ -195,7 +236,28 @@ internal static class X11Behaviour
         return result;
     }
 
-    private static (string Instance, string Class) WmClass(nint window)
+    /// <summary>A text property (format 8): UTF-8 when typed UTF8_STRING, Latin-1 otherwise;
+    /// "" when unset.</summary>
+    internal static string Text(nint window, string property)
+    {
+        var atom = Atom(property);
+        nint data = nint.Zero;
+        try
+        {
+            if (window == nint.Zero || XGetWindowProperty(_display, window, atom, nint.Zero, new nint(4096),
+                    false, nint.Zero, out var type, out var fmt, out var n, out _, out data) != 0
+                || data == nint.Zero || fmt != 8)
+                return "";
+            var bytes = new byte[(int)n.ToInt64()];
+            Marshal.Copy(data, bytes, 0, bytes.Length);
+            return (type == Atom("UTF8_STRING") ? System.Text.Encoding.UTF8 : System.Text.Encoding.Latin1)
+                .GetString(bytes).TrimEnd('\0');
+        }
+        catch { return ""; }
+        finally { if (data != nint.Zero) XFree(data); }
+    }
+
+    internal static (string Instance, string Class) WmClass(nint window)
     {
         var atom = Atom("WM_CLASS");
         nint data = nint.Zero;

@@ -301,7 +301,7 @@ public sealed class WebcamEngine : IDisposable
         a.AddRange(["-i", _node]);
 
         // audio sample rate / bitrate: validated preset values only, fixed fallback otherwise
-        var cs = Settings.CaptureSettings.Instance;
+        var cs = CaptureSettings.Instance;
         // Any value outside the listed presets falls back to 48000 Hz or 128 kb/s rather than
         // being passed through to ffmpeg.
         int audRate = cs.CaptureVideoAudioSampleRate is 44100 or 48000 ? cs.CaptureVideoAudioSampleRate : 48000;

@@ -213,7 +213,7 @@ public static class FloaterAnchor
             // The screen the window is on - a third of its width, keeping its
             // aspect ratio, but never more than half its height.
             var monitor = X11Behaviour.MonitorAt(
-                current.X + current.Width / 2, current.Y + current.Height / 2).Area;
+                current.X + current.Width / 2, current.Y + current.Height / 2).WorkArea;
             if (monitor.Width <= 0 || monitor.Height <= 0) return;
 
             var ratio = (double)monitor.Width / monitor.Height;
@@ -232,7 +232,7 @@ public static class FloaterAnchor
             // Placed unanchored; Anchor follows straight after and keeps it beside the floater
             // from then on.
             X11WindowArrange.Place(id, new X11WindowArrange.Rect(x, y, width, height),
-                anchored: false);
+                placed: false);
         }
         catch { }
     }
@@ -277,7 +277,7 @@ public static class FloaterAnchor
 
         // The floater's monitor is found from its top-left point, not from where the window itself
         // is.
-        var mon = X11Behaviour.MonitorAt(floater.X, floater.Y).Area;
+        var mon = X11Behaviour.MonitorAt(floater.X, floater.Y).WorkArea;
         if (x + width > mon.Right) x = mon.Right - width;
         if (x < mon.X) x = mon.X;
         if (y + height > mon.Bottom) y = mon.Bottom - height;

@@ -47,7 +47,7 @@ namespace ZaldeDor.Panels
         /// <summary>Fired when the source size changes.</summary>
         public event Action? SourceSizeChanged;
 
-        /// <summary>Source subrectangle to grab, as fractions of the window.</summary>
+        /// <summary>Source subrectangle to grab, in window pixels (all zero = the whole window).</summary>
         public Func<(double x, double y, double w, double h)>? Crop { get; set; }
         /// <summary>Output pixel size of the grabbed frame.</summary>
         public Func<(int w, int h)>? OutputSize { get; set; }

@@ -56,8 +56,8 @@ public sealed partial class MagnifierContent : UserControl, IPanelContent, IPane
             // With no pointer reading the flag stays false, and the next construction tries again.
             if (reading.HasValue)
             {
-                _config.MagnifierCenterX = reading.Value.X;
-                _config.MagnifierCenterY = reading.Value.Y;
+                _config.MagnifierCenterX = reading.Value.x;
+                _config.MagnifierCenterY = reading.Value.y;
                 _config.MagnifierCenterInitialized = true;
             }
         }
@@ -291,9 +291,9 @@ public sealed partial class MagnifierContent : UserControl, IPanelContent, IPane
             var reading = X11Pointer.GetPosition();
             if (reading is not { } pos) return;
             // leave the capture center where it is if the cursor is over this panel
-            if (IsScreenPointOverThisPanel(pos.X, pos.Y)) return;
-            _config.MagnifierCenterX = pos.X;
-            _config.MagnifierCenterY = pos.Y;
+            if (IsScreenPointOverThisPanel(pos.x, pos.y)) return;
+            _config.MagnifierCenterX = pos.x;
+            _config.MagnifierCenterY = pos.y;
             CaptureAndRender();
             _config.Save();
         };

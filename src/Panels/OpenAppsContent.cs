@@ -229,7 +229,7 @@ namespace ZaldeDor.Panels
             {
                 // Only the ids and their order are compared here, so a title change alone does not
                 // cause a reload from this timer.
-                string signature = string.Join(",", X11Behaviour.ClientWindows().Select(w => w.id.ToInt64()));
+                string signature = string.Join(",", X11Behaviour.ClientWindows().Select(w => w.Win.ToInt64()));
                 // Live preview icons change without the window list changing, so while any
                 // is shown the list is reloaded on every second tick.
                 bool liveTick = _anyLive && ++_liveTicks % 2 == 0;
@@ -1102,7 +1102,7 @@ namespace ZaldeDor.Panels
                 {
                     // The first client window owned by the new pid is activated. If none exists
                     // yet after 600 ms, nothing is raised.
-                    var (id, _, _, _) = X11Behaviour.ClientWindows().FirstOrDefault(c => c.pid == pid);
+                    var (id, _, _, _) = X11Behaviour.ClientWindows().FirstOrDefault(c => c.Pid == pid);
                     if (id != IntPtr.Zero) X11Windows.Activate(id);
                 }
                 catch { /* nothing to raise: the launch itself already succeeded */ }
@@ -1146,7 +1146,7 @@ namespace ZaldeDor.Panels
             {
                 var fl = FloaterOnScreen?.Invoke();
                 if (fl == null) return;
-                var present = X11Behaviour.ClientWindows().Select(c => c.id).ToHashSet();
+                var present = X11Behaviour.ClientWindows().Select(c => c.Win).ToHashSet();
                 for (int i = _attached.Count - 1; i >= 0; i--)
                 {
                     var (id, origOpacity) = _attached[i];
@@ -1168,7 +1168,7 @@ namespace ZaldeDor.Panels
                         var f = X11WindowArrange.FrameRect(id);
                         if (f is { } fr)
                         {
-                            var mon = X11Behaviour.MonitorAt(fl.Value.rect.X, fl.Value.rect.Y).bounds;
+                            var mon = X11Behaviour.MonitorAt(fl.Value.rect.X, fl.Value.rect.Y).Bounds;
                             if (x + fr.Width > mon.Right) x = mon.Right - fr.Width;
                             if (x < mon.X) x = mon.X;
                             if (y + fr.Height > mon.Bottom) y = mon.Bottom - fr.Height;
@@ -1307,7 +1307,7 @@ namespace ZaldeDor.Panels
             if (_overrides.Count == 0) { EnsureOverrideTimerState(); return; }
             KeepCymeRexAbove();
             HashSet<IntPtr> present;
-            try { present = X11Behaviour.ClientWindows().Select(c => c.id).ToHashSet(); }
+            try { present = X11Behaviour.ClientWindows().Select(c => c.Win).ToHashSet(); }
             catch { return; }
             foreach (var o in _overrides.Values.ToList())
             {

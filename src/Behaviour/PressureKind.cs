@@ -1,0 +1,4 @@
+namespace ZaldeDor.Behaviour;
+
+/// <summary>The resources SystemPressureMonitor meters.</summary>
+internal enum PressureKind { Cpu, Disk, Memory, Gpu }
