@@ -148,9 +148,25 @@ public class App : Application
         Panel.Notepad => TryCreate(() => new CymeRexSurface(), "Surface"),
 
         Panel.OpenApps => TryCreate(() => new CymeRexSurface(), "Surface"),
-        Panel.Bindings => TryCreate(() => new BindingsWindow(), "Bindings"),
+        Panel.Bindings => TryCreate(BindingsEditor, "Bindings"),
         _ => new CymeRexSurface()
     };
+
+    /// <summary>
+    /// The click-bindings editor on the live bindings, saved after every change as the Settings
+    /// window does it.
+    /// </summary>
+    private static Window BindingsEditor()
+    {
+        var w = new BindingsWindow(AppSettings.Current.Clicks);
+        w.BindingsChanged += (_, _) =>
+        {
+            var r = AppSettings.Current.Save();
+            if (!r.Ok) Console.WriteLine("[cymerex] " + r.Message);
+            AppSettings.NotifyChanged(nameof(AppSettings.Clicks));
+        };
+        return w;
+    }
 
     // A panel that fails to construct on some setup must not take the whole app down with
     // it: fall back to CymeRex itself and say what happened.

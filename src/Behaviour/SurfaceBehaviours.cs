@@ -78,7 +78,7 @@ public sealed class SurfaceBehaviours : IDisposable
         }
     }
 
-    public void TestIdleAnimation() => Idle?.StartIdleAnimationTest();
+    public bool TestIdleAnimation() => Idle?.StartIdleAnimationTest() == true;
 
     /// <summary>
     /// True while a mouse-button summon must be ignored: either the gesture-setup dialog needs the press for its own preview, or game-safety should block the Game Mode wake.

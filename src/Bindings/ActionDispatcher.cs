@@ -107,6 +107,20 @@ namespace ZaldeDor.Bindings
                 // The task is not awaited, so Run returns before the rotation finishes.
                 _ = Deskspaces.RotateDeskspacesAsync(1);
             }, () => Deskspaces.DesktopPath != null && DeskspaceDesktop.IconPlacementAvailable);
+            // The capture actions run on the surface's CaptureService, gated like the Capture menu;
+            // a recording shortcut pressed while a recording runs stops it.
+            Register("CaptureRegion", () => _ = Capture.CaptureService.Current?.CaptureRegionToFileAsync(),
+                () => FeatureGate.IsAvailable(Feature.ScreenRecorder));
+            Register("RecordRegion", () =>
+            {
+                if (Capture.CaptureService.Current is { } c) _ = c.IsRecording ? c.StopActiveRecordingAsync() : c.StartScreenRecordingAsync();
+            }, () => FeatureGate.IsAvailable(Feature.ScreenRecorder));
+            Register("RecordVideo", () =>
+            {
+                if (Capture.CaptureService.Current is { } c) _ = c.IsRecording ? c.StopActiveRecordingAsync() : c.StartVideoRecordingAsync();
+            }, () => FeatureGate.IsAvailable(Feature.ScreenRecorder));
+            Register("CaptureText", () => _ = Capture.CaptureService.Current?.CaptureTextToClipboardAsync(),
+                () => FeatureGate.IsAvailable(Feature.ScreenRecorder));
         }
     }
 }

@@ -44,6 +44,13 @@ public sealed class CaptureService
         Settings = CaptureSettings.Instance;
         // The most recently constructed instance becomes Current.
         Current  = this;
+        // The Share dialog emails through the SMTP server of Settings > Network > Email.
+        ShareCaptureWindow.EmailConfigured = () => ZaldeDor.Relay.EmailRelay.IsConfigured(App);
+        ShareCaptureWindow.EmailSender = async (to, subject, body, attachments) =>
+        {
+            var sent = await ZaldeDor.Relay.EmailRelay.SendAsync(App, to, subject, body, attachments.ToList());
+            return (sent.Success, sent.Message);
+        };
     }
 
     /// <summary>One-line report of which capture tools are available.</summary>
@@ -613,10 +620,17 @@ public sealed class CaptureService
             if (!await prompt.ShowPromptAsync(_owner)) return;
             if (!string.IsNullOrWhiteSpace(prompt.Caption))
             {
+                string saved = record.FilePath;
                 // On a failed rename the old path comes back unchanged, but the comment below is
                 // still set.
                 record.FilePath = await Task.Run(() => RenameCaptureWithCaption(record.FilePath, prompt.Caption));
                 record.Comment = prompt.Caption;
+                // The clipboard and CaptureSaved named the file before the rename.
+                if (record.FilePath != saved)
+                {
+                    await SetClipboardText(record.FilePath);
+                    CaptureSaved?.Invoke(record.FilePath);
+                }
             }
             if (prompt.OpenMoreOptions) await ShowShareDialog(record);
         }

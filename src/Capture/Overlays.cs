@@ -42,9 +42,9 @@ internal sealed class RecordingOverlayWindow : Window
         var penOff = Color.FromRgb(0x33, 0x33, 0x55);
         var penOn = Color.FromRgb(0xE5, 0x8E, 0x1A);
         var penBtn = OverlayKit.PillButton("✏", penOff, new Thickness(8, 3, 8, 3),
-            toolTip: "Recording Pen — draw on the recording. Click again to stop drawing (strokes stay visible and recorded).");
+            tip: "Recording Pen — draw on the recording. Click again to stop drawing (strokes stay visible and recorded).");
         penBtn.Margin = new Thickness(6, 0, 0, 0);
-        var clearBtn = OverlayKit.PillButton("🧹", penOff, new Thickness(8, 3, 8, 3), toolTip: "Clear all pen strokes");
+        var clearBtn = OverlayKit.PillButton("🧹", penOff, new Thickness(8, 3, 8, 3), tip: "Clear all pen strokes");
         clearBtn.Margin = new Thickness(4, 0, 0, 0);
         clearBtn.IsVisible = false;
         penBtn.Click += (_, _) =>

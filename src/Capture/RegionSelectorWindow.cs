@@ -135,7 +135,7 @@ internal sealed class RegionSelectorWindow : Window
             // Devices are appended after the four fixed entries, so any index of 4 or more is a
             // specific microphone.
             if (ZaldeDor.Tools.PactlDevices.IsAvailable)
-                foreach (var mic in ZaldeDor.Tools.PactlDevices.Get(outputs: false))
+                foreach (var mic in ZaldeDor.Tools.PactlDevices.Get(render: false))
                     combo.Items.Add(new ComboBoxItem { Content = "🎤  " + mic.Name, Tag = (2, mic.Id) });
         }
         catch (Exception ex)
@@ -155,7 +155,7 @@ internal sealed class RegionSelectorWindow : Window
             index = 2;
             for (int i = 4; i < combo.Items.Count; i++)
             {
-                if (combo.Items[i] is ComboBoxItem it && it.Tag is (int kind, string? id) && id == app.VoiceToTextInputDeviceId)
+                if (combo.Items[i] is ComboBoxItem it && it.Tag is ValueTuple<int, string?>(int kind, var id) && id == app.VoiceToTextInputDeviceId)
                 {
                     index = i;
                     break;
@@ -168,7 +168,7 @@ internal sealed class RegionSelectorWindow : Window
         {
             // Both settings objects are saved on every change, so nothing further has to happen
             // when a region is chosen.
-            if (combo.SelectedItem is not ComboBoxItem { Tag: (int kind, string? id) }) return;
+            if (combo.SelectedItem is not ComboBoxItem { Tag: ValueTuple<int, string?>(int kind, var id) }) return;
             s.CaptureVideoAudioSource = kind;
             s.Save();
             // Rewrites and notifies only when the id actually changes, avoiding a redundant save

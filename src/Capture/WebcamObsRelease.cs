@@ -154,7 +154,7 @@ public static class WebcamObsRelease
         return null;
     }
 
-    private static bool Data(JsonElement? res, out JsonElement data)
+    internal static bool Data(JsonElement? res, out JsonElement data)
     {
         data = default;
         return res.HasValue && res.Value.TryGetProperty("responseData", out data);

@@ -174,7 +174,7 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
             if (_lastRecordingPath.Length == 0) return;
             // GetDirectoryName returns null for a root path, so the fallback opens the path
             // itself.
-            XdgOpen(Path.GetDirectoryName(_lastRecordingPath) ?? _lastRecordingPath);
+            XdgOpen(System.IO.Path.GetDirectoryName(_lastRecordingPath) ?? _lastRecordingPath);
         };
         copyBtn.Click += async (_, _) =>
         {

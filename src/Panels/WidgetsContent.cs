@@ -1052,64 +1052,10 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
         ShowDialog(win, box);
     }
 
-    // ---- dialog helpers ----
-
-    private static Window MakeDialog(string title, Control content) => new()
-    {
-        Title = title,
-        Content = content,
-        SizeToContent = SizeToContent.WidthAndHeight,
-        WindowStartupLocation = WindowStartupLocation.CenterScreen,
-        CanResize = false,
-        Topmost = true,
-        ShowInTaskbar = false
-    };
+    // ---- dialog helpers (the kit is shared with the OBS panel) ----
 
     private static (Window win, Button ok) TextEntryDialog(string title, string label, TextBox box, string okText)
-    {
-        var content = new Grid
-        {
-            Margin = new Thickness(12),
-            RowDefinitions = new RowDefinitions("Auto,Auto,Auto")
-        };
-        var prompt = new TextBlock { Text = label, Margin = new Thickness(0, 0, 0, 6) };
-        Grid.SetRow(prompt, 0);
-        content.Children.Add(prompt);
-        Grid.SetRow(box, 1);
-        content.Children.Add(box);
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 10, 0, 0)
-        };
-        var ok = new Button { Content = okText, Padding = new Thickness(10, 3), Margin = new Thickness(0, 0, 6, 0), IsDefault = true, Cursor = new Cursor(StandardCursorType.Hand) };
-        var cancel = new Button { Content = "Cancel", Padding = new Thickness(10, 3), IsCancel = true, Cursor = new Cursor(StandardCursorType.Hand) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        Grid.SetRow(buttons, 2);
-        content.Children.Add(buttons);
+        => PanelDialogs.TextEntryDialog(title, label, box, okText);
 
-        var win = MakeDialog(title, content);
-        cancel.Click += (_, _) => win.Close();
-        return (win, ok);
-    }
-
-    private Task ShowDialog(Window win, Control focus)
-    {
-        win.Opened += (_, _) =>
-        {
-            // Text boxes get their contents selected, so typing replaces the current value.
-            if (focus is TextBox tb) { tb.Focus(); tb.SelectAll(); }
-            else focus?.Focus();
-        };
-        // The dialog is modal over the owning window when there is one. Otherwise it is shown
-        // modeless, and the task completes when it closes.
-        if (TopLevel.GetTopLevel(this) is Window owner)
-            return win.ShowDialog(owner);
-        var tcs = new TaskCompletionSource();
-        win.Closed += (_, _) => tcs.TrySetResult();
-        win.Show();
-        return tcs.Task;
-    }
+    private Task ShowDialog(Window win, Control focus) => PanelDialogs.ShowDialog(this, win, focus);
 }

@@ -132,9 +132,19 @@ namespace ZaldeDor.Platform
                         // refuses a second redirection from the same client, hence the set.
                         if (_redirected.Add(win)) XCompositeRedirectWindow(_display, win, CompositeRedirectAutomatic);
                         // A resize or a remap gives the window a new pixmap, so it is named afresh
-                        // on every grab.
-                        if (_pixmaps.Remove(win, out var old)) XFreePixmap(_display, old.Pixmap);
-                        _pixmaps[win] = (XCompositeNameWindowPixmap(_display, win), sw, sh, a.border_width);
+                        // on every grab. One named while the window was being unmapped holds
+                        // nothing, so the last good one is kept until the new one reads.
+                        var fresh = XCompositeNameWindowPixmap(_display, win);
+                        if (Read(fresh, a.border_width, a.border_width, 1, 1) is null)
+                        {
+                            XFreePixmap(_display, fresh);
+                            live = false;
+                        }
+                        else
+                        {
+                            if (_pixmaps.Remove(win, out var old)) XFreePixmap(_display, old.Pixmap);
+                            _pixmaps[win] = (fresh, sw, sh, a.border_width);
+                        }
                     }
                     if (!_pixmaps.TryGetValue(win, out var kept)) return null;
                     // The pixmap covers the border too, so the window's own pixels start inside it.

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ZaldeDor.Net;
@@ -169,7 +170,7 @@ public static class FtpRelay
     /// <summary>Picks a file name in <paramref name="destFolder"/> that isn't
     /// taken yet, adding " (2)", " (3)", ... as needed. Returns null if the
     /// resulting path would land outside the folder.</summary>
-    static string? ResolveCollisionSafePath(string destFolder, string desiredFileName)
+    internal static string? ResolveCollisionSafePath(string destFolder, string desiredFileName)
     {
         var folder = Path.GetFullPath(destFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var fileName = Path.GetFileName(desiredFileName);

@@ -154,7 +154,7 @@ public static class MessengerRelay
                 var mailBody = $"{fi.Name} ({fi.Length / 1_048_576} MB) was too large to email directly, so it's been uploaded to FTP:\n\n{link}\n\nUse your usual FTP login for this server to download it.";
                 var mailResult = await EmailRelay.SendAsync(settings, notifyEmailAddress,
                     "File from " + NetworkSettings.Instance.LocalDisplayName + ": " + fi.Name,
-                    mailBody, attachments: null);
+                    mailBody, attachmentPaths: null);
                 return mailResult.Success
                     ? NetworkSendResult.Ok("Uploaded — emailed download link")
                     : mailResult;

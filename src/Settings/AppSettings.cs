@@ -15,8 +15,8 @@ public sealed record SaveResult(bool Ok, string Message);
 
 /// <summary>
 /// The app-wide settings, kept in settings.json in <see cref="ConfigDirectory"/>. Defaults are
-/// the ones the texts state, or the first choice a control offers where zero is not one of them;
-/// every other setting starts at its C# default.
+/// the ones the texts state, the protocol's own port, or the first choice a control offers where
+/// zero is not one of them; every other setting starts at its C# default.
 /// </summary>
 public sealed class AppSettings
 {
@@ -40,6 +40,8 @@ public sealed class AppSettings
     public string LanguageCode { get; set; } = "en";
     public string FavoriteSettingsPath { get; set; } = "";
     public int LastSettingsTab { get; set; }
+    /// <summary>Settings-window search entries kept as favourites, as "tab|label" keys.</summary>
+    public List<string> SettingsSearchFavorites { get; set; } = new();
     public bool NotifySelfRepair { get; set; }
     public bool DiagnosticLoggingEnabled { get; set; }
     public bool UpdateCheckAutomatically { get; set; }
@@ -221,7 +223,7 @@ public sealed class AppSettings
     public bool PanelBorderRgbRotate { get; set; }
     public double PanelBorderRgbSpeed { get; set; }
     public bool IdleColorRotate { get; set; }
-    public double IdleColorRotateMinutes { get; set; }
+    public double IdleColorRotateMinutes { get; set; } = 5;
     /// <summary>"Off", "PerPanel", "PerType" or "Groups".</summary>
     public string PanelColorMode { get; set; } = "Off";
     /// <summary>"Solid", "Gradient" or "Image".</summary>
@@ -237,11 +239,11 @@ public sealed class AppSettings
     public List<string> IdleImageTracePaths { get; set; } = new();
     public int IdleFloaterAnimationMinutes { get; set; }
     public int IdleFloaterAnimationSeconds { get; set; }
-    public int IdleGeometricPatternSwitchSeconds { get; set; }
-    public int IdleMixedStyleSwitchSeconds { get; set; }
+    public int IdleGeometricPatternSwitchSeconds { get; set; } = 1;
+    public int IdleMixedStyleSwitchSeconds { get; set; } = 1;
     public bool MarqueeEnabled { get; set; }
-    public int MarqueeTriggerSeconds { get; set; }
-    public double MarqueeMaxDurationSeconds { get; set; }
+    public int MarqueeTriggerSeconds { get; set; } = 1;
+    public double MarqueeMaxDurationSeconds { get; set; } = 0.25;
     public double FloaterNotificationFlashSeconds { get; set; } = 10;
     public double FloaterNotificationBlinkRateMs { get; set; } = 400;
 
@@ -264,13 +266,13 @@ public sealed class AppSettings
     // ---- Chat Channel relays: email (SMTP) and FTP ----
     // The two passwords live in SecretStore's owner-only file, never in settings.json.
     public string EmailSmtpHost { get; set; } = "";
-    public int EmailSmtpPort { get; set; }
+    public int EmailSmtpPort { get; set; } = 25;
     public string EmailSmtpUsername { get; set; } = "";
     [JsonIgnore] public string EmailSmtpPassword { get => SecretStore.Get(nameof(EmailSmtpPassword)); set => SecretStore.Set(nameof(EmailSmtpPassword), value); }
     public string EmailFromAddress { get; set; } = "";
     public bool EmailEnableSsl { get; set; }
     public string FtpHost { get; set; } = "";
-    public int FtpPort { get; set; }
+    public int FtpPort { get; set; } = 21;
     public string FtpUsername { get; set; } = "";
     [JsonIgnore] public string FtpPassword { get => SecretStore.Get(nameof(FtpPassword)); set => SecretStore.Set(nameof(FtpPassword), value); }
     public string FtpRemoteDirectory { get; set; } = "";

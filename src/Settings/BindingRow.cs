@@ -34,6 +34,8 @@ public sealed partial class BindingRow : System.ComponentModel.INotifyPropertyCh
 	public Mods Modifiers => _modifiers;
 	public PanelAction Action => _option.Action;
 
+	/// <summary>True only when a button is set; a new draft row has none yet.</summary>
+	public bool HasGesture => _button.HasValue;
 	public bool IsDraft => !HasGesture || Action == PanelAction.None;
 	public bool Dead { get; set; }
 

@@ -7,26 +7,26 @@ namespace ZaldeDor.Settings;
 public sealed class SettingsHost
 {
     /// <summary>
-    /// All hooks are required, so the host cannot be built with one missing; AddPanel takes a
-    /// nullable argument.
+    /// Every hook is optional: the window hides or disables what an unset hook would drive, and
+    /// <c>new SettingsHost()</c> gives a window with none of them. AddPanel takes a nullable argument.
     /// </summary>
-    public required Action<string?> AddPanel { get; init; }
-    public required Action<string> Power { get; init; }
-    public required Action RestartApp { get; init; }
-    public required Action ResetPanelSizes { get; init; }
-    public required Action SetDefaultLayout { get; init; }
-    public required Action ResetLayoutToDefaults { get; init; }
+    public Action<string?>? AddPanel { get; init; }
+    public Action<string>? Power { get; init; }
+    public Action? RestartApp { get; init; }
+    public Action? ResetPanelSizes { get; init; }
+    public Action? SetDefaultLayout { get; init; }
+    public Action? ResetLayoutToDefaults { get; init; }
     /// <summary>The panels currently on screen: (GUID, display name) pairs.</summary>
-    public required Func<IReadOnlyList<(string Guid, string Name)>> ListPanels { get; init; }
+    public Func<IReadOnlyList<(string Guid, string Name)>>? ListPanels { get; init; }
     /// <summary>
     /// Given a panel GUID from ListPanels.
     /// </summary>
-    public required Func<string, string> TitleOf { get; init; }
+    public Func<string, string>? TitleOf { get; init; }
     /// <summary>
     /// Checked before DeletePanel is offered for a panel.
     /// </summary>
-    public required Func<string, bool> CanDelete { get; init; }
-    public required Action<string> DeletePanel { get; init; }
-    public required Action TestIdleAnimation { get; init; }
-    public required Action OpenSummonSetup { get; init; }
+    public Func<string, bool>? CanDelete { get; init; }
+    public Action<string>? DeletePanel { get; init; }
+    public Func<bool>? TestIdleAnimation { get; init; }
+    public Action? OpenSummonSetup { get; init; }
 }

@@ -87,14 +87,16 @@ namespace ZaldeDor.Settings {
             Gate(Row(nf, "Clipboard Panel Keeps:", new TT("Clipboard History Panel — entries kept", "How many copies (text and images) CymeRex's own Clipboard History panel remembers. The oldest unpinned entry falls off when the list is full; pinned entries never count and never fall off. Saved as you go and reloaded at startup. Images are PNG files in CymeRex's settings folder (~/.config/cymerex), so a high number with many image copies uses disk space.", null), chSizer, 160), Platform.Feature.ClipboardHistory);
 
             // ---- Screen Ruler ----
+            // The ruler's look and units live in tools.json, where the ruler reads them.
+            var T = Tools.ToolsSettings.Current;
             var ru = Gate(Sec(p, "Screen Ruler (Tools › Screen Ruler)", "#43A047", 10), Platform.Feature.ScreenRuler);
-            Row(ru, "Show Tick Marks:", null, Chk(S, "RulerShowGraduations"), 160);
-            Row(ru, "Show Tick Numbers:", null, Chk(S, "RulerShowTickLabels"), 160);
-            Row(ru, "Tick Spacing (px):", null, Cmb(S, "RulerTickSpacing", new[] { ("10", (object)10), ("25", (object)25), ("50", (object)50), ("100", (object)100) }, null, 100), 160);
-            Row(ru, "Opacity:", null, Sld(S, "RulerOpacity", 20, 100, 5, true, null, null, 180, 100), 160);
-            Row(ru, "UI Scale:", null, Sld(S, "RulerUiScale", 50, 300, 10, true, null, null, 180, 100), 160);
+            Row(ru, "Show Tick Marks:", null, Chk(T, "RulerShowGraduations"), 160);
+            Row(ru, "Show Tick Numbers:", null, Chk(T, "RulerShowTickLabels"), 160);
+            Row(ru, "Tick Spacing (px):", null, Cmb(T, "RulerTickSpacing", new[] { ("10", (object)10), ("25", (object)25), ("50", (object)50), ("100", (object)100) }, null, 100), 160);
+            Row(ru, "Opacity:", null, Sld(T, "RulerOpacity", 20, 100, 5, true, null, null, 180, 100), 160);
+            Row(ru, "UI Scale:", null, Sld(T, "RulerUiScale", 50, 300, 10, true, null, null, 180, 100), 160);
             var fontRow = new DockPanel();
-            var fontSize = Num(S, "RulerFontSize", 6, 72, null, 50, false, "0.#", 1);
+            var fontSize = Num(T, "RulerFontSize", 6, 72, null, 50, false, "0.#", 1);
             fontSize.Margin = new Thickness(4, 0, 0, 0);
             // The dock side has to be set before the family box is added, so that the size box
             // keeps its fixed width on the right.
@@ -102,7 +104,7 @@ namespace ZaldeDor.Settings {
             fontRow.Children.Add(fontSize);
             // The font family is added after the docked size box, so it is the last child and
             // fills the remaining width. That is why it is given a NaN width.
-            fontRow.Children.Add(Str(S, "RulerFontFamily", null, double.NaN, false));
+            fontRow.Children.Add(Str(T, "RulerFontFamily", null, double.NaN, false));
             Row(ru, "Font & Size:", null, fontRow, 160);
             var colours = new StackPanel { Orientation = Orientation.Horizontal };
             // All three colour boxes share this one lambda shape, and each captures its own prop
@@ -112,20 +114,20 @@ namespace ZaldeDor.Settings {
                 // An entry that is not a valid hex colour after trimming returns false, so the
                 // setting is not written. The value is trimmed before it is both checked and
                 // stored, so surrounding spaces are never saved.
-                var box = TxtF(() => (string)GetV(S, prop) ?? "", v =>
+                var box = TxtF(() => (string)GetV(T, prop) ?? "", v =>
                 {
                     if (!AppSettings.IsHexColour(v.Trim())) return false;
-                    SetV(S, prop, v.Trim());
+                    SetV(T, prop, v.Trim());
                     return true;
-                }, S, new[] { prop }, label, 90, false, false);
+                }, T, new[] { prop }, label, 90, false, false);
                 box.Margin = new Thickness(0, 0, 4, 0);
                 colours.Children.Add(box);
             }
             Row(ru, "Colors (hex):", "Crosshair · Tick marks & measure line · Labels/readout text. Use #RRGGBB or #AARRGGBB.", colours, 160);
-            Row(ru, "Measurement Units:", "Pixels (physical), Metric (cm), or Imperial (in). Also cyclable live in the ruler itself with the U key.", Cmb(S, "RulerUnitSystem", new[] { ("Pixels", (object)"Pixels"), ("Metric (cm)", (object)"Metric"), ("Imperial (in)", (object)"Imperial") }, null, 100), 160);
+            Row(ru, "Measurement Units:", "Pixels (physical), Metric (cm), or Imperial (in). Also cyclable live in the ruler itself with the U key.", Cmb(T, "RulerUnitSystem", new[] { ("Pixels", (object)"Pixels"), ("Metric (cm)", (object)"Metric"), ("Imperial (in)", (object)"Imperial") }, null, 100), 160);
             // A value of 0 means auto-detect. As a worked example, an object 2 inches long that
             // measures 192 px on screen gives 192 ÷ 2 = 96 to enter here.
-            Row(ru, "Pixels per Inch:", new TT("Metric/Imperial Calibration", "0 = auto-detect from your primary monitor's reported physical size. Many monitors/drivers report this incorrectly, so treat auto as an estimate. For an accurate value: measure a real object of known length on screen in Pixels mode, then enter (pixel length ÷ its length in inches) here.", null), Num(S, "RulerPpiOverride", 0, 2000, null, 80, false, "0.#", 1), 160);
+            Row(ru, "Pixels per Inch:", new TT("Metric/Imperial Calibration", "0 = auto-detect from your primary monitor's reported physical size. Many monitors/drivers report this incorrectly, so treat auto as an estimate. For an accurate value: measure a real object of known length on screen in Pixels mode, then enter (pixel length ÷ its length in inches) here.", null), Num(T, "RulerPpiOverride", 0, 2000, null, 80, false, "0.#", 1), 160);
 
             // ---- Captions ----
             var cp = Gate(Sec(p, "Captions", "#43A047", 10), Platform.Feature.ScreenRecorder);
@@ -185,7 +187,7 @@ namespace ZaldeDor.Settings {
             // leaving an empty block taking up layout space.
             void Describe()
             {
-                string note = ZaldeDor.Audio.AudienceMonitor.Describe(S.AudienceMonitorEnabled, S.AudienceMonitorDeviceId);
+                string note = ZaldeDor.Behaviour.AudienceMonitor.Status;
                 status.Text = note ?? "";
                 status.IsVisible = note != null;
             }
@@ -195,12 +197,12 @@ namespace ZaldeDor.Settings {
             // relies on Chk having already written the new value to the settings before this event
             // reaches it. Describe runs after Start or Stop so the note reflects the state they
             // left behind.
-            chk.IsCheckedChanged += (_, _) => { if (S.AudienceMonitorEnabled) ZaldeDor.Audio.AudienceMonitor.Start(); else ZaldeDor.Audio.AudienceMonitor.Stop(); Describe(); };
+            chk.IsCheckedChanged += (_, _) => { if (S.AudienceMonitorEnabled) ZaldeDor.Behaviour.AudienceMonitor.Apply(S); else ZaldeDor.Behaviour.AudienceMonitor.Stop(); Describe(); };
             // Re-selecting the device only restarts the monitor while it is enabled, so picking a
             // device with the toggle off stores the choice without starting any audio. Start is
             // called again on an already running monitor so the echo moves to the newly chosen
             // device.
-            cmb.SelectionChanged += (_, _) => { if (S.AudienceMonitorEnabled) ZaldeDor.Audio.AudienceMonitor.Start(); Describe(); };
+            cmb.SelectionChanged += (_, _) => { if (S.AudienceMonitorEnabled) ZaldeDor.Behaviour.AudienceMonitor.Apply(S); Describe(); };
             sp.Children.Add(chk); sp.Children.Add(cmb); sp.Children.Add(status);
             return sp;
         }

@@ -524,9 +524,9 @@ public partial class SettingsWindow : Window
             "favorite settings file json browse");
         Buttons(fav,
             Btn("⭐ Load Favorite", "Immediately load and apply the favorite settings file. Current settings are backed up first.",
-                () => SettingsLoad.LoadFavoriteNow(this, _host, S), 130),
+                () => _ = LoadFavoriteAsync(), 130),
             Btn("Clear", "Remove the saved favorite settings path.",
-                () => { S.FavoriteSettingsPath = ""; S.Save(); }, 60));
+                ClearFavorite, 60));
 
         var power = Sec(tab, "Power Actions", "#C2185B");
         var restart = Btn("Restart PC", "Reboot your computer immediately (saves settings first).", PowerAction("reboot"), 110);

@@ -62,11 +62,12 @@ public partial class SettingsWindow : Window
     /// Applies a favorite-settings file (a previously-saved settings.json, chosen via the path
     /// field's Browse button) as the live settings, without restarting CymeRex. Snapshot-only upkeep,
     /// not a second persistent location: the loaded file becomes what settings.json itself is, and
-    /// remains the configured FavoriteSettingsPath for future one-click loads.
+    /// remains the configured FavoriteSettingsPath for future one-click loads. Import passes its
+    /// own <paramref name="file"/> the same way.
     /// </summary>
-    private async Task LoadFavoriteAsync()
+    private async Task LoadFavoriteAsync(string? file = null)
     {
-        string path = S.FavoriteSettingsPath;
+        string favorite = S.FavoriteSettingsPath, path = file ?? favorite;
         // A blank path and a path whose file has since been deleted get the same prompt, pointing
         // the user to Browse.
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
@@ -99,9 +100,8 @@ public partial class SettingsWindow : Window
         // CopyFrom brings in every value from the loaded file, including whatever favourite path
         // that file recorded, which may be blank or point somewhere else.
         S.CopyFrom(loaded);
-        // This restores the path that was just used, so the next one-click load targets the same
-        // file.
-        S.FavoriteSettingsPath = path;
+        // This restores the favourite path, so the next one-click load targets the same file.
+        S.FavoriteSettingsPath = favorite;
         // The live settings are saved and then refreshed even if the save fails. In that case the
         // status shows the save error instead of the success message.
         var saved = S.Save();

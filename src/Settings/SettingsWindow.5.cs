@@ -13,22 +13,24 @@ namespace ZaldeDor.Settings
 
         /// <summary>
         /// This builds the background-style rows for one settings prefix. Properties are found by
-        /// the prefix plus a fixed suffix, such as prefix + "Type", and only the rows that apply to
-        /// the chosen type stay visible.
+        /// the prefix, "Bg" and a fixed suffix, such as prefix + "BgType", and only the rows that
+        /// apply to the chosen type stay visible.
         /// </summary>
         private void BackgroundRows(Panel parent, string prefix, (string Label, string Value)[] dirs, (string Label, string Value)[] stretches)
         {
-            var typeCb = Cmb(S, prefix + "Type", BgTypes, null, double.NaN);
+            // With prefix "Panel", Key("Type") gives "PanelBgType", the name the surface reads.
+            string Key(string suffix) => prefix + "Bg" + suffix;
+            var typeCb = Cmb(S, Key("Type"), BgTypes, null, double.NaN);
             Row(parent, "Background Style:", "Choose Theme (follows selected theme), Solid color, Gradient, or Image.", typeCb, 160);
 
-            Control solidRow = Row(parent, "Color:", null, Colour(S, prefix + "SolidColor", null, double.NaN), 160);
+            Control solidRow = Row(parent, "Color:", null, Colour(S, Key("SolidColor"), null, double.NaN), 160);
 
             Control g1, g2;
             if (prefix == "Floater")
             {
                 var palette = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
-                palette.Children.Add(Colour(S, prefix + "GradientColor1", null, 90));
-                var pal2 = Colour(S, prefix + "GradientColor2", null, 90);
+                palette.Children.Add(Colour(S, Key("GradientColor1"), null, 90));
+                var pal2 = Colour(S, Key("GradientColor2"), null, 90);
                 pal2.Margin = new Thickness(6, 0, 0, 0);
                 palette.Children.Add(pal2);
                 g1 = Row(parent, "Colors:", null, palette, 160);
@@ -39,26 +41,25 @@ namespace ZaldeDor.Settings
             }
             else
             {
-                g1 = Row(parent, "Gradient Start:", null, Colour(S, prefix + "GradientColor1", null, double.NaN), 160);
-                g2 = Row(parent, "Gradient End:", null, Colour(S, prefix + "GradientColor2", null, double.NaN), 160);
+                g1 = Row(parent, "Gradient Start:", null, Colour(S, Key("GradientColor1"), null, double.NaN), 160);
+                g2 = Row(parent, "Gradient End:", null, Colour(S, Key("GradientColor2"), null, double.NaN), 160);
             }
 
-            Control dir = Row(parent, "Gradient Direction:", null, Cmb(S, prefix + "GradientDir",
+            Control dir = Row(parent, "Gradient Direction:", null, Cmb(S, Key("GradientDir"),
                 dirs.Select(d => (d.Label, (object)d.Value)).ToArray(), null, double.NaN), 160);
 
             Control img = Row(parent, prefix == "Floater" ? "Image Path:" : "Image File:", null,
-                PathPick(() => Str(S, prefix + "ImagePath"),
-                    v => typeof(AppSettings).GetProperty(prefix + "ImagePath")?.SetValue(S, v),
-                    S, new[] { prefix + "ImagePath" }, "Choose a background image", false, false, null, "...", 24), 160);
+                PathPick(() => (string?)GetV(S, Key("ImagePath")) ?? "",
+                    v => SetV(S, Key("ImagePath"), v),
+                    S, new[] { Key("ImagePath") }, "Choose a background image", false, false, null, "...", 24), 160);
 
-            Control stretch = Row(parent, "Image Stretch:", null, Cmb(S, prefix + "ImageStretch",
+            Control stretch = Row(parent, "Image Stretch:", null, Cmb(S, Key("ImageStretch"),
                 stretches.Select(s => (s.Label, (object)s.Value)).ToArray(), null, double.NaN), 160);
 
             void Refresh()
             {
-                string t = Str(S, prefix + "Type");
-                // Any type other than Solid, Gradient or Image (Theme, for example) hides every
-                // optional row.
+                // A missing type, Theme or any unknown value hides every optional row.
+                string t = (string?)GetV(S, Key("Type")) ?? "Theme";
                 bool solid = t == "Solid", grad = t == "Gradient", img2 = t == "Image";
                 solidRow.IsVisible = solid;
                 g1.IsVisible = g2.IsVisible = grad;
@@ -130,8 +131,8 @@ namespace ZaldeDor.Settings
             {
                 // The host may not provide this callback. In that case the click does nothing and
                 // the hint stays.
-                if (_host.AddWidgetsPanel == null) return;
-                _host.AddWidgetsPanel();
+                if (_host.AddPanel == null) return;
+                _host.AddPanel("Widgets");
                 SetStatus("Added a Widgets panel.");
                 // The hint is checked again after the panel is added, so it can hide itself right
                 // away.

@@ -17,7 +17,7 @@ namespace ZaldeDor.Settings
             // --- Your ID ---
             var sec = Sec(content, "Your CymeRex Address", "#7E57C2");
             Note(sec, "Give this address to someone for them to add you to their address book and send you messages or files.");
-            var lan = new TextBlock { FontFamily = new FontFamily("monospace"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+            var lan = _lanText = new TextBlock { FontFamily = new FontFamily("monospace"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
             UpdateLanDisplay();
             // The LAN line is rebuilt whenever NetworkListenPort changes, so editing the port
             // below updates the displayed address without reopening the window.
@@ -121,7 +121,7 @@ namespace ZaldeDor.Settings
             // --- Peers visible right now, from local-network discovery ---
             var discovered = Sec(content, "Discovered Nearby", "#7E57C2", top: 10);
             Note(discovered, "Other CymeRex instances currently visible on this network. Pairing requires them to accept on their end before you can message each other — nothing connects automatically without that authorization.");
-            var peers = new StackPanel();
+            var peers = _peerList = new StackPanel();
             discovered.Children.Add(new Border
             {
                 Background = Brush("#252526"), BorderBrush = Brush("#3E3E42"), BorderThickness = new Avalonia.Thickness(1),
@@ -132,7 +132,7 @@ namespace ZaldeDor.Settings
             // --- Address book ---
             var book = Sec(content, "Address Book", "#7E57C2", top: 10);
             Note(book, "Anyone who has contacted you shows up here automatically (Pending Approval) even if you never added them — approve them to skip the prompt on everything they send in future, or unlock them if they got locked out.");
-            var entries = new StackPanel();
+            var entries = _entryList = new StackPanel();
             book.Children.Add(new Border
             {
                 Background = Brush("#252526"), BorderBrush = Brush("#3E3E42"), BorderThickness = new Avalonia.Thickness(1),

@@ -24,7 +24,7 @@ public partial class SettingsWindow : Window
     // ---------------- Help ----------------
     private void BuildHelpTab()
     {
-        var tab = Tab("Help", "#0288D1");
+        var tab = _helpTab = Tab("Help", "#0288D1");
 
         var asm = typeof(SettingsWindow).Assembly;
         // Prefer the informational version, which can carry a suffix, and fall back to the numeric
@@ -82,7 +82,7 @@ public partial class SettingsWindow : Window
 
         var diagSec = Sec(tab, "🩺 Diagnostics (for reporting a bug)", "#C2185B", top: 4);
         Note(diagSec, "Records what CymeRex does and decides — every menu item and action it runs, what succeeded, what failed and why, and what this desktop allows — with a header naming your CymeRex version, distribution and desktop, into one local file you can send with a bug report, instead of describing the problem from memory. Leave it off for normal use.");
-        Note(diagSec, "Your typing is never recorded. Where keys are logged, letters, digits and punctuation appear only as \"a letter\" or \"a digit\" — the file cannot reveal what you typed. Nothing is ever sent anywhere: this writes one file on your computer, and sending it to anyone is entirely your choice.", 10, foreground: "#E0457F");
+        Note(diagSec, "Your typing is never recorded. Where keys are logged, letters, digits and punctuation appear only as \"a letter\" or \"a digit\" — the file cannot reveal what you typed. Nothing is ever sent anywhere: this writes one file on your computer, and sending it to anyone is entirely your choice.", 10, colour: "#E0457F");
         Row(diagSec, "Record a diagnostic log:", new TT("Diagnostic Logging", "Turn on, reproduce the problem, then turn off and send the log. Off by default and never switched on by CymeRex itself. Keys are recorded by class only — never the character you typed — and the file never leaves your computer unless you send it."), Chk(S, nameof(S.DiagnosticLoggingEnabled), "Record diagnostics to a local log file."));
         // The status line is kept in a field so Clear Log and later refreshes can update its text
         // in place.
@@ -91,7 +91,7 @@ public partial class SettingsWindow : Window
         Buttons(diagSec, Btn("🔎 View Log", "Show the diagnostic log inside CymeRex: filter it, follow new lines, copy or export it.", Info.DiagnosticLogWindow.ShowViewer, 110),
             Btn("📂 Open Log Folder", "Open the folder containing the diagnostic log and select it.", OpenDiagnosticFolder, 140),
             Btn("📋 Copy Log Path", "Copy the full path of the diagnostic log to the clipboard.",
-                () => Clipboard((TopLevel.GetTopLevel(this) as Window)??this, Info.DiagnosticLog.LogPath), 130),
+                () => CopyText(Info.DiagnosticLog.LogPath), 130),
             Btn("🗑 Clear Log", "Delete the current diagnostic log so the next run starts clean.",
                 () => { Info.DiagnosticLog.Clear(out _); RefreshDiagStatus(); }, 110));
         // Quick Reference on top; Legal at the bottom.
@@ -218,7 +218,7 @@ public partial class SettingsWindow : Window
     /// culture.
     /// </summary>
     private static readonly System.Collections.Generic.SortedSet<string> _pendingFeatures =
-        new(System.Collections.Generic.StringComparer.Ordinal);
+        new(StringComparer.Ordinal);
 
     private void OnSaveTimerTick(object? s, System.EventArgs e)
     {

@@ -1,6 +1,7 @@
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -288,7 +289,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>Section with a heading marked by an accent bar on its left.</summary>
-    private static StackPanel Sec(Panel parent, string title, string colour, double top = 10)
+    private static StackPanel Sec(Panel parent, string title, string colour = "#00796B", double top = 10)
     {
         var box = new StackPanel();
         box.Children.Add(new Border
@@ -372,7 +373,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>A button with a help tip and optional click action.</summary>
-    private Button Btn(string text, string tip, Action? onClick, double width = double.NaN)
+    private Button Btn(string text, string? tip = null, Action? onClick = null, double width = double.NaN)
     {
         var b = new Button { Content = text, Width = width, Margin = new Thickness(0, 0, 8, 6) };
         Tip(b, tip);
@@ -534,6 +535,9 @@ public partial class SettingsWindow : Window
                     break;
                 case Panels.InputVizSettings vs:
                     vs.Save();
+                    break;
+                case Tools.ToolsSettings ts:
+                    ts.Save();
                     break;
             }
         }

@@ -177,6 +177,7 @@ namespace ZaldeDor.Surface
             catch (Exception ex) { Console.WriteLine($"[inputviz] hotkeys not started: {ex.Message}"); }
             _floaterMenu = FloaterMenu.Build(this);
             Info.MenuOrganizer.Attach(_floaterMenu);
+            Info.MenuFlow.PrepareRoot(_floaterMenu);
             // Keep the dot from hiding under a menu you have open.
             _floaterMenu.Opened += (_, _) => { _menuOpen = true; _lastAction = DateTime.UtcNow; };
             _floaterMenu.Closed += (_, _) => { _menuOpen = false; _lastAction = DateTime.UtcNow; };

@@ -131,7 +131,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 		DeletePanel = (string n) => DeletePanel(n),
 		SetDefaultLayout = () => SetDefaultLayout(),
 		ResetLayoutToDefaults = () => ResetLayoutToDefaults(),
-		TestIdleAnimation = () => _behaviours?.TestIdleAnimation(),
+		TestIdleAnimation = () => _behaviours?.TestIdleAnimation() == true,
 		OpenSummonSetup = () => _behaviours?.OpenSummonSetup()
 	};
 

@@ -18,6 +18,18 @@ public sealed class PaletteItem
     public Action Execute;
 }
 
+/// <summary>Where the palette's recent captures come from.</summary>
+public interface ICaptureHistory
+{
+    IEnumerable<string> RecentCaptureFiles(int max);
+}
+
+/// <summary>Extra palette items an area contributes (see AddSource).</summary>
+public interface IPaletteSource
+{
+    IEnumerable<PaletteItem> GetItems();
+}
+
 /// <summary>
 /// Adapts a plain function to ICaptureHistory, passing the requested maximum through unchanged.
 /// </summary>
@@ -124,6 +136,10 @@ public static class CommandPalette
             });
         }
 
+        // The tools' own actions (ToolsMenu.EnsureToolActionsRegistered above).
+        foreach (var a in _actions)
+            items.Add(new PaletteItem { Icon = "🛠", Title = a.DisplayName, Subtitle = a.Description, Execute = a.Run });
+
         foreach (var src in _sources)
         {
             try { items.AddRange(src.GetItems()); }
@@ -186,7 +202,7 @@ public static class CommandPalette
         }
         catch { /* history provider unavailable — not fatal */ }
 
-        var palette = new CommandPaletteWindow(items, loadApps: true);
+        var palette = new CommandPaletteWindow(items, dynamicResults: true);
         _open = palette;
         // A late Closed event from an older palette must not clear the reference to a newer one.
         palette.Closed += (_, _) => { if (ReferenceEquals(_open, palette)) _open = null; };
@@ -218,7 +234,7 @@ public static class CommandPalette
         }).ToList();
 
         // This picker is not tracked in _open, so Show does not bring it forward.
-        new CommandPaletteWindow(items, loadApps: false).ShowAtPointer();
+        new CommandPaletteWindow(items, dynamicResults: false).ShowAtPointer();
     }
 
     private static async System.Threading.Tasks.Task CopyAsync(string text)

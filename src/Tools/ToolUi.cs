@@ -51,11 +51,12 @@ internal static class ToolUi
     /// Pass deep to get the darker background and border pair for a nested or emphasised field; the
     /// default pair is for ordinary inputs.
     /// </summary>
-    public static TextBox Input(double fontSize = 12, bool deep = false)
+    public static TextBox Input(double fontSize = 12, bool deep = false, bool multiline = false)
     {
         var t = new TextBox
         {
             FontSize = fontSize,
+            AcceptsReturn = multiline,
             Background = deep ? InputBgDeep : InputBg,
             Foreground = Brushes.White,
             CaretBrush = Brushes.White,

@@ -36,6 +36,8 @@ public sealed class ToolsSettings
     public string RulerTickColor { get; set; } = "#FFD02E";
     public string RulerLabelColor { get; set; } = "#FFFFFF";
     public double RulerFontSize { get; set; } = 13;
+    /// <summary>Empty means the default UI font.</summary>
+    public string RulerFontFamily { get; set; } = "";
     public double RulerOpacity { get; set; } = 1;
     public bool RulerShowGraduations { get; set; } = true;
     public bool RulerShowTickLabels { get; set; } = true;

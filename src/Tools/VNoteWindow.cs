@@ -168,6 +168,9 @@ public sealed partial class VNoteWindow : Window
         SizeChanged += (_, _) => ClampPan();
     }
 
+    /// <summary>The pointer is on a resize edge, which the resize handler owns.</summary>
+    private bool OnEdge(PointerEventArgs e) => EdgeAt(e) != null;
+
     private WindowEdge? EdgeAt(PointerEventArgs e)
     {
         var p = e.GetPosition(this);

@@ -8,29 +8,19 @@ namespace CymeRex.Tests;
 public class SingleInstanceTests
 {
     [Fact]
-    public void SecondCopyIsRefusedAndReachesTheFirst()
+    public async Task SecondCopyIsRefusedAndReachesTheFirst()
     {
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", Directory.CreateTempSubdirectory("cymerex-run-").FullName);
+        await Ui.Run(() => { });
         Assert.True(SingleInstance.TryAcquire());
         try
         {
             Assert.False(SingleInstance.TryAcquire());
-
-            // The callback is posted to Avalonia's UI thread. With no app running, that dispatcher
-            // belongs to the thread that first touches it and nothing runs its queue: touched here
-            // first, this thread owns it and runs the queue below.
-            bool owner = Dispatcher.UIThread.CheckAccess();
-            int calls = 0;
-            SingleInstance.StartListening(() => Interlocked.Increment(ref calls));
+            // The signal reaches the first copy's callback, on Avalonia's UI thread.
+            var reached = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            SingleInstance.StartListening(() => reached.TrySetResult(Dispatcher.UIThread.CheckAccess()));
             SingleInstance.SignalRunningCopy();
-
-            var deadline = DateTime.UtcNow.AddSeconds(5);
-            while (Volatile.Read(ref calls) == 0 && DateTime.UtcNow < deadline)
-            {
-                if (owner) Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(20);
-            }
-            Assert.Equal(1, calls);
+            Assert.True(await reached.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally { SingleInstance.Shutdown(); }
 

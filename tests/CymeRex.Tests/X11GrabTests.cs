@@ -48,8 +48,11 @@ public class X11GrabTests : IDisposable
         Assert.True(IsRed(f.Bgra, f.Width, 20, 15));
 
         // Minimised, it keeps its last picture, which no longer changes.
+        // The window manager unmaps it a moment after xdotool sees it iconified.
         Xdotool($"windowminimize --sync {_win}");
-        f = X11WindowThumbnail.Grab(_win, 0, 0, 0, 0, 40, 30);
+        tries = 0;
+        do f = X11WindowThumbnail.Grab(_win, 0, 0, 0, 0, 40, 30);
+        while ((f == null || f.Live) && ++tries < 30 && Pause());
         Assert.NotNull(f);
         Assert.False(f.Live);
         Assert.True(IsRed(f.Bgra, f.Width, 20, 15));
