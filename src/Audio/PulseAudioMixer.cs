@@ -308,7 +308,8 @@ public sealed class PulseAudioMixer : IAudioMixer
         {
             // Output that is not valid JSON: fall back to the plain listing
             // for good.
-            return _jsonSupported = false;
+            _jsonSupported = false;
+            return false;
         }
     }
 

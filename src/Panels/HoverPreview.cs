@@ -206,9 +206,11 @@ public sealed class HoverPreview : Border
         _feed.SourceSizeChanged += () => ApplyZoomConstraints();
         _feed.ContentAvailable += live => ShowContent(live);
 
-        _leaveTimer = new DispatcherTimer();
+        // The grace is the Files panel's hover grace; the target is checked as often as the pinned
+        // preview checks its own.
+        _leaveTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
         _leaveTimer.Tick += (_, _) => LeaveTimerTick();
-        _watchdog = new DispatcherTimer();
+        _watchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _watchdog.Tick += (_, _) => Watchdog();
 
         PointerEntered += (_, _) => _leaveTimer.Stop();

@@ -152,20 +152,22 @@ public class SettingsWindowTests
         Xdotool("search", "--sync", "--onlyvisible", "--name", $"^{title}$", "windowactivate", "--sync");
         Xdotool("key", focusName);
         Xdotool("type", "--delay", "5", path);
-        // Its completion popup takes a Return typed straight after the path.
-        Thread.Sleep(500);
-        Xdotool("key", "Return");
+        // Return is taken only once the chooser has looked the typed path up.
+        for (var sw = Stopwatch.StartNew(); sw.Elapsed < TimeSpan.FromSeconds(5) && Xdotool("search", "--onlyvisible", "--name", $"^{title}$") == 0; Thread.Sleep(300))
+            Xdotool("key", "Return");
         // The window manager hands the focus back to Settings after the chooser closes; a chooser
         // opened before that loses it.
-        Thread.Sleep(1500);
+        Thread.Sleep(1000);
     }
 
-    private static void Xdotool(params string[] args)
+    private static int Xdotool(params string[] args)
     {
-        var psi = new ProcessStartInfo("timeout") { UseShellExecute = false };
+        var psi = new ProcessStartInfo("timeout") { UseShellExecute = false, RedirectStandardOutput = true };
         foreach (var a in (string[])["10", "xdotool", .. args]) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
+        p.StandardOutput.ReadToEnd();
         p.WaitForExit();
+        return p.ExitCode;
     }
 
     private static async Task<bool> Until(Func<bool> done)
