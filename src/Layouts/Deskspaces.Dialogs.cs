@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using ZaldeDor.Tools;
 using ZaldeDor.Net;
 
@@ -165,7 +166,7 @@ public static class DeskspaceDialogs
                     string mode = (wallCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "keep";
                     // The current light wallpaper is passed in, so the random pick can avoid the
                     // one already showing.
-                    if (mode == "random") space.WallpaperUri = DeskspaceDesktop.PickRandomStockWallpaper(DeskspaceDesktop.GetWallpaper().light);
+                    if (mode == "random") space.WallpaperUri = DeskspaceDesktop.PickRandomStockWallpaper(DeskspaceDesktop.GetWallpaper().Light);
                     else if (mode == "pick")
                     {
                         var picked = await PickImageAsync(win, "Choose a wallpaper for this deskspace");

@@ -47,8 +47,8 @@ public static class TileLayoutPlanner
                 // The band height is clamped to at least 1 so tiny monitors or large R never
                 // divide by zero. Example: areaH 1080, R 2 gives 540-pixel bands, so Y 600 falls
                 // in row 1.
-                int rowA = ra.Y / Math.Max(1, areaH / Math.Max(1, R));
-                int rowB = rb.Y / Math.Max(1, areaH / Math.Max(1, R));
+                int rowA = (ra.Y - mon.Y) / Math.Max(1, areaH / Math.Max(1, R));
+                int rowB = (rb.Y - mon.Y) / Math.Max(1, areaH / Math.Max(1, R));
                 return rowA != rowB ? rowA.CompareTo(rowB) : ra.X.CompareTo(rb.X);
             });
             // A pinned grid can have fewer cells than windows; the windows past C×R in sort order
