@@ -90,6 +90,14 @@ public static class GlobalShortcuts
         Reload();
     }
 
+    /// <summary>Releases the keyboard grabs; the surface calls it as it closes.</summary>
+    public static void Stop()
+    {
+        X11Hotkey? keys;
+        lock (_gate) { keys = _keys; _keys = null; }
+        keys?.Dispose();
+    }
+
     /// <summary>
     /// Starts the raw input feed and wires the modifier/observer taps WITHOUT touching any grabs —
     /// for features that need raw input (combo capture) but not global hotkeys. False when

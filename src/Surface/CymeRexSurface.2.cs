@@ -135,6 +135,7 @@ namespace ZaldeDor.Surface
                 AppSettings.Changed -= OnSummonSettingChanged;
                 _behaviours?.Dispose();
                 X11RawKeys.RawInput -= OnRawInputForSummon;
+                GlobalShortcuts.Stop();
                 WindowStats.Stop();
                 _rawKeys.Dispose();
                 _summonHotkey.Dispose();
@@ -229,11 +230,14 @@ namespace ZaldeDor.Surface
             // it at its old position.
             _floater.IsVisible = false;     // start hidden; wait at the pointer
             PlaceFloaterAtPointer();        // appear where the mouse is
+            _floater.IsVisible = true;
             _autoHide.Start();
             // The input shape is applied after the panels and floater exist, so the pass-through
             // region matches what is on screen.
             ApplyInputShape();
             WatchSummonKey();
+            // The custom shortcuts of Settings > Keybinds run their actions from here on.
+            GlobalShortcuts.Start();
             Console.WriteLine(
                 $"[surface] {_panels.Count} panels on one canvas, " +
                 $"floater {_floater.Width:0}x{_floater.Height:0}, " +

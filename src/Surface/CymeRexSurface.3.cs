@@ -49,11 +49,13 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         var host = new PanelHost(name, content, anchor, w, h)
         {
             Type = type,
-            FloaterPosition = () => _floater.Bounds.Center,
+            FloaterPosition = () => FloaterCanvasPosition,
         };
         host.Moving += (_, __) => RepositionPanels();
-        host.GeometryChanged += (_, __) => SaveLayout();
-        host.MenuBuilder = BuildPanelMenu;
+        // A drag or resize may end past its last Moving step (overlap push): the input shape and
+        // the panels locked to it follow the final place.
+        host.GeometryChanged += (_, __) => { RepositionPanels(); SaveLayout(); };
+        host.MenuBuilder = h => _panelMenus[h] = BuildPanelMenu(h);
         if (!host.IsBuiltInPrimary)
             host.UserMovedOrResized += _ => ClosePanelMenu(host);
 
@@ -68,9 +70,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
                 user.FolderLocked += OnUserFolderLocked;
                 user.OpenAsFilesPanelRequested += OpenFolderAsFilesPanel;
                 user.Grid.PanelLongTooltips = () => host.LongTooltips;
-                user.Grid.ShowLabels = () => host.ShowLabels;
+                user.Grid.ShowLabels = () => host.ShowItemLabels;
                 user.Grid.ShowIcons = () => !S.HideUserPanelIcons;
-                user.SortMode = () => host.SortMode;
+                user.SortMode = () => host.UserGridSortMode;
                 user.ListLoaded += (_, __) => FitToIcons(host);
                 if (host.DefaultAnchor == AnchorEdge.UserBelowLeft)
                     host.UserMovedOrResized += moved => { if (!moved) AutoFitOffByHand(true); };

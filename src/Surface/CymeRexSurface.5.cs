@@ -207,12 +207,12 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 			if (s.LockedToPanelId == name) s.LockedToPanelId = null;
 		ApplyInputShape(); SaveLayout();
 		Console.WriteLine("[surface] deleted panel '" + name + "'");
-		// The redo handler re-creates the panel from the layout captured before removal, so
-		// geometry and lock links saved in that snapshot return with it. Undo deletes it again by
+		// The undo handler re-creates the panel from the layout captured before removal, so
+		// geometry and lock links saved in that snapshot return with it. Redo deletes it again by
 		// name, which is a no-op once it is already gone.
-		UndoService.Push("Delete panel \"" + host.Title + "\"", redo: () =>
+		UndoService.Push("Delete panel \"" + host.Title + "\"", redo: () => DeletePanel(name), undo: () =>
 		{
-			// Guards against redo running while a panel with this name already exists, which would
+			// Guards against undo running while a panel with this name already exists, which would
 			// otherwise add a duplicate.
 			if (_panels.Any(p => p.Name == name)) return;
 			// Clearing the flag first lets the Notepad come back at its built-in anchor instead of
@@ -226,7 +226,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 			if (back != null) RestoreGeometry(back, before);
 			RepositionPanels(); foreach (PanelHost p in _panels) p.IsVisible = _revealed && !Dormant && !p.Hidden;
 			ApplyInputShape(); SaveLayout();
-		}, undo: () => DeletePanel(name));
+		});
 	}
 
 	internal static bool IsPrimaryPanel(PanelHost p) => p.IsBuiltInPrimary;

@@ -107,6 +107,12 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         });
         // A cancelled picker or a file without a local path ends the import silently.
         string? path = files.Count > 0 ? files[0].TryGetLocalPath() : null; if (path == null) return;
+        ImportSettingsFrom(path);
+    }
+
+    // The settings file at path replaces the current settings; also the Load Settings Backup action.
+    internal void ImportSettingsFrom(string path)
+    {
         // An invalid file leaves the current settings untouched.
         var loaded = AppSettings.Load(path); if (loaded.LoadFailed) { LayoutToast.Show("Import Error", "The file did not contain valid CymeRex settings.", 3000); return; }
         // This overwrites any earlier .bak; a failed backup is logged and the import still goes

@@ -223,8 +223,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
                 cx = screen.Bounds.Width / scale / 2;
                 cy = screen.Bounds.Height / scale / 2;
             }
-            PanelHost host = Add(name, "Files", AnchorEdge.Custom, cx, cy);
-            host.CustomOffset = new Point(_floater.Width, _floater.Height);
+            var (w, h) = DefaultSize("Files");
+            PanelHost host = Add(name, "Files", AnchorEdge.Custom, w, h);
+            host.CustomOffset = new Point(cx - w / 2 - Canvas.GetLeft(_floater), cy - h / 2 - Canvas.GetTop(_floater));
             host.AutoFitToIcons = false;
             if (host.Content is FilesContent files) files.ShowFolder(path);
             PanelHost primary = PrimaryFiles;
@@ -299,9 +300,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         // A fully transparent solid, or any brush that is not a solid or gradient (an image, for
         // example), counts as light.
         if (bg is ISolidColorBrush solid && solid.Color.A > 0)
-            return Luminance(solid.Color) > 0.6;
+            return Luma(solid.Color) > 0.6;
         if (bg is IGradientBrush gradient && gradient.GradientStops.Count > 0)
-            return gradient.GradientStops.Average(st => Luminance(st.Color)) > 0.6;
+            return gradient.GradientStops.Average(st => Luma(st.Color)) > 0.6;
         return true;
     }
 

@@ -169,9 +169,9 @@ internal static class FloaterMenu
         // Tools.ToolsCatalog appears in both places with no per-menu wiring. See ZaldeDor/Tools.
         menu.Items.Add(ToolsMenu.Build(s,
             // Hidden where the platform can't provide the magnifier.
-            onMagnifier: FeatureGate.IsAvailable(Feature.Magnifier) ? () => s.AddPanel("Magnifier") : null,
+            addMagnifierPanel: FeatureGate.IsAvailable(Feature.Magnifier) ? () => s.AddPanel("Magnifier") : null,
             // Hidden where there is no global mouse hook to visualize input from.
-            onInputVisualizer: Platform.Capabilities.Has(Platform.Capability.GlobalMouseHook) ? s.AddInputVisualizer : null));
+            addInputVisualizerPanel: Platform.Capabilities.Has(Platform.Capability.GlobalMouseHook) ? s.AddInputVisualizer : null));
 
         menu.Items.Add(Item("Settings", "Open CymeRex preferences — appearance, behavior, panels, and more.", s.OpenSettings));
         menu.Items.Add(Item("Exit", "Close CymeRex completely. Your settings are saved automatically.", s.ExitApp));

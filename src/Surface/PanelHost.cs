@@ -39,7 +39,7 @@ public sealed class PanelHost
     {
         get
         {
-            return DefaultAnchor is AnchorEdge.OappsLeft or AnchorEdge.UserAboveRight or AnchorEdge.FilesAboveLeft;
+            return DefaultAnchor is AnchorEdge.OappsRight or AnchorEdge.UserBelowLeft or AnchorEdge.FilesBelowRight;
         }
     }
 

@@ -23,6 +23,8 @@ public class WorkspacesTests
             var app = (await Find(() => Task.FromResult(X11Windows.ListWindows().Windows.FirstOrDefault(w => w.Title == title))))!.Id;
             var (surface, features) = await Ui.Run(() =>
             {
+                // Past the first-run setup window, which would otherwise stay open for the rest of the run.
+                ZaldeDor.Settings.AppSettings.Current.SummonSetupCompleted = true;
                 var s = new CymeRexSurface();
                 s.Show();
                 return (s, new LayoutFeatures(s));
