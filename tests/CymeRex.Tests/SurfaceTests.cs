@@ -215,9 +215,18 @@ public class SurfaceTests : IAsyncLifetime
                     .FirstOrDefault(b => b.Tag is ZaldeDor.Panels.GridItem { Tag: ZaldeDor.Platform.X11Window w } && w.Title == title);
             })) != null));
             var at = await Ui.Run(() => icon!.TranslatePoint(new Point(icon.Bounds.Width / 2, icon.Bounds.Height / 2), _s)!.Value);
-            ToolWindowsTests.Xdotool($"mousemove {(int)at.X} {(int)at.Y}");
-            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() =>
-                _s.GetVisualDescendants().OfType<ZaldeDor.Panels.HoverPreview>().Any(p => p.IsShowing))));
+            // From below the icon onto it, so the pointer enters it even if it already rested there;
+            // again, raised, if a window another test left behind took the first entry.
+            bool shown = false;
+            for (int i = 0; i < 3 && !shown; i++)
+            {
+                await Ui.Run(_s.Activate);
+                ToolWindowsTests.Xdotool($"mousemove {(int)at.X} {(int)at.Y + 80}");
+                ToolWindowsTests.Xdotool($"mousemove {(int)at.X} {(int)at.Y}");
+                shown = await ToolWindowsTests.Until(() => Ui.Run(() =>
+                    _s.GetVisualDescendants().OfType<ZaldeDor.Panels.HoverPreview>().Any(p => p.IsShowing)), 3000);
+            }
+            Assert.True(shown);
 
             await Ui.Run(() => ActionDispatcher.Run(CymeRexActions.PinPreview));
             var pinned = await OpenedWindows.WaitFor("CymeRex Pinned Preview");
