@@ -97,4 +97,18 @@ public class LicensingTests
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "CymeRex.slnx"))) dir = dir.Parent;
         return dir?.FullName ?? throw new DirectoryNotFoundException("CymeRex.slnx not found above " + AppContext.BaseDirectory);
     }
+
+    [Fact]
+    public void FreeTierCapsEachPanelTypeAndParksWhatIsPastTheCap()
+    {
+        // No activation and no demo record: the free tier.
+        Assert.False(FeatureTier.IsUnlimited);
+        Assert.Null(FeatureTier.BlockReasonForAdding("Files", 2));
+        Assert.Contains("includes 3", FeatureTier.BlockReasonForAdding("Files", 3));
+        // Saved panels past the cap are parked, the primary counting against it; a type the
+        // free version lacks is parked whole.
+        var parked = FeatureTier.ComputeParked(new[]
+            { ("N1", "Notepad"), ("N2", "Notepad"), ("N3", "Notepad"), ("W1", "Widgets"), ("X1", "Nonesuch") });
+        Assert.Equal(new[] { ("N3", "Notepad"), ("X1", "Nonesuch") }, parked);
+    }
 }
