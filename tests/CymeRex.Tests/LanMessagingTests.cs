@@ -21,7 +21,7 @@ internal sealed class LanPeer : IDisposable
     {
         Settings = NetworkSettings.Load(Path.Combine(Dir, "network.json"));
         Settings.LocalDisplayName = name;
-        Settings.NetworkListenPort = LanMessagingTests.FreePort();
+        Settings.NetworkListenPort = TestHost.FreePort();
         Settings.NetworkDownloadFolder = Path.Combine(Dir, "Downloads");
         Service = new NetworkService(Settings);
         Service.Start();
@@ -219,15 +219,6 @@ public class LanMessagingTests
         Assert.DoesNotContain("Ada", bytes);
     }
 
-    internal static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static int FreeUdpPort()
     {
         using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -265,12 +256,12 @@ public class LanRelayTests
     public async Task UnreachablePeersMessageGoesByEmail()
     {
         var dir = Directory.CreateTempSubdirectory("cymerex-mail-").FullName;
-        int port = LanMessagingTests.FreePort();
+        int port = TestHost.FreePort();
         using var smtp = await StartAsync(port, "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", Path.Combine(dir, "Maildir"));
         try
         {
             var settings = new AppSettings { EmailSmtpHost = "127.0.0.1", EmailSmtpPort = port, EmailFromAddress = "ada@example.test" };
-            var gone = new NetworkPeer { Id = "gone", Name = "Gone", Host = "127.0.0.1", Port = LanMessagingTests.FreePort() };
+            var gone = new NetworkPeer { Id = "gone", Name = "Gone", Host = "127.0.0.1", Port = TestHost.FreePort() };
             Assert.False(await NetworkService.Instance.IsReachableAsync(gone));
             var attachment = Path.Combine(dir, "plan.txt");
             File.WriteAllText(attachment, "the plan");
@@ -293,7 +284,7 @@ public class LanRelayTests
     public async Task LargeFileIsOfferedOverFtpAndFetched()
     {
         var root = Directory.CreateTempSubdirectory("cymerex-ftp-").FullName;
-        int port = LanMessagingTests.FreePort();
+        int port = TestHost.FreePort();
         using var ftp = await StartAsync(port, "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", port.ToString(), "-w", "-d", root);
         using var a = new LanPeer("Ada");
         using var b = new LanPeer("Bo");
@@ -330,8 +321,8 @@ public class LanRelayTests
     [Fact]
     public async Task PublicIpCheckAsksTheConfiguredService()
     {
-        int port = LanMessagingTests.FreePort();
-        using var service = await StartAsync(port, Path.Combine(RepoRoot(), "stubs", "public-ip"), port.ToString());
+        int port = TestHost.FreePort();
+        using var service = await StartAsync(port, Path.Combine(TestHost.RepoRoot(), "stubs", "public-ip"), port.ToString());
         try
         {
             Environment.SetEnvironmentVariable("CYMEREX_PUBLIC_IP_SERVICE", $"http://127.0.0.1:{port}/");
@@ -361,12 +352,5 @@ public class LanRelayTests
         }, 10000);
         Assert.True(up && !p.HasExited, $"{string.Join(' ', args)} did not start");
         return p;
-    }
-
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "CymeRex.slnx"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("CymeRex.slnx not found above " + AppContext.BaseDirectory);
     }
 }

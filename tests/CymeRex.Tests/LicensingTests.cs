@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 using ZaldeDor.Licensing;
@@ -25,8 +23,8 @@ public class LicensingTests
     public async Task ActivationRefusedByTheStandInIsNotStored()
     {
         var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(RepoRoot(), "stubs", "licence-server"));
-        psi.ArgumentList.Add(FreePort().ToString());
+        psi.ArgumentList.Add(Path.Combine(TestHost.RepoRoot(), "stubs", "licence-server"));
+        psi.ArgumentList.Add(TestHost.FreePort().ToString());
         using var stub = Process.Start(psi)!;
         try
         {
@@ -80,22 +78,6 @@ public class LicensingTests
             LicenseManager.PersistProgress(final: false);
         }
         Assert.False(LicenseManager.IsTrialActive());
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "CymeRex.slnx"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("CymeRex.slnx not found above " + AppContext.BaseDirectory);
     }
 
     [Fact]

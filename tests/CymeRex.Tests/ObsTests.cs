@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 using ZaldeDor.Capture;
@@ -66,14 +64,14 @@ public class ObsTests
 /// <summary>stubs/obs on a free loopback port with a password and a record directory of its own.</summary>
 internal sealed class ObsStandIn : IDisposable
 {
-    public readonly int Port = FreePort();
+    public readonly int Port = TestHost.FreePort();
     public readonly string Password = "stand-in-" + Guid.NewGuid().ToString("N")[..8];
     public readonly string RecordDir = Directory.CreateTempSubdirectory("cymerex-obs-").FullName;
     private readonly Process _process;
 
     public ObsStandIn()
     {
-        var psi = new ProcessStartInfo(Path.Combine(RepoRoot(), "stubs", "obs"))
+        var psi = new ProcessStartInfo(Path.Combine(TestHost.RepoRoot(), "stubs", "obs"))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -110,21 +108,5 @@ internal sealed class ObsStandIn : IDisposable
     {
         _process.Kill();
         _process.WaitForExit();
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    private static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "CymeRex.slnx"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("CymeRex.slnx not found above " + AppContext.BaseDirectory);
     }
 }

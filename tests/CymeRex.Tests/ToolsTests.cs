@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -48,9 +46,9 @@ public class ToolWindowsTests
     [Fact]
     public async Task WhoIsIsAnsweredByRdapAndFallsBackToWhois()
     {
-        int whoisPort = FreePort(), rdapPort = FreePort();
+        int whoisPort = TestHost.FreePort(), rdapPort = TestHost.FreePort();
         var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(RepoRoot(), "stubs", "whois-rdap"));
+        psi.ArgumentList.Add(Path.Combine(TestHost.RepoRoot(), "stubs", "whois-rdap"));
         psi.ArgumentList.Add(whoisPort.ToString());
         psi.ArgumentList.Add(rdapPort.ToString());
         using var stub = Process.Start(psi)!;
@@ -66,7 +64,7 @@ public class ToolWindowsTests
             Assert.Contains("NET-127-0-0-0-1", a.Raw);
 
             // No RDAP server listening: the WHOIS record answers instead.
-            Environment.SetEnvironmentVariable("CYMEREX_RDAP_SERVER", "http://127.0.0.1:" + FreePort());
+            Environment.SetEnvironmentVariable("CYMEREX_RDAP_SERVER", "http://127.0.0.1:" + TestHost.FreePort());
             var b = await WhoIsLookup.LookupAsync("localhost");
             Assert.Equal(("WHOIS", "Stand-in Loopback Holder"), (b.Source, b.Owner));
             Assert.Contains("Registrar: Stand-in Registrar", b.Raw);
@@ -178,22 +176,6 @@ public class ToolWindowsTests
             await Task.Delay(50);
         }
         return await ok();
-    }
-
-    internal static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    internal static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "CymeRex.slnx"))) dir = dir.Parent;
-        return dir?.FullName ?? throw new DirectoryNotFoundException("CymeRex.slnx not found above " + AppContext.BaseDirectory);
     }
 
     internal static string Xdotool(string args)
