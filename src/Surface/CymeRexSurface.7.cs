@@ -430,6 +430,8 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         if (AppIcon() is { } icon) _tray.Icon = new WindowIcon(icon);
         _tray.Clicked += (_, _) => SummonGesture("tray icon");
         _tray.IsVisible = true;
+        // Avalonia gives a tray icon its platform side only once it is among the application's icons.
+        if (Application.Current is { } app) TrayIcon.SetIcons(app, new TrayIcons { _tray });
         Console.WriteLine("[tray] icon shown");
     }
 

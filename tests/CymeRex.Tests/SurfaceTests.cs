@@ -63,6 +63,30 @@ public class SurfaceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TheTrayIconJoinsTheSessionsTrayAndItsClickSummons()
+    {
+        string item = $"org.kde.StatusNotifierItem-{Environment.ProcessId}-";
+        await Ui.Run(() => { AppSettings.Current.UseTrayIcon = true; AppSettings.NotifyChanged(nameof(AppSettings.UseTrayIcon)); });
+        try
+        {
+            string registered = "";
+            Assert.True(await ToolWindowsTests.Until(() => (registered = DBus("--dest=org.kde.StatusNotifierWatcher /StatusNotifierWatcher " +
+                "org.freedesktop.DBus.Properties.Get string:org.kde.StatusNotifierWatcher string:RegisteredStatusNotifierItems")).Contains(item)));
+            // The tray host's click on the icon.
+            DBus($"--dest={registered.Split('"').First(s => s.StartsWith(item))} /StatusNotifierItem org.kde.StatusNotifierItem.Activate int32:0 int32:0");
+            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() => _s.LayoutPanels.Any(p => p.IsVisible))));
+        }
+        finally { await Ui.Run(() => { AppSettings.Current.UseTrayIcon = false; AppSettings.NotifyChanged(nameof(AppSettings.UseTrayIcon)); }); }
+
+        static string DBus(string args)
+        {
+            var psi = new ProcessStartInfo("dbus-send", "--session --print-reply " + args) { RedirectStandardOutput = true };
+            using var p = Process.Start(psi)!;
+            return p.StandardOutput.ReadToEnd();
+        }
+    }
+
+    [Fact]
     public async Task AddsPanelsFromTheFloaterMenuUpToTheFreeCap()
     {
         var add = await Ui.Run(() => Item(FloaterMenu.Build(_s), "➕ Add Panel", "Add User Apps"));
