@@ -130,6 +130,10 @@ public class App : Application
                         // dialog above.
                         try { new Licensing.LicenseDialog().Show(); } catch { }
                     }));
+                // Demo hours are added as the program runs, not only at exit, so that a run that
+                // is killed still counts.
+                using var tick = new PeriodicTimer(TimeSpan.FromMinutes(1));
+                while (await tick.WaitForNextTickAsync()) LicenseManager.PersistProgress(final: false);
             });
         }
 

@@ -8,8 +8,9 @@ namespace ZaldeDor.Licensing;
 
 /// <summary>
 /// The one place that answers "licensed?" and "in the demo?". An activation is stored only when
-/// the licence server answers "ok", and the demo record only when the server grants one: nothing
-/// on this machine can create either.
+/// the licence server answers "ok", and the demo record only when the server grants one. Both are
+/// plain files in the config folder that anyone can write, so a stored one counts only while a
+/// licence server is configured, and the start's verify drops both when that server refuses.
 /// </summary>
 public static class LicenseManager
 {
@@ -94,15 +95,16 @@ public static class LicenseManager
         }
     }
 
-    /// <summary>Re-checks a stored activation; when the server refuses it, the activation is
-    /// dropped and <paramref name="onRefused"/> gets the server's message. No answer keeps it.</summary>
+    /// <summary>Re-checks a stored activation or demo record; when the server refuses, both are
+    /// dropped and <paramref name="onRefused"/> gets the server's message. No answer keeps them.</summary>
     public static async Task BackgroundVerifyAsync(Action<string> onRefused)
     {
-        Load();
-        if (_activation is not { } act || Server() is not { } server) return;
-        var answer = await PostAsync(server, "verify", act.Key);
+        if (Server() is not { } server) return;
+        var act = Read<Activation>(LicenceFile);
+        if (act == null && Read<DemoRecord>(DemoFile) == null) return;
+        var answer = await PostAsync(server, "verify", act?.Key ?? "");
         if (answer == null || answer.Success) return;
-        Drop();
+        Drop(demoToo: true);
         onRefused(answer.Message);
     }
 
@@ -170,12 +172,17 @@ public static class LicenseManager
         catch { return Environment.MachineName; }
     }
 
-    private static void Drop()
+    private static void Drop(bool demoToo = false)
     {
         lock (Gate)
         {
             _activation = null;
             try { File.Delete(Path.Combine(AppSettings.ConfigDirectory(), LicenceFile)); } catch { }
+            if (demoToo)
+            {
+                _demo = null;
+                try { File.Delete(Path.Combine(AppSettings.ConfigDirectory(), DemoFile)); } catch { }
+            }
         }
         SetHolder(null, null);
     }
@@ -204,9 +211,11 @@ public static class LicenseManager
         }
     }
 
-    // A missing or unreadable file reads as absent: the reads must never throw.
+    // A missing or unreadable file reads as absent: the reads must never throw. With no licence
+    // server configured every record reads as absent, since none could vouch for it.
     private static T? Read<T>(string name) where T : class
     {
+        if (Server() == null) return null;
         try
         {
             var path = Path.Combine(AppSettings.ConfigDirectory(), name);

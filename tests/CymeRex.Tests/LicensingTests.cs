@@ -22,34 +22,38 @@ public class LicensingTests
     [Fact]
     public async Task ActivationRefusedByTheStandInIsNotStored()
     {
-        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(TestHost.RepoRoot(), "stubs", "licence-server"));
-        psi.ArgumentList.Add(TestHost.FreePort().ToString());
-        using var stub = Process.Start(psi)!;
-        try
-        {
-            // The stub prints its one line once it is bound.
-            var ready = await stub.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.NotNull(ready);
-            Environment.SetEnvironmentVariable("CYMEREX_LICENCE_SERVER", "http://127.0.0.1:" + psi.ArgumentList[1]);
+        using var stub = await LicenceServer();
+        var resp = await LicenseManager.ActivateAsync("NOT-A-LICENCE-KEY");
 
-            var resp = await LicenseManager.ActivateAsync("NOT-A-LICENCE-KEY");
-
-            Assert.False(resp.Success);
-            Assert.Equal("refused", resp.Status);
-            Assert.False(LicenseManager.IsLicensed());
-            Assert.False(File.Exists(Path.Combine(AppSettings.ConfigDirectory(), "licence.json")));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CYMEREX_LICENCE_SERVER", null);
-            stub.Kill();
-        }
+        Assert.False(resp.Success);
+        Assert.Equal("refused", resp.Status);
+        Assert.False(LicenseManager.IsLicensed());
+        Assert.False(File.Exists(Path.Combine(AppSettings.ConfigDirectory(), "licence.json")));
     }
 
     [Fact]
-    public void DemoRecordCountsRunningHoursAndThePreviewWindow()
+    public async Task HandWrittenRecordsCountNeitherWithoutAServerNorPastItsVerify()
     {
+        var dir = AppSettings.ConfigDirectory();
+        Directory.CreateDirectory(dir);
+        string licence = Path.Combine(dir, "licence.json"), demo = Path.Combine(dir, "demo.json");
+        File.WriteAllText(licence, """{"key":"anything"}""");
+        File.WriteAllText(demo, """{"grantedHours":1000,"hoursUsed":0}""");
+        LicenseManager.PersistProgress(final: false);   // re-reads the demo record
+        Assert.False(FeatureTier.IsUnlimited);
+
+        using var stub = await LicenceServer();
+        string? refusal = null;
+        await LicenseManager.BackgroundVerifyAsync(m => refusal = m);
+        Assert.NotNull(refusal);
+        Assert.False(File.Exists(licence) || File.Exists(demo));
+    }
+
+    [Fact]
+    public async Task DemoRecordCountsRunningHoursAndThePreviewWindow()
+    {
+        // A record counts only while a licence server is configured; this test never asks it.
+        using var stub = await LicenceServer();
         var dir = AppSettings.ConfigDirectory();
         Assert.StartsWith(Path.GetTempPath(), dir); // never the user's own config
         Directory.CreateDirectory(dir);
@@ -92,5 +96,30 @@ public class LicensingTests
         var parked = FeatureTier.ComputeParked(new[]
             { ("N1", "Notepad"), ("N2", "Notepad"), ("N3", "Notepad"), ("W1", "Widgets"), ("X1", "Nonesuch") });
         Assert.Equal(new[] { ("N3", "Notepad"), ("X1", "Nonesuch") }, parked);
+    }
+
+    // The stand-in licence server on a free loopback port, with CYMEREX_LICENCE_SERVER pointing at
+    // it until it is disposed.
+    private static async Task<IDisposable> LicenceServer()
+    {
+        int port = TestHost.FreePort();
+        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
+        psi.ArgumentList.Add(Path.Combine(TestHost.RepoRoot(), "stubs", "licence-server"));
+        psi.ArgumentList.Add(port.ToString());
+        var stub = Process.Start(psi)!;
+        // The stub prints its one line once it is bound.
+        Assert.NotNull(await stub.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Environment.SetEnvironmentVariable("CYMEREX_LICENCE_SERVER", "http://127.0.0.1:" + port);
+        return new Stopper(stub);
+    }
+
+    private sealed class Stopper(Process stub) : IDisposable
+    {
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("CYMEREX_LICENCE_SERVER", null);
+            stub.Kill();
+            stub.Dispose();
+        }
     }
 }
