@@ -46,8 +46,10 @@ internal sealed class SnapZonesOverlay : Window
 
     public static void ShowForForeground()
     {
-        // Read before the overlay opens and takes the focus itself.
+        // Read before the overlay opens and takes the focus itself. Opened from the floater menu,
+        // the focus is this program's own, so the topmost window of another program is meant.
         nint target = X11Behaviour.ActiveWindow();
+        if (X11Behaviour.Pid(target) == Environment.ProcessId) target = X11Behaviour.TopmostForeignWindow();
         if (target == 0 || X11Behaviour.Pid(target) == Environment.ProcessId)
         {
             Console.WriteLine("[snapzones] no other application's window has the focus");

@@ -31,8 +31,13 @@ internal static class SnippetService
 
     private static nint _target;
 
-    /// <summary>Remembers the focused window; called before the palette takes the focus.</summary>
-    public static void CaptureTarget() => _target = X11Behaviour.ActiveWindow();
+    /// <summary>Remembers the focused window; called before the palette takes the focus. When that is
+    /// this program's own (the floater menu took it), the topmost window of another program.</summary>
+    public static void CaptureTarget()
+    {
+        _target = X11Behaviour.ActiveWindow();
+        if (X11Behaviour.Pid(_target) == Environment.ProcessId) _target = X11Behaviour.TopmostForeignWindow();
+    }
 
     /// <summary>
     /// Gives the remembered window the focus back and types the text into it. Runs off the UI

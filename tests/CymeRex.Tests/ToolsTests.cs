@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -78,29 +79,33 @@ public class ToolWindowsTests
     }
 
     [Fact]
-    public async Task SnippetIsTypedIntoTheWindowThatHadTheFocus()
+    public async Task SnippetIsTypedIntoTheAppTheUserWasIn()
     {
         const string snippet = "Hi there, X11! ✓";
-        TextBox box = null!;
-        var win = await Ui.Run(() =>
+        // xev, another program's window, prints each key it gets with the text it makes.
+        var psi = new ProcessStartInfo("xev", "-name snippettarget -event keyboard") { UseShellExecute = false, RedirectStandardOutput = true };
+        psi.Environment["LANG"] = "C.UTF-8";
+        using var xev = Process.Start(psi)!;
+        var typed = new System.Text.StringBuilder();
+        xev.OutputDataReceived += (_, e) =>
         {
-            box = new TextBox();
-            var w = new Window { Title = "snippet target", Width = 400, Height = 120, Content = box };
-            w.Show();
-            w.Activate();
-            box.Focus();
-            return w;
-        });
+            if (e.Data is { } line && Regex.Match(line, "XmbLookupString gives [1-9].*?\"(.*)\"$") is { Success: true } m)
+                lock (typed) typed.Append(m.Groups[1].Value);
+        };
+        xev.BeginOutputReadLine();
         try
         {
-            nint xid = await Ui.Run(() => win.TryGetPlatformHandle()!.Handle);
-            Assert.True(await Until(() => X11Behaviour.ActiveWindow() == xid));
-            SnippetService.CaptureTarget();
-            SnippetService.TypeIntoTarget(snippet);
-            Assert.True(await Until(async () => await Ui.Run(() => box.Text) == snippet, 8000),
-                        "typed: " + await Ui.Run(() => box.Text));
+            Xdotool("search --sync --onlyvisible --name ^snippettarget$ windowactivate --sync");
+            var own = await OwnWindowInFront();
+            try
+            {
+                SnippetService.CaptureTarget();
+                SnippetService.TypeIntoTarget(snippet);
+                Assert.True(await Until(() => { lock (typed) return typed.ToString() == snippet; }, 8000), "typed: " + typed);
+            }
+            finally { await Ui.Run(own.Close); }
         }
-        finally { await Ui.Run(win.Close); }
+        finally { xev.Kill(); }
     }
 
     [Fact]
@@ -131,13 +136,15 @@ public class ToolWindowsTests
     }
 
     [Fact]
-    public async Task SnapZoneClickPlacesTheFocusedWindow()
+    public async Task SnapZoneClickPlacesTheAppTheUserWasIn()
     {
         using var logo = new Xlogo("snaptest", "300x200+100+100", "blue");
         Xdotool($"windowactivate --sync {logo.Id}");
+        var own = await OwnWindowInFront();
         ToolsSettings.Current.SnapZoneLayout = 0;   // halves
         Xdotool("mousemove 500 500");
         await Ui.Run(SnapZonesOverlay.ShowForForeground);
+        await Ui.Run(own.Close);
         await OpenedWindows.WaitFor("Snap Zones");
         await Task.Delay(300);
         Xdotool("mousemove 1400 500 click 1");
@@ -164,6 +171,22 @@ public class ToolWindowsTests
         }
         finally { await Ui.Run(ScreenRulerOverlay.Toggle); }
         Assert.False(await OpenedWindows.AnyOpen("Screen Ruler"));
+    }
+
+    /// <summary>A window of this process with the focus, as the floater menu leaves it: the tools
+    /// then act on the other program's window below it.</summary>
+    private static async Task<Window> OwnWindowInFront()
+    {
+        var own = await Ui.Run(() =>
+        {
+            var w = new Window { Title = "own window", Width = 200, Height = 100 };
+            w.Show();
+            w.Activate();
+            return w;
+        });
+        nint xid = await Ui.Run(() => own.TryGetPlatformHandle()!.Handle);
+        Assert.True(await Until(() => X11Behaviour.ActiveWindow() == xid));
+        return own;
     }
 
     internal static async Task<bool> Until(Func<bool> ok, int timeoutMs = 5000) => await Until(() => Task.FromResult(ok()), timeoutMs);
