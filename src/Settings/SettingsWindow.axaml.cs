@@ -337,7 +337,13 @@ public partial class SettingsWindow : Window
         });
         _searchBox.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Enter && _searchList.Items.OfType<Control>().FirstOrDefault()?.Tag is SearchEntry first) Jump(first);
+            if (e.Key == Key.Enter && _searchList.Items.OfType<Control>().FirstOrDefault()?.Tag is SearchEntry first)
+            {
+                Jump(first);
+                // Off the box, as a click on a result takes it: the emptied box would list the
+                // favourites again, over the tab, while it has the focus.
+                (_tabs.ContainerFromIndex(first.Tab) as InputElement)?.Focus();
+            }
             else if (e.Key == Key.Escape) _searchBox.Text = "";
         };
         _searchList.SelectionChanged += (_, _) =>

@@ -53,7 +53,9 @@ public class SettingsWindowTests
         var (w, box) = await Ui.Run(() =>
         {
             var w = new SettingsWindow(_s, null);
+            w.Show();
             var box = ((Grid)w.Content!).Children.OfType<TextBox>().Single();
+            box.Focus();
             box.Text = "snap treshold";
             return (w, box);
         });
@@ -62,12 +64,17 @@ public class SettingsWindowTests
         {
             var grid = (Grid)w.Content!;
             var list = (ListBox)grid.Children.OfType<Border>().Single(b => b.Child is ListBox).Child!;
-            var first = list.Items.OfType<Grid>().First().Children.OfType<TextBlock>().Single().Text;
+            var row = list.Items.OfType<Grid>().First();
+            // A favourite, which the emptied box lists while it has the focus.
+            Click(row.Children.OfType<Button>().Single());
             box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-            return (first, Header(Tabs(w)[grid.Children.OfType<TabControl>().Single().SelectedIndex]));
+            return (row.Children.OfType<TextBlock>().Single().Text, Header(Tabs(w)[grid.Children.OfType<TabControl>().Single().SelectedIndex]));
         });
         Assert.StartsWith("Snap Threshold (px)", first);
         Assert.Equal("Panels", tab);
+        // The tab stays in view: the results, favourites included, are gone from over it.
+        Assert.False(await Ui.Run(() => ((Grid)w.Content!).Children.OfType<Border>().Single(b => b.Child is ListBox).IsVisible));
+        await Ui.Run(w.Close);
     }
 
     [Fact]
