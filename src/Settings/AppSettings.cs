@@ -297,9 +297,11 @@ public sealed class AppSettings
     /// <summary>
     /// A missing file gives defaults with no warning. A file that cannot be read stays where it
     /// is; one that cannot be parsed is moved aside to "path.bad-N" (first free N) so the next
-    /// save cannot overwrite it. Both give defaults, a warning and LoadFailed.
+    /// save cannot overwrite it. Both give defaults, a warning and LoadFailed. A file the user
+    /// picked to import (<paramref name="moveAside"/> false) is never moved, and its caller keeps
+    /// the current settings.
     /// </summary>
-    public static AppSettings Load(string path)
+    public static AppSettings Load(string path, bool moveAside = true)
     {
         string json;
         try
@@ -318,6 +320,7 @@ public sealed class AppSettings
         }
         catch (Exception ex)
         {
+            if (!moveAside) return Failed($"{path} could not be read; the current settings are kept ({ex.Message}).");
             int n = 1;
             while (File.Exists($"{path}.bad-{n}")) n++;
             var bad = $"{path}.bad-{n}";

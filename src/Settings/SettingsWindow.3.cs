@@ -76,7 +76,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        var loaded = AppSettings.Load(path);
+        var loaded = AppSettings.Load(path, moveAside: false);
         // A file that can't be parsed stops here, before the backup or any live setting is
         // touched. Its warnings are shown as one status line.
         if (loaded.LoadFailed)

@@ -114,7 +114,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
     internal void ImportSettingsFrom(string path)
     {
         // An invalid file leaves the current settings untouched.
-        var loaded = AppSettings.Load(path); if (loaded.LoadFailed) { LayoutToast.Show("Import Error", "The file did not contain valid CymeRex settings.", 3000); return; }
+        var loaded = AppSettings.Load(path, moveAside: false); if (loaded.LoadFailed) { LayoutToast.Show("Import Error", "The file did not contain valid CymeRex settings.", 3000); return; }
         // This overwrites any earlier .bak; a failed backup is logged and the import still goes
         // ahead.
         string settingsPath = AppSettings.DefaultPath(); try { if (File.Exists(settingsPath)) File.Copy(settingsPath, settingsPath + ".bak", true); } catch (Exception ex) { Console.WriteLine("[tray] backup failed: " + ex.Message); }

@@ -78,6 +78,25 @@ public class SettingsWindowTests
     }
 
     [Fact]
+    public async Task ABrokenFileLoadedStaysWhereItIsAndTheSettingsAreKept()
+    {
+        var file = Path.Combine(Path.GetDirectoryName(_saved)!, "broken.json");
+        File.WriteAllText(file, "not settings");
+        _s.FavoriteSettingsPath = file;
+        _s.DotSize = 42;
+        var status = await Ui.Run(() =>
+        {
+            var w = new SettingsWindow(_s, null);
+            Click(Button(w, "⭐ Load Favorite"));
+            return Controls(w).OfType<TextBlock>().First(t => t.Text?.Contains("could not be read") == true).Text;
+        });
+        Assert.Contains("the current settings are kept", status);
+        Assert.Equal("not settings", File.ReadAllText(file));
+        Assert.False(File.Exists(file + ".bad-1"));
+        Assert.Equal(42, _s.DotSize);
+    }
+
+    [Fact]
     public async Task RevertTabPutsBackTheOpeningValue()
     {
         await Ui.Run(() =>
