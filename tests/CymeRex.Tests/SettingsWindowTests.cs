@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Xunit;
 using ZaldeDor.Bindings;
+using ZaldeDor.Info;
 using ZaldeDor.Settings;
 
 namespace CymeRex.Tests;
@@ -94,6 +95,14 @@ public class SettingsWindowTests
         Assert.Equal("not settings", File.ReadAllText(file));
         Assert.False(File.Exists(file + ".bad-1"));
         Assert.Equal(42, _s.DotSize);
+    }
+
+    [Fact]
+    public void TheManualsTheHelpLinksOpenAreBesideTheProgram()
+    {
+        foreach (var path in new[] { ManualHelper.GetUserManualPdfPath(), ManualHelper.GetManualPdfPath(),
+                                     ManualHelper.GetMenusManualPdfPath(), ManualHelper.GetSettingsManualPdfPath() })
+            Assert.Equal("%PDF", File.ReadAllText(path)[..4]);
     }
 
     [Fact]
