@@ -292,6 +292,12 @@ public sealed class ClipboardHistoryContent : UserControl, IPanelContent
         // Hover never overwrites the selection highlight.
         row.PointerEntered += (_, _) => { if (!_selected.Contains(e.Id)) row.Background = HoverBrush; };
         row.PointerExited += (_, _) => { if (!_selected.Contains(e.Id)) row.Background = Brushes.Transparent; };
+        // The row takes its own left press, so the panel host doesn't start a move, capture the
+        // pointer and keep the release from the row.
+        row.PointerPressed += (_, args) =>
+        {
+            if (args.GetCurrentPoint(row).Properties.IsLeftButtonPressed) args.Handled = true;
+        };
         row.PointerReleased += (_, args) =>
         {
             // Only left clicks select or copy.

@@ -312,6 +312,46 @@ public class SurfaceTests : IAsyncLifetime
         finally { app.CapturePromptForCaption = false; }
     }
 
+    [Fact]
+    public async Task AClickOnAClipboardHistoryRowCopiesItBackAndCtrlClicksSelect()
+    {
+        string older = "older " + Guid.NewGuid(), newer = "newer " + Guid.NewGuid();
+        var clip = await Ui.Run(() =>
+        {
+            _s.LockedOpen = true;
+            _s.Reveal();
+            _s.AddPanel("Clipboard");
+            return (Control)_s.LayoutPanels[^1].Content;
+        });
+        try
+        {
+            foreach (var text in new[] { older, newer })
+            {
+                await await Ui.Run(() => _s.Clipboard!.SetTextAsync(text));
+                Assert.True(await ToolWindowsTests.Until(() => ZaldeDor.Clipboard.ClipboardHistory.Instance.Entries.FirstOrDefault()?.Text == text));
+            }
+            // With the real pointer, once the rows (rebuilt on every copy) stand newest first: the
+            // panel host takes presses that no control claims for a move.
+            await Settled(newer, older);
+            ToolWindowsTests.Xdotool($"mousemove {await Ui.Run(() => At(older))} sleep 0.2 click 1");
+            Assert.True(await ToolWindowsTests.Until(async () => await await Ui.Run(() => _s.Clipboard!.TryGetTextAsync()) == older));
+
+            await Settled(older, newer);
+            ToolWindowsTests.Xdotool($"mousemove {await Ui.Run(() => At(newer))} sleep 0.2 keydown ctrl click 1 keyup ctrl");
+            await Task.Delay(300);
+            await Ui.Run(() => Click(clip.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "📋 Copy")));
+            Assert.True(await ToolWindowsTests.Until(async () => await await Ui.Run(() => _s.Clipboard!.TryGetTextAsync()) == older + "\n" + newer));
+        }
+        finally { await Ui.Run(() => _s.LockedOpen = false); }
+
+        IEnumerable<TextBlock> Rows() => clip.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Text == older || t.Text == newer);
+        async Task Settled(params string[] order) =>
+            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() => Rows().Select(t => t.Text).SequenceEqual(order))));
+        // The screen point of the row showing that text, as xdotool takes it.
+        string At(string text) =>
+            Rows().Single(t => t.Text == text).TranslatePoint(new Point(20, 5), _s) is { } p ? $"{(int)p.X} {(int)p.Y}" : "";
+    }
+
     /// <summary>The menu item under the given headers.</summary>
     internal static MenuItem Item(ItemsControl menu, params string[] path)
     {
