@@ -138,7 +138,8 @@ public sealed class AppSettings
     public bool PrimaryFilesAutoFit { get; set; }
     public int PrimaryUserSortMode { get; set; }
     public bool HideUserPanelIcons { get; set; }
-    public bool ShowItemLabels { get; set; }
+    // The built-in User Apps panel reads this; on, as every User Apps panel starts.
+    public bool ShowItemLabels { get; set; } = true;
     public List<string>? UserGridRemoved { get; set; } = new();
     public bool HideIconsDuringResize { get; set; }
     public bool ClickBlinkEnabled { get; set; }

@@ -70,9 +70,11 @@ public partial class CymeRexSurface : Window, ILayoutSurface
                 user.FolderLocked += OnUserFolderLocked;
                 user.OpenAsFilesPanelRequested += OpenFolderAsFilesPanel;
                 user.Grid.PanelLongTooltips = () => host.LongTooltips;
-                user.Grid.ShowLabels = () => host.ShowItemLabels;
+                // The built-in panel follows its global settings, as its menu sets them; added
+                // panels their own menu ticks.
+                user.Grid.ShowLabels = () => host.IsBuiltInPrimary ? S.ShowItemLabels : host.ShowItemLabels;
                 user.Grid.ShowIcons = () => !S.HideUserPanelIcons;
-                user.SortMode = () => host.UserGridSortMode;
+                user.SortMode = () => host.IsBuiltInPrimary ? S.PrimaryUserSortMode : host.UserGridSortMode;
                 user.ListLoaded += (_, __) => FitToIcons(host);
                 if (host.DefaultAnchor == AnchorEdge.UserBelowLeft)
                     host.UserMovedOrResized += moved => { if (!moved) AutoFitOffByHand(true); };

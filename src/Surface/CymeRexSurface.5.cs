@@ -380,7 +380,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 		menu.Items.Add(ShowIconsItem());
 		menu.Items.Add(GlobalCheck("Show Tooltips", () => S.ShowTooltips, v => S.ShowTooltips = v, nameof(AppSettings.ShowTooltips)));
 		menu.Items.Add(GlobalCheck("Long Tooltips (Full Path)", () => S.LongTooltips, v => S.LongTooltips = v, nameof(AppSettings.LongTooltips)));
-		menu.Items.Add(GlobalCheck("Show Labels", () => S.ShowItemLabels, v => S.ShowItemLabels = v, nameof(AppSettings.ShowItemLabels)));
+		menu.Items.Add(GlobalCheck("Show Labels", () => S.ShowItemLabels, v => { S.ShowItemLabels = v; uap?.Grid.RebuildCells(); }, nameof(AppSettings.ShowItemLabels)));
 		if (uap != null)
 		{
 			menu.Items.Add(new Separator());

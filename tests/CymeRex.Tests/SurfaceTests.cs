@@ -352,6 +352,46 @@ public class SurfaceTests : IAsyncLifetime
             Rows().Single(t => t.Text == text).TranslatePoint(new Point(20, 5), _s) is { } p ? $"{(int)p.X} {(int)p.Y}" : "";
     }
 
+    [Fact]
+    public async Task TheBuiltInUserAppsMenuSortsByNameAndHidesLabels()
+    {
+        var s = AppSettings.Current;
+        var (sort, labels) = (s.PrimaryUserSortMode, s.ShowItemLabels);
+        try
+        {
+            // Two folders pinned out of name order, once the first load has seeded the pin list.
+            var user = await Ui.Run(() =>
+            {
+                _s.LockedOpen = true;
+                _s.Reveal();
+                return _s.LayoutPanels.Single(p => p.Name == "User Apps");
+            });
+            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() => Cells(user).Count > 0)));
+            var root = Directory.CreateTempSubdirectory("cymerex-pins-").FullName;
+            foreach (var name in new[] { "alpha", "zeta" })
+                ZaldeDor.Panels.UserAppsSource.PinFirst(Directory.CreateDirectory(Path.Combine(root, name)).FullName);
+            await Ui.Run(() => ((ZaldeDor.Panels.UserAppsContent)user.Content).Refresh());
+            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() => Cells(user).Count(c => ((ZaldeDor.Panels.GridItem)c.Tag!).Name is "alpha" or "zeta") == 2)));
+            await Ui.Run(() =>
+            {
+                Click(Item(user.MenuBuilder(user), "Sort Icons By", "Name"));
+                Click(Item(user.MenuBuilder(user), "Show Labels"));
+            });
+
+            var names = await Ui.Run(() => Cells(user).Select(c => ((ZaldeDor.Panels.GridItem)c.Tag!).Name).ToList());
+            Assert.Equal(names.Order(StringComparer.CurrentCultureIgnoreCase), names);
+            Assert.False(await Ui.Run(() => Cells(user).Any(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == ((ZaldeDor.Panels.GridItem)c.Tag!).Name))));
+        }
+        finally
+        {
+            (s.PrimaryUserSortMode, s.ShowItemLabels) = (sort, labels);
+            await Ui.Run(() => _s.LockedOpen = false);
+        }
+
+        static List<Border> Cells(PanelHost p) =>
+            p.Content.GetVisualDescendants().OfType<Border>().Where(b => b.Tag is ZaldeDor.Panels.GridItem).ToList();
+    }
+
     /// <summary>The menu item under the given headers.</summary>
     internal static MenuItem Item(ItemsControl menu, params string[] path)
     {
