@@ -106,9 +106,9 @@ public sealed partial class MagnifierContent : UserControl, IPanelContent, IPane
         // Stop first, so each burst of moves gives one save.
         _moveSaveDebounce.Tick += (_, _) => { _moveSaveDebounce.Stop(); _config.Save(); };
 
-        // Seed the last position on attach so the first tick doesn't count the panel's whole
-        // offset as movement.
-        AttachedToVisualTree += (_, _) => { _lastScreenPos = ScreenOrigin(); CaptureAndRender(); _refreshTimer.Start(); };
+        // No last position on attach: the host places the panel only after attaching it, so the
+        // first visible tick seeds it rather than count the panel's whole offset as movement.
+        AttachedToVisualTree += (_, _) => { _lastScreenPos = null; CaptureAndRender(); _refreshTimer.Start(); };
         DetachedFromVisualTree += (_, _) => { _refreshTimer.Stop(); _moveSaveDebounce.Stop(); };
         SizeChanged += (_, _) => CaptureAndRender();
     }

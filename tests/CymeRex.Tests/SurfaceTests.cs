@@ -392,6 +392,27 @@ public class SurfaceTests : IAsyncLifetime
             p.Content.GetVisualDescendants().OfType<Border>().Where(b => b.Tag is ZaldeDor.Panels.GridItem).ToList();
     }
 
+    [Fact]
+    public async Task ANewMagnifierKeepsTheCentreItWasGiven()
+    {
+        var config = ZaldeDor.Panels.MagnifierSettings.Instance;
+        var centre = await Ui.Run(() =>
+        {
+            _s.LockedOpen = true;
+            _s.Reveal();
+            _s.AddPanel("Magnifier");
+            return (config.MagnifierCenterX, config.MagnifierCenterY);
+        });
+        try
+        {
+            // Several refresh ticks after the panel took its place beside the floater.
+            await Task.Delay(600);
+            Assert.True(await Ui.Run(() => _s.LayoutPanels[^1].IsVisible));
+            Assert.Equal(centre, await Ui.Run(() => (config.MagnifierCenterX, config.MagnifierCenterY)));
+        }
+        finally { await Ui.Run(() => _s.LockedOpen = false); }
+    }
+
     /// <summary>The menu item under the given headers.</summary>
     internal static MenuItem Item(ItemsControl menu, params string[] path)
     {
