@@ -335,7 +335,18 @@ public sealed class FilesContent : UserControl
             var items = new List<GridItem>();
             if (Path.GetDirectoryName(folder) is { } parent)
                 items.Add(new GridItem { Name = "..", Icon = IconCache.Get(UserAppsSource.FolderIcon(parent), Grid.IconSize), Tag = new FileItem(parent, true, true) });
-            foreach (var e in entries.OrderBy(e => e is FileInfo).ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
+            // Folders first; Settings' Sort Files By orders each group (latest used, newest and
+            // largest first), and names break ties.
+            var sorted = entries.OrderBy(e => e is FileInfo);
+            sorted = AppSettings.Current.FilesFolderSortMode switch
+            {
+                "Recent" => sorted.ThenByDescending(e => e.LastAccessTimeUtc),
+                "Date" => sorted.ThenByDescending(e => e.LastWriteTimeUtc),
+                "Size" => sorted.ThenByDescending(e => (e as FileInfo)?.Length ?? 0),
+                "Type" => sorted.ThenBy(e => e.Extension, StringComparer.CurrentCultureIgnoreCase),
+                _ => sorted,
+            };
+            foreach (var e in sorted.ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
             {
                 bool dir = e is DirectoryInfo;
                 string detail = (e is FileInfo fi ? SizeText(fi.Length) + "  " : "") + e.LastWriteTime.ToString("yyyy-MM-dd HH:mm");

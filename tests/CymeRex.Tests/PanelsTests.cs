@@ -129,6 +129,36 @@ public class PanelsTests
     }).Unwrap();
 
     [Fact]
+    public Task FilesOrdersAFolderAsSettingsSortFilesBySays() => Ui.Run(async () =>
+    {
+        var dir = Directory.CreateTempSubdirectory("cymerex-sort-").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "sub"));
+        foreach (var (name, size, written, read) in new[] { ("a.txt", 2, 2021, 2019), ("b.log", 3, 2020, 2022), ("c.md", 1, 2022, 2020) })
+        {
+            var f = Path.Combine(dir, name);
+            File.WriteAllBytes(f, new byte[size]);
+            File.SetLastWriteTime(f, new DateTime(written, 1, 1));
+            File.SetLastAccessTime(f, new DateTime(read, 1, 1));
+        }
+        var files = new FilesContent(ClickBindings.Defaults());
+        using var win = new Shown(files);
+        var mode = AppSettings.Current.FilesFolderSortMode;
+        try
+        {
+            // Folders first in every mode; each opening reads the setting.
+            foreach (var (sort, order) in new[] { ("Name", "a.txt b.log c.md"), ("Recent", "b.log c.md a.txt"),
+                ("Date", "c.md a.txt b.log"), ("Size", "b.log a.txt c.md"), ("Type", "b.log c.md a.txt") })
+            {
+                AppSettings.Current.FilesFolderSortMode = sort;
+                Assert.True(files.ShowFolder(dir));
+                await Until(() => Names(files).Count == 5);
+                Assert.Equal(".. sub " + order, string.Join(" ", Names(files)));
+            }
+        }
+        finally { AppSettings.Current.FilesFolderSortMode = mode; }
+    }).Unwrap();
+
+    [Fact]
     public Task PanelLoaderListOfACategoryShowsInAUserPanel() => Ui.Run(async () =>
     {
         var root = Directory.CreateTempSubdirectory("cymerex-scan-").FullName;
