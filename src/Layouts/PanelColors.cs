@@ -67,7 +67,9 @@ public static class PanelColors
         var root = new MenuItem { Header = "🎨 Panel Color" };
         // Built on opening: what the entries offer depends on the mode and on the panel.
         root.Items.Add(new MenuItem());
-        root.SubmenuOpened += (_, _) => Fill(root);
+        // Nested submenus raise the event too (it bubbles); only this menu's own opening refills,
+        // or opening "Differentiate Panels By" would rebuild the menu and close it.
+        root.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, root)) Fill(root); };
         return root;
     }
 

@@ -413,6 +413,52 @@ public class SurfaceTests : IAsyncLifetime
         finally { await Ui.Run(() => _s.LockedOpen = false); }
     }
 
+    [Fact]
+    public async Task APanelJoinsAColourGroupThroughItsTitleMenusNestedSubmenus()
+    {
+        var s = AppSettings.Current;
+        var mode = s.PanelColorMode;
+        ZaldeDor.Layouts.LayoutStore.SavePanelColors(new ZaldeDor.Layouts.PanelColorFile { Groups = { new ZaldeDor.Layouts.PanelColorGroup { Name = "Work", Color = "#FF336699" } } });
+        var note = await Ui.Run(() =>
+        {
+            _s.LockedOpen = true;
+            _s.Reveal();
+            _s.AddPanel("Notepad");
+            return _s.LayoutPanels[^1];
+        });
+        var menu = await Ui.Run(() => note.MenuBuilder(note));
+        try
+        {
+            // Opening a nested submenu leaves the Panel Color menu as it is.
+            var modes = await OpenSubmenu("Differentiate Panels By");
+            await Task.Delay(200);
+            Assert.True(await Ui.Run(() => modes.IsSubMenuOpen && Item(menu, "🎨 Panel Color").Items.Contains(modes)));
+            await Ui.Run(() => Click(Item(modes, "Custom Groups")));
+
+            var groups = await OpenSubmenu("Put in Group");
+            await Ui.Run(() => Click(Item(groups, "Work")));
+            Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() =>
+                note.Container.Background is Avalonia.Media.ISolidColorBrush { Color: var c } && c == Avalonia.Media.Color.Parse("#FF336699"))));
+        }
+        finally
+        {
+            s.PanelColorMode = mode;
+            await Ui.Run(() => { menu.Close(); _s.LockedOpen = false; });
+        }
+
+        Task<MenuItem> OpenSubmenu(string header) => Ui.Run(async () =>
+        {
+            if (!menu.IsOpen) menu.Open(note.TitleBar);
+            var root = Item(menu, "🎨 Panel Color");
+            root.IsSubMenuOpen = false;
+            root.IsSubMenuOpen = true;
+            await Task.Delay(200);
+            var item = Item(root, header);
+            item.IsSubMenuOpen = true;
+            return item;
+        }).Unwrap();
+    }
+
     /// <summary>The menu item under the given headers.</summary>
     internal static MenuItem Item(ItemsControl menu, params string[] path)
     {
