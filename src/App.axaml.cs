@@ -146,12 +146,12 @@ public class App : Application
     /// </summary>
     private static Window Create(Panel panel) => panel switch
     {
-        Panel.UserApps => new CymeRexSurface(),
-        Panel.Files => TryCreate(() => new CymeRexSurface(), "Surface"),
+        Panel.UserApps => new CymeRexSurface { StartPanel = "User" },
+        Panel.Files => TryCreate(() => new CymeRexSurface { StartPanel = "Files" }, "Surface"),
 
-        Panel.Notepad => TryCreate(() => new CymeRexSurface(), "Surface"),
+        Panel.Notepad => TryCreate(() => new CymeRexSurface { StartPanel = "Notepad" }, "Surface"),
 
-        Panel.OpenApps => TryCreate(() => new CymeRexSurface(), "Surface"),
+        Panel.OpenApps => TryCreate(() => new CymeRexSurface { StartPanel = "Oapps" }, "Surface"),
         Panel.Bindings => TryCreate(BindingsEditor, "Bindings"),
         _ => new CymeRexSurface()
     };

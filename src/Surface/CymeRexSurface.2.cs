@@ -281,6 +281,11 @@ namespace ZaldeDor.Surface
             SelfRepair.Watch("summon key watcher", SummonWatchHealthy,
                 RestartSummonWatch,
                 "CymeRex's input watcher had gone quiet — re-installed.");
+
+            // Below the windows the start opens (the licence dialog) and their activation, so
+            // the panel's keyboard is not taken back by them.
+            if (StartPanel is { } start)
+                Dispatcher.UIThread.Post(() => SurfaceStartPanel(start), DispatcherPriority.ApplicationIdle);
         }
 
         private void BuildPanels()

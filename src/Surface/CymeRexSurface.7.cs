@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -39,6 +40,30 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         Console.WriteLine("[surface] second launch: showing the running copy");
         if (Dormant) Dormant = false;
         else Reveal();
+    }
+
+    /// <summary>The panel type a start switch (--notepad and the like) asked for, or null.</summary>
+    internal string? StartPanel { get; init; }
+
+    /// <summary>
+    /// A start switch's panel: CymeRex is revealed as a summon reveals it, that panel comes
+    /// forward, and its text box, where it has one (the Notepad), takes the keyboard.
+    /// </summary>
+    private void SurfaceStartPanel(string type)
+    {
+        Reveal();
+        var host = _panels.FirstOrDefault(p => p.Type == type);
+        if (host == null) return;
+        if (host.Hidden) Unhide(host);
+        BringPanelToFront(host);
+        EnforceLockedPanelZOrder();
+        if (host.Content.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(t => t.IsEffectivelyVisible) is not { } box) return;
+        // The window-opened hook leaves the surface out, so it asks for the keyboard itself.
+        if (TryGetPlatformHandle() is { } h) X11Windows.Activate(h.Handle);
+        // A panel shown just now is laid out first: its text box joins the window only then.
+        UpdateLayout();
+        box.Focus();
+        Console.WriteLine($"[surface] start panel '{host.Name}' takes the keyboard");
     }
 
     /// <summary>
