@@ -88,6 +88,9 @@ public class App : Application
             // The second-launch callback only acts when the main window is a CymeRexSurface. With
             // Bindings as the start panel, a second launch brings nothing up.
             desktop.MainWindow = Create(StartPanel);
+            // The program lives as long as its main window: Exit and Restart close the surface,
+            // and Settings or a tool window left open must not keep the process running.
+            desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
             // A second launch hands itself to this process instead of starting another one.
             SingleInstance.StartListening(() =>

@@ -245,9 +245,13 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 			// The layout is saved before the new process starts, so the new instance loads the
 			// current state.
 			SaveLayout();
-			// The new process is started before this one exits; if the start throws, the catch
-			// keeps this instance running.
-			Process.Start(psi)?.Dispose();
+			// The new process is started once this one has ended: until then this one holds the
+			// single-instance lock, and a copy started earlier finds it taken and exits.
+			AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+			{
+				try { Process.Start(psi)?.Dispose(); }
+				catch (Exception ex) { Console.WriteLine("[surface] restart failed: " + ex.Message); }
+			};
 			ExitApp();
 		}
 		catch (Exception ex) { Console.WriteLine("[surface] restart failed: " + ex.Message); }
