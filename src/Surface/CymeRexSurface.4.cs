@@ -390,6 +390,10 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 
     private void WatchSummonKey()
     {
+        // The raw-input and hotkey threads read SummonSetupWindow.IsRecording; the first read runs
+        // the class's static initializer, whose brushes belong to the thread it runs on. Run it
+        // here, on the UI thread, before those threads start.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SummonSetupWindow).TypeHandle);
         StartRawSummon();
         RegisterSummonHotkey();
         AppSettings.Changed += OnSummonSettingChanged;
