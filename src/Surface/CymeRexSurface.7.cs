@@ -583,10 +583,13 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         SaveLayout();
         NoteAction();
         Console.WriteLine($"[surface] '{host.Name}' is titled '{host.Title}'");
+        // Undo and redo find the panel by its name when they run: undoing a delete brings the
+        // panel back as a new object.
+        string name = host.Name;
         if (byUser && before != after)
             UndoService.Push("Rename panel \"" + host.Title + "\"",
-                redo: () => { host.DisplayName = after!; SaveLayout(); },
-                undo: () => { host.DisplayName = before!; SaveLayout(); });
+                redo: () => { if (_panels.FirstOrDefault(p => p.Name == name) is { } h) h.DisplayName = after!; SaveLayout(); },
+                undo: () => { if (_panels.FirstOrDefault(p => p.Name == name) is { } h) h.DisplayName = before!; SaveLayout(); });
     }
 
     private async Task RemovePanelAsync(PanelHost host)
