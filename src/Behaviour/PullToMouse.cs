@@ -190,8 +190,14 @@ namespace ZaldeDor.Behaviour
         {
             if (!Exists(id)) return;
             bool animate = AppSettings.Current.OappsPullAnimateMovement;
-            // A window maximised by the pull must be floated before the animator can move it.
-            if (animate && Current(id).State == State.Maximised) X11Windows.SetMaximised(id, false);   // animate the float
+            // A window maximised by the pull must be floated before it can be moved, by the
+            // animator or at once; the move waits for the window manager to float it, since the
+            // frame it is sized by changes with that.
+            if (Current(id).State == State.Maximised)
+            {
+                X11Windows.SetMaximised(id, false);
+                for (int i = 0; i < 25 && Current(id).State == State.Maximised; i++) Thread.Sleep(20);
+            }
 
             // Windows that were maximised before the pull go home through the animator too:
             // there is no maximised size to animate to, so the return arrives in the monitor's

@@ -54,6 +54,8 @@ public sealed class IconGrid : UserControl
     public event Action<GridItem, bool>? ItemHover;
     /// <summary>A left press on a cell moved past the drag threshold; the click is dropped.</summary>
     public event Action<GridItem, PointerPressedEventArgs>? ItemDragged;
+    /// <summary>The right button pressed on a cell while the left is held; the click is dropped.</summary>
+    public event Action<GridItem>? ItemChord;
 
     /// <summary>Items set, the filtered-out ones included.</summary>
     public int TotalCount => _items.Count;
@@ -248,6 +250,16 @@ public sealed class IconGrid : UserControl
         cell.PointerPressed += (_, e) => { _pressedCell = cell; _press = e; };
         cell.PointerMoved += (_, e) =>
         {
+            // A second button pressed while the first is held arrives as a move, not a press.
+            var now = e.GetCurrentPoint(cell).Properties;
+            if (_pressedCell == cell && ItemChord != null && now.IsLeftButtonPressed
+                && now.PointerUpdateKind == PointerUpdateKind.RightButtonPressed)
+            {
+                _pressedCell = null;
+                e.Handled = true;
+                ItemChord((GridItem)cell.Tag!);
+                return;
+            }
             if (_pressedCell != cell || _press is not { } press || ItemDragged == null) return;
             if (!e.GetCurrentPoint(cell).Properties.IsLeftButtonPressed) return;
             var d = e.GetPosition(cell) - press.GetPosition(cell);

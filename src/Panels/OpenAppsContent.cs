@@ -118,6 +118,9 @@ namespace ZaldeDor.Panels
                 CellPadding = 2,
             };
             _grid.ItemActivated += OnActivated;
+            // Hold Left, then click Right, on an icon: Pull to Mouse takes that window out or back.
+            if (FeatureGate.IsAvailable(Feature.PullToMouse))
+                _grid.ItemChord += item => { if (item.Tag is X11Window w) Behaviour.PullToMouse.HandleIconGesture(w.Id); };
             _grid.TooltipFor = (item, longTips) =>
             {
                 if (item.Tag is not X11Window w) return item.Name;
