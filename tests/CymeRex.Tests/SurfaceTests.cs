@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Xunit;
 using ZaldeDor.Behaviour;
@@ -143,6 +144,9 @@ public class SurfaceTests : IAsyncLifetime
             var back = await Ui.Run(() => _s.LayoutPanels.Single(p => p.Name == note.Name));
             Assert.Equal((placed.CustomOffset, placed.Width, placed.Height, "User Apps", "Shopping", true),
                 await Ui.Run(() => (back.CustomOffset, back.Container.Width, back.Container.Height, back.LockedToPanelId, back.Title, back.IsVisible)));
+            // The rename's undo reaches the panel that came back.
+            await Ui.Run(() => ActionDispatcher.Run(CymeRexActions.UndoLastOperation));
+            Assert.Equal(note.Name, await Ui.Run(() => back.Title));
         }
         finally { await Ui.Run(() => _s.LockedOpen = false); }
     }
@@ -229,16 +233,7 @@ public class SurfaceTests : IAsyncLifetime
         using var xlogo = Process.Start("xlogo", $"-geometry 200x150+1500+700 -title {title}")!;
         try
         {
-            await Ui.Run(() => { _s.LockedOpen = true; _s.Reveal(); });
-            var oapps = await Ui.Run(() => (Control)_s.LayoutPanels.Single(p => p.Name == "Open Apps").Content);
-            Border? icon = null;
-            Assert.True(await ToolWindowsTests.Until(async () => (icon = await Ui.Run(() =>
-            {
-                ((ZaldeDor.Panels.OpenAppsContent)oapps).RefreshNow();
-                return oapps.GetVisualDescendants().OfType<Border>()
-                    .FirstOrDefault(b => b.Tag is ZaldeDor.Panels.GridItem { Tag: ZaldeDor.Platform.X11Window w } && w.Title == title);
-            })) != null));
-            var at = await Ui.Run(() => icon!.TranslatePoint(new Point(icon.Bounds.Width / 2, icon.Bounds.Height / 2), _s)!.Value);
+            var (at, _) = await OpenAppsIcon(title);
             // From below the icon onto it, so the pointer enters it even if it already rested there;
             // again, raised, if a window another test left behind took the first entry.
             bool shown = false;
@@ -261,6 +256,62 @@ public class SurfaceTests : IAsyncLifetime
             xlogo.Kill();
             await Ui.Run(() => _s.LockedOpen = false);
         }
+    }
+
+    [Fact]
+    public async Task HoldLeftClickRightOnAnOpenAppsIconPullsItsWindowToTheMouseAndBack()
+    {
+        var title = "pull-" + Guid.NewGuid().ToString("N")[..8];
+        using var xlogo = Process.Start("xlogo", $"-geometry 200x150+1500+700 -title {title}")!;
+        try
+        {
+            var (at, id) = await OpenAppsIcon(title);
+            var home = ZaldeDor.Platform.X11WindowArrange.FrameRect(id);
+            Chord(at);
+            Assert.True(await ToolWindowsTests.Until(() => ZaldeDor.Platform.X11Windows.GetWindow(id)?.Maximised == true));
+            Chord(at);
+            Assert.True(await ToolWindowsTests.Until(() => ZaldeDor.Platform.X11Windows.GetWindow(id)?.Maximised == false
+                && ZaldeDor.Platform.X11WindowArrange.FrameRect(id) == home));
+        }
+        finally
+        {
+            xlogo.Kill();
+            await Ui.Run(() => _s.LockedOpen = false);
+        }
+
+        static void Chord(Point at) =>
+            ToolWindowsTests.Xdotool($"mousemove {(int)at.X} {(int)at.Y} sleep 0.3 mousedown 1 mousedown 3 mouseup 3 mouseup 1");
+    }
+
+    [Fact]
+    public async Task TheSetupWindowOpensFromSettingsAfterAKeyPress()
+    {
+        // A key press reaches the surface's raw-input handler on the raw-input thread first.
+        ToolWindowsTests.Xdotool("key shift");
+        await Task.Delay(300);
+        await Ui.Run(_s.OpenSettings);
+        var settings = await OpenedWindows.WaitFor("CymeRex Settings");
+        await Ui.Run(() => Click(settings.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Set how to open CymeRex...")));
+        var setup = await OpenedWindows.WaitFor("CymeRex - how to open CymeRex");
+        await Task.Delay(500);   // drawn, its brushes with it
+        await Ui.Run(() => { setup.Close(); settings.Close(); });
+    }
+
+    /// <summary>The surface revealed and held open, and the centre of the Open Apps icon of the
+    /// window with this title, with that window's id.</summary>
+    private async Task<(Point At, nint Id)> OpenAppsIcon(string title)
+    {
+        await Ui.Run(() => { _s.LockedOpen = true; _s.Reveal(); });
+        var oapps = await Ui.Run(() => (Control)_s.LayoutPanels.Single(p => p.Name == "Open Apps").Content);
+        Border? icon = null;
+        Assert.True(await ToolWindowsTests.Until(async () => (icon = await Ui.Run(() =>
+        {
+            ((ZaldeDor.Panels.OpenAppsContent)oapps).RefreshNow();
+            return oapps.GetVisualDescendants().OfType<Border>()
+                .FirstOrDefault(b => b.Tag is ZaldeDor.Panels.GridItem { Tag: ZaldeDor.Platform.X11Window w } && w.Title == title);
+        })) != null));
+        return await Ui.Run(() => (icon!.TranslatePoint(new Point(icon.Bounds.Width / 2, icon.Bounds.Height / 2), _s)!.Value,
+            ((ZaldeDor.Platform.X11Window)((ZaldeDor.Panels.GridItem)icon.Tag!).Tag!).Id));
     }
 
     [Fact]
@@ -522,6 +573,52 @@ public class StartTests
             Assert.True(await ToolWindowsTests.Until(() => Logged("second launch"), 10000));
         }
         finally { first.Kill(); first.WaitForExit(); }
+    }
+
+    [Fact]
+    public async Task TheNotepadSwitchOpensOnTheNotepadWhichTakesTheTyping()
+    {
+        var env = Env();
+        env["XDG_DATA_HOME"] = Path.Combine(env["HOME"]!, "data");
+        // Past the first run, whose setup window would take the keys for itself.
+        Directory.CreateDirectory(Path.Combine(env["XDG_CONFIG_HOME"]!, "cymerex"));
+        File.WriteAllText(Path.Combine(env["XDG_CONFIG_HOME"]!, "cymerex", "settings.json"), "{\"SummonSetupCompleted\": true}");
+        using var app = Start(env, "--notepad");
+        try
+        {
+            var logged = Log(app);
+            Assert.True(await ToolWindowsTests.Until(() => logged("start panel 'Notepad' takes the keyboard"), 30000));
+            ToolWindowsTests.Xdotool("type --delay 30 \"typed at the start\"");
+            var notes = Path.Combine(env["XDG_DATA_HOME"]!, "cymerex", "notes");
+            Assert.True(await ToolWindowsTests.Until(() => Directory.Exists(notes)
+                && Directory.GetFiles(notes).Any(f => File.ReadAllText(f).Contains("typed at the start")), 10000));
+        }
+        finally { app.Kill(); app.WaitForExit(); }
+    }
+
+    [Fact]
+    public async Task ClosingTheSurfaceEndsTheProgramThoughAnotherWindowIsOpen()
+    {
+        using var app = Start(Env());
+        try
+        {
+            var logged = Log(app);
+            Assert.True(await ToolWindowsTests.Until(() => logged("[surface] click-through"), 30000));
+            Assert.True(await ToolWindowsTests.Until(() => ToolWindowsTests.Xdotool($"search --all --pid {app.Id} --name \"Activate License\"").Length > 0, 10000));
+            var surface = ToolWindowsTests.Xdotool($"search --all --pid {app.Id} --name \"^CymeRex$\"");
+            ZaldeDor.Platform.X11Windows.Close(nint.Parse(surface.Split('\n')[0]));
+            Assert.True(app.WaitForExit(10000));
+        }
+        finally { if (!app.HasExited) { app.Kill(); app.WaitForExit(); } }
+    }
+
+    /// <summary>Whether the program has printed a line holding a text, from here on.</summary>
+    private static Func<string, bool> Log(Process app)
+    {
+        var log = new List<string>();
+        app.OutputDataReceived += (_, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+        app.BeginOutputReadLine();
+        return s => { lock (log) return log.Any(l => l.Contains(s)); };
     }
 
     // Its own runtime folder (the single-instance lock) and config, discovery on loopback; without
