@@ -10,7 +10,7 @@ namespace ZaldeDor.Licensing;
 /// The one place that answers "licensed?" and "in the demo?". An activation is stored only when
 /// the licence server answers "ok", and the demo record only when the server grants one. Both are
 /// plain files in the config folder that anyone can write, so a stored one counts only while a
-/// licence server is configured, and the start's verify drops both when that server refuses.
+/// licence server is configured, and the start's verify drops both unless that server answers "ok".
 /// </summary>
 public static class LicenseManager
 {
@@ -95,17 +95,17 @@ public static class LicenseManager
         }
     }
 
-    /// <summary>Re-checks a stored activation or demo record; when the server refuses, both are
-    /// dropped and <paramref name="onRefused"/> gets the server's message. No answer keeps them.</summary>
+    /// <summary>Re-checks a stored activation or demo record; unless the server answers "ok", both are
+    /// dropped and <paramref name="onRefused"/> gets the server's message, or says it could not be reached.</summary>
     public static async Task BackgroundVerifyAsync(Action<string> onRefused)
     {
         if (Server() is not { } server) return;
         var act = Read<Activation>(LicenceFile);
         if (act == null && Read<DemoRecord>(DemoFile) == null) return;
         var answer = await PostAsync(server, "verify", act?.Key ?? "");
-        if (answer == null || answer.Success) return;
+        if (answer?.Success == true) return;
         Drop(demoToo: true);
-        onRefused(answer.Message);
+        onRefused((answer ?? Unreachable()).Message);
     }
 
     public static async Task<LicenseResponse> ActivateAsync(string key)

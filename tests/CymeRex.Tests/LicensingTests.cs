@@ -47,6 +47,15 @@ public class LicensingTests
         await LicenseManager.BackgroundVerifyAsync(m => refusal = m);
         Assert.NotNull(refusal);
         Assert.False(File.Exists(licence) || File.Exists(demo));
+
+        // A server address where nothing answers vouches for nothing either.
+        File.WriteAllText(licence, """{"key":"anything"}""");
+        File.WriteAllText(demo, """{"grantedHours":1000,"hoursUsed":0}""");
+        Environment.SetEnvironmentVariable("CYMEREX_LICENCE_SERVER", "http://127.0.0.1:" + TestHost.FreePort());
+        refusal = null;
+        await LicenseManager.BackgroundVerifyAsync(m => refusal = m);
+        Assert.Contains("did not answer", refusal);
+        Assert.False(File.Exists(licence) || File.Exists(demo));
     }
 
     [Fact]
