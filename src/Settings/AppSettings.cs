@@ -167,7 +167,8 @@ public sealed class AppSettings
     public bool ShowMenuTooltips { get; set; } = true;
     public bool ShowHelpIcons { get; set; }
     public bool ShowFloaterTooltip { get; set; }
-    public bool LongTooltips { get; set; }
+    // The built-in User Apps panel reads this too; on, as every User Apps panel starts.
+    public bool LongTooltips { get; set; } = true;
     public bool ExpandableTooltips { get; set; }
     /// <summary>0 = expand only while Shift is held.</summary>
     public int TooltipExpandDelayMs { get; set; } = 8000;

@@ -64,14 +64,14 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             case UserAppsContent user:
                 user.CloseRequested += (_, __) => ClosePanel(host);
                 user.ActionPerformed += (_, __) => OnPanelAction(host);
-                user.PanelTooltips = () => host.ShowTooltips;
+                user.PanelTooltips = () => host.IsBuiltInPrimary ? S.ShowTooltips : host.ShowTooltips;
                 user.FolderHover += OnUserFolderHover;
                 user.MenuOpenChanged += open => OnPanelMenuOpenChanged(host, open);
                 user.FolderLocked += OnUserFolderLocked;
                 user.OpenAsFilesPanelRequested += OpenFolderAsFilesPanel;
-                user.Grid.PanelLongTooltips = () => host.LongTooltips;
                 // The built-in panel follows its global settings, as its menu sets them; added
                 // panels their own menu ticks.
+                user.Grid.PanelLongTooltips = () => host.IsBuiltInPrimary ? S.LongTooltips : host.LongTooltips;
                 user.Grid.ShowLabels = () => host.IsBuiltInPrimary ? S.ShowItemLabels : host.ShowItemLabels;
                 user.Grid.ShowIcons = () => !S.HideUserPanelIcons;
                 user.SortMode = () => host.IsBuiltInPrimary ? S.PrimaryUserSortMode : host.UserGridSortMode;

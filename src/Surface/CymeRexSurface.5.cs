@@ -382,8 +382,8 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 		menu.Items.Add(UserSortMenu(() => S.PrimaryUserSortMode,
 			m => { S.PrimaryUserSortMode = m; S.Save(); uap?.Resort(); }));
 		menu.Items.Add(ShowIconsItem());
-		menu.Items.Add(GlobalCheck("Show Tooltips", () => S.ShowTooltips, v => S.ShowTooltips = v, nameof(AppSettings.ShowTooltips)));
-		menu.Items.Add(GlobalCheck("Long Tooltips (Full Path)", () => S.LongTooltips, v => S.LongTooltips = v, nameof(AppSettings.LongTooltips)));
+		menu.Items.Add(GlobalCheck("Show Tooltips", () => S.ShowTooltips, v => { S.ShowTooltips = v; uap?.Grid.RebuildCells(); }, nameof(AppSettings.ShowTooltips)));
+		menu.Items.Add(GlobalCheck("Long Tooltips (Full Path)", () => S.LongTooltips, v => { S.LongTooltips = v; uap?.Grid.RebuildCells(); }, nameof(AppSettings.LongTooltips)));
 		menu.Items.Add(GlobalCheck("Show Labels", () => S.ShowItemLabels, v => { S.ShowItemLabels = v; uap?.Grid.RebuildCells(); }, nameof(AppSettings.ShowItemLabels)));
 		if (uap != null)
 		{

@@ -407,7 +407,7 @@ public class SurfaceTests : IAsyncLifetime
     public async Task TheBuiltInUserAppsMenuSortsByNameAndHidesLabels()
     {
         var s = AppSettings.Current;
-        var (sort, labels) = (s.PrimaryUserSortMode, s.ShowItemLabels);
+        var (sort, labels, tips) = (s.PrimaryUserSortMode, s.ShowItemLabels, s.ShowTooltips);
         try
         {
             // Two folders pinned out of name order, once the first load has seeded the pin list.
@@ -427,15 +427,17 @@ public class SurfaceTests : IAsyncLifetime
             {
                 Click(Item(user.MenuBuilder(user), "Sort Icons By", "Name"));
                 Click(Item(user.MenuBuilder(user), "Show Labels"));
+                Click(Item(user.MenuBuilder(user), "Show Tooltips"));
             });
 
             var names = await Ui.Run(() => Cells(user).Select(c => ((ZaldeDor.Panels.GridItem)c.Tag!).Name).ToList());
             Assert.Equal(names.Order(StringComparer.CurrentCultureIgnoreCase), names);
             Assert.False(await Ui.Run(() => Cells(user).Any(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == ((ZaldeDor.Panels.GridItem)c.Tag!).Name))));
+            Assert.False(await Ui.Run(() => Cells(user).Any(c => ToolTip.GetTip(c) != null)));
         }
         finally
         {
-            (s.PrimaryUserSortMode, s.ShowItemLabels) = (sort, labels);
+            (s.PrimaryUserSortMode, s.ShowItemLabels, s.ShowTooltips) = (sort, labels, tips);
             await Ui.Run(() => _s.LockedOpen = false);
         }
 
