@@ -313,7 +313,8 @@ public sealed class AppSettings
         }
         catch (Exception ex)
         {
-            return Failed($"Could not read {path} ({ex.Message}); running on defaults and leaving the file where it is.");
+            return Failed(moveAside ? $"Could not read {path} ({ex.Message}); running on defaults and leaving the file where it is."
+                : $"{path} could not be read; the current settings are kept ({ex.Message}).");
         }
         try
         {
