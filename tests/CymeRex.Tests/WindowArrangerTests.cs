@@ -20,8 +20,8 @@ public class WindowArrangerTests
         ScreenChanged();
         try
         {
-            using var a = new XLogo("+1200+350");
-            using var b = new XLogo("+100+800");
+            using var a = new XLogo("+1200+350", "300x200");
+            using var b = new XLogo("+100+800", "300x200");
             Run("xdotool", "mousemove 500 600");   // the pointer picks the monitor below
             var below = new X11WindowArrange.Rect(0, 300, 1920, 780);
             Assert.True(await Until(async () => await Ui.Run(() => owner.Screens.All.Count) == 2));
@@ -55,30 +55,6 @@ public class WindowArrangerTests
     {
         Run("xrandr", "--fbmm 509x286");
         Run("xrandr", "--fbmm 508x286");
-    }
-
-    /// <summary>An xlogo with a unique title, found through ListWindows, killed on dispose.</summary>
-    private sealed class XLogo : IDisposable
-    {
-        private readonly Process _p;
-        public readonly nint Id;
-
-        public XLogo(string at)
-        {
-            var title = "tiletest-" + Guid.NewGuid().ToString("N");
-            _p = Process.Start("xlogo", $"-geometry 300x200{at} -title {title}");
-            X11Window? w = null;
-            for (var end = DateTime.UtcNow.AddSeconds(5); w == null && DateTime.UtcNow < end; Thread.Sleep(50))
-                w = X11Windows.ListWindows().Windows.FirstOrDefault(x => x.Title == title);
-            Assert.NotNull(w);
-            Id = w.Id;
-        }
-
-        public void Dispose()
-        {
-            if (!_p.HasExited) _p.Kill();
-            _p.WaitForExit();
-        }
     }
 
     private static Task<bool> Until(Func<bool> ok) => Until(() => Task.FromResult(ok()));

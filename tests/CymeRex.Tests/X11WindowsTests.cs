@@ -47,24 +47,6 @@ public class X11WindowsTests
         finally { XCloseDisplay(d); }
     }
 
-    /// <summary>An xlogo with a unique title, found through ListWindows, killed on dispose.</summary>
-    private sealed class XLogo : IDisposable
-    {
-        private readonly Process _p;
-        public readonly nint Id;
-
-        public XLogo()
-        {
-            var title = "x11test-" + Guid.NewGuid().ToString("N");
-            _p = Process.Start("xlogo", $"-geometry 200x150+100+100 -title {title}");
-            X11Window? w = null;
-            Assert.True(Until(() => (w = X11Windows.ListWindows().Windows.FirstOrDefault(x => x.Title == title)) != null));
-            Id = w!.Id;
-        }
-
-        public void Dispose() { _p.Kill(); _p.WaitForExit(); }
-    }
-
     private static bool Until(Func<bool> ok)
     {
         for (var end = DateTime.UtcNow.AddSeconds(5); DateTime.UtcNow < end; Thread.Sleep(50))
