@@ -143,6 +143,7 @@ namespace ZaldeDor.Behaviour
             if (!AppSettings.Current.OappsPullAnimateMovement)
             {
                 if (current.State == State.Minimised) X11Windows.Restore(id);
+                else if (current.State == State.Maximised) X11Windows.SetMaximised(id, false);
                 // The instant path always places the percentage box, even for a maximising pull;
                 // Finish then maximises it.
                 X11WindowArrange.Place(id, clamped, current.State == State.Minimised);
