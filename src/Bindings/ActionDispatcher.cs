@@ -66,7 +66,10 @@ namespace ZaldeDor.Bindings
                     return;
                 }
             }
-            if (entry.Available != null && !entry.Available())
+            bool available;
+            try { available = entry.Available?.Invoke() ?? true; }
+            catch { available = false; }
+            if (!available)
             {
                 Console.WriteLine($"[actions] '{actionId}' is not available on this desktop");
                 return;
