@@ -399,7 +399,7 @@ namespace ZaldeDor.Capture
                 if (!string.IsNullOrWhiteSpace(comment)) _capture.Comment = comment;
 
                 // Watermark first, so the saved or sent file carries it.
-                if (watermark) await ApplyWatermarkAsync(comment);
+                if (watermark && !_capture.HasWatermark) await ApplyWatermarkAsync(comment);
 
                 if (saveToFolder)
                 {
