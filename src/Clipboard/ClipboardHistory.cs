@@ -113,6 +113,7 @@ public sealed class ClipboardHistory
                 try { bmp = await _clipboard.TryGetBitmapAsync(); }
                 catch { /* not an image, or the former owner left mid-read */ }
                 if (bmp == null) return;
+                using var ownedBmp = bmp;
                 var s = bmp.PixelSize;
                 // The product is taken as long: 50000×50000 is 2.5 billion, which would overflow
                 // int and could slip past the limit.
