@@ -557,6 +557,7 @@ public static class DeskspaceDesktop
         foreach (var line in read.Split('\n'))
         {
             string attr = line.Trim();
+            if (attr.Length == 0) continue;
             // The value starts after the first single colon following the "::" of the name; when
             // no "::" is present IndexOf gives -1, so the search begins at 1 and the StartsWith
             // test drops the line.
