@@ -415,12 +415,11 @@ public static class DeskspaceMultiMonitor
             IconLayoutEntry? e = space.IconLayout.FirstOrDefault(x => x.Name == name);
             if (e != null)
             {
-                // Maps a relative position (0..1) onto the span of cell origins, so 1.0 lands on
-                // the last whole cell rather than past the edge. E.g. work width 1920, X 0.5: 0.5
-                // × 1824 / 96 = 9.5, which rounds to column 10 (Math.Round rounds halves to even),
-                // clamped to 0..19.
-                int col = Math.Clamp((int)Math.Round(e.X * (m.Work.Width - GridPx) / (double)GridPx), 0, cols - 1);
-                int row = Math.Clamp((int)Math.Round(e.Y * (m.Work.Height - GridPx) / (double)GridPx), 0, rows - 1);
+                // Maps a relative position (0..1) of the work area back onto its cell, the same
+                // scale the snapshot used; positions past the last whole cell are clamped. E.g.
+                // work width 1920, X 0.5: 0.5 × 1920 / 96 = 10, column 10, clamped to 0..19.
+                int col = Math.Clamp((int)Math.Round(e.X * m.Work.Width / (double)GridPx), 0, cols - 1);
+                int row = Math.Clamp((int)Math.Round(e.Y * m.Work.Height / (double)GridPx), 0, rows - 1);
                 // When two saved positions fall in the same cell, the later file goes to the
                 // first-free pass below.
                 if (!used[col, row])
