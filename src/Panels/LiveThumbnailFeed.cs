@@ -218,6 +218,7 @@ namespace ZaldeDor.Panels
                 {
                     // Next grab waits four times the read time, clamped to FastMs..MaxMs.
                     _timer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(readMs * 4, FastMs, MaxMs));
+                    if (_oneShot) { _oneShot = false; _timer.Start(); }
                 }
             }
 
