@@ -399,7 +399,13 @@ public class NotepadContent : UserControl, IFileDropTarget
         _saveTimer.Start();
 
         // Keeps the match offsets in step with the edited text while the find bar is open.
-        if (_searchBar.IsVisible) RunSearch();
+        if (_searchBar.IsVisible)
+        {
+            int selStart = _editor.SelectionStart, selEnd = _editor.SelectionEnd;
+            RunSearch();
+            _editor.SelectionStart = selStart;
+            _editor.SelectionEnd = selEnd;
+        }
     }
 
     // --- font size ---
@@ -559,7 +565,8 @@ public class NotepadContent : UserControl, IFileDropTarget
                 break;
             case Key.S:
                 SaveNow();
-                SetStatus($"saved {_clock():HH:mm:ss}  {Pretty(_currentPath ?? "")}");
+                if (string.Equals(_pendingText, _savedText, StringComparison.Ordinal))
+                    SetStatus($"saved {_clock():HH:mm:ss}  {Pretty(_currentPath ?? "")}");
                 e.Handled = true;
                 break;
         }

@@ -250,6 +250,14 @@ public class PanelsTests
         editor!.Text = "Groceries\nmilk";
 
         await Until(() => File.Exists(Path.Combine(dir, "groceries.txt")) && File.ReadAllText(Path.Combine(dir, "groceries.txt")) == "Groceries\nmilk");
+
+        // With the find bar open, typing goes in where the user clicked, not at the match found.
+        notepad.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.F, KeyModifiers = KeyModifiers.Control });
+        notepad.GetVisualDescendants().OfType<TextBox>().Single(t => !t.AcceptsReturn).Text = "Groceries";
+        var at = editor.PointToScreen(new Point(editor.Bounds.Width / 2, editor.Bounds.Height / 2));
+        await Task.Run(() => Run("xdotool", $"mousemove {at.X} {at.Y} click 1 sleep 0.3 type --delay 80 My"));
+        await Until(() => editor.Text!.Length > "Groceries\nmilk".Length + 1);
+        Assert.Equal("Groceries\nmilkMy", editor.Text);
     }).Unwrap();
 
     [Fact]
