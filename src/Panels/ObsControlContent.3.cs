@@ -166,7 +166,7 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
         try
         {
             var body = new { sourceName = _currentScene, imageFormat = _previewFormat,
-                imageWidth = 480, imageHeight = 60 };
+                imageWidth = 480 };
             if (!TryData(await _client.RequestAsync("GetSourceScreenshot", body), out var d)
                 || !d.TryGetProperty("imageData", out var img))
             {
