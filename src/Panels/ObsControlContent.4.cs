@@ -128,16 +128,14 @@ namespace ZaldeDor.Panels
                 return;
 
             var settings = new Dictionary<string, object>();
-            // Every value is sent back as a string. Non-string JSON values pass through their raw
-            // text, for example the number 6000 becomes "6000" and true becomes "True".
+            // Every value is sent back with its original JSON type, so numbers stay numbers and
+            // booleans stay booleans.
             foreach (var property in current.EnumerateObject())
             {
-                settings[property.Name] = property.Value.ValueKind == JsonValueKind.String
-                    ? property.Value.GetString() ?? ""
-                    : property.Value.ToString();
+                settings[property.Name] = property.Value.Clone();
             }
-            // The bitrate is stored as a string as well, for example "balanced" is sent as "4500".
-            settings["bitrate"] = bitrate.ToString();
+            // The bitrate is stored as a number, for example "balanced" is sent as 4500.
+            settings["bitrate"] = bitrate;
 
             await _client.RequestAsync("SetOutputSettings", new { outputName = "simple_stream_output", outputSettings = settings }, 5000);
         }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -117,6 +118,24 @@ public class ObsPanelTests
             Assert.Equal(new PixelSize(640, 360), await Ui.Run(() => new Avalonia.Media.Imaging.Bitmap(new MemoryStream(png)).PixelSize));
         }
         finally { Environment.SetEnvironmentVariable("HOME", home); }
+    }
+
+    [Fact]
+    public async Task EncoderPresetSetsTheStreamBitrate()
+    {
+        using var obs = new ObsStandIn();
+        using var control = await obs.ClientAsync();
+        await using var ui = await PanelWindow.OpenAsync(obs);
+        var high = await ui.ButtonAsync("🎬 High");
+        await Until(() => high.IsEnabled);
+
+        await ui.ClickAsync(high);
+        // OBS reads the bitrate as a number, so it is sent as one and the other settings keep their types.
+        async Task<JsonElement> Settings() => (await ObsTests.Data(control, "GetOutputSettings", new { outputName = "simple_stream_output" })).GetProperty("outputSettings");
+        for (var end = DateTime.UtcNow.AddSeconds(8); (await Settings()).GetProperty("bitrate").ToString() != "6000"; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the bitrate was not set within 8 s");
+        Assert.Equal(6000, (await Settings()).GetProperty("bitrate").GetInt32());
+        Assert.Equal(JsonValueKind.True, (await Settings()).GetProperty("use_cbr").ValueKind);
     }
 
     private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
