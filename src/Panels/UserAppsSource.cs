@@ -243,9 +243,9 @@ public static class UserAppsSource
             Directory.CreateDirectory(Path.GetDirectoryName(list)!);
 
             var have = File.Exists(list) ? File.ReadAllLines(list).ToList() : new List<string>();
-            // Compared against the raw trimmed line with no ~/ expansion, so a path already pinned
-            // in ~/ form is written a second time; LoadAll's dedup still shows it once.
-            if (have.Any(l => l.Trim() == path))
+            // Compared against each trimmed line after ~/ expansion, so a path already pinned in
+            // ~/ form is not written a second time.
+            if (have.Any(l => Expand(l.Trim()) == path))
                 return false;                       // already pinned
 
             have.Add(path);
@@ -332,8 +332,7 @@ public static class UserAppsSource
     {
         try
         {
-            // IsPinned compares expanded paths, whereas Pin compares trimmed raw lines, so only
-            // PinAt and PinFirst treat "~/x" and its full form as the same pin.
+            // IsPinned compares expanded paths, so "~/x" and its full form count as the same pin.
             if (IsPinned(path)) return false;
 
             string list = PinListPath();
