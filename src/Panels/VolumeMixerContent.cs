@@ -23,6 +23,7 @@ public sealed class VolumeMixerContent : UserControl, IPanelContent
     private bool _adjusting;   // a slider is being dragged right now
     private bool _busy;        // a list query is in flight
     private bool _attached;
+    private Task _writes = Task.CompletedTask; // the last queued write; each waits for the one before
 
     public event EventHandler? CloseRequested;
     public event EventHandler? ActionPerformed;
@@ -316,7 +317,7 @@ public sealed class VolumeMixerContent : UserControl, IPanelContent
     {
         // Activity is reported at once, before the background write finishes or fails.
         ActionPerformed?.Invoke(this, EventArgs.Empty);
-        Task.Run(() =>
+        _writes = _writes.ContinueWith(_ =>
         {
             try
             {
@@ -328,7 +329,7 @@ public sealed class VolumeMixerContent : UserControl, IPanelContent
             {
                 SetStatus("Could not change the volume: " + e.Message);
             }
-        });
+        }, TaskScheduler.Default);
     }
 
     private void SetStatus(string text) => Dispatcher.UIThread.Post(() =>
