@@ -37,7 +37,7 @@ namespace ZaldeDor.Platform
             // Nothing can satisfy this on Linux.
             [Feature.VoiceDictation]    = new[] { Capability.VoiceDictation },
             [Feature.Webcam]            = new[] { Capability.VideoCapture },
-            [Feature.HotCorners]        = new Capability[1],
+            [Feature.HotCorners]        = new[] { Capability.PointerPosition },
             [Feature.PullToMouse]       = new[] { Capability.WindowList, Capability.WindowActivate },
             [Feature.NewItemPrompts]    = new[] { Capability.WindowList },
             [Feature.IdleAnimations]    = new[] { Capability.Transparency, Capability.AlwaysOnTop, Capability.PointerPosition },
