@@ -76,10 +76,10 @@ namespace ZaldeDor.Relay
                 // instead of hanging.
                 client.Timeout = 30000;
                 var secure = settings.EmailEnableSsl
-                    ? SecureSocketOptions.Auto
+                    ? (settings.EmailSmtpPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls)
                     : SecureSocketOptions.None;
-                // With SSL enabled, Auto leaves the choice to MailKit: implicit TLS on port 465,
-                // or STARTTLS when the server offers it.
+                // With SSL enabled: implicit TLS on port 465, otherwise STARTTLS is required and
+                // the connection fails if the server does not offer it.
                 await client.ConnectAsync(settings.EmailSmtpHost.Trim(), settings.EmailSmtpPort, secure);
                 // Authentication is skipped when no username is set, for relays that accept
                 // unauthenticated mail.
