@@ -33,7 +33,7 @@ public static class MessengerRelay
         foreach (var path in attachments)
         {
             FileInfo fi;
-            try { fi = new FileInfo(path); }
+            try { fi = new FileInfo(path); _ = fi.Length; }
             catch (Exception ex)
             {
                 append(new NetworkLogEntry
