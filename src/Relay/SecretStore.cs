@@ -14,6 +14,7 @@ public static class SecretStore
 {
     static readonly object Gate = new();
     static Dictionary<string, string>? _cache;
+    static bool _loadFailed;
 
     public static string FilePath =>
         Path.Combine(Settings.AppSettings.ConfigDirectory(), "secrets.json");
@@ -61,11 +62,22 @@ public static class SecretStore
         catch (Exception ex)
         {
             Console.WriteLine("[secrets] could not read the password file: " + ex.Message);
+            // The file is moved aside, as settings.json is, so the next save cannot erase the
+            // passwords in it; where it cannot be moved, nothing is saved over it.
+            int n = 1;
+            while (File.Exists($"{FilePath}.bad-{n}")) n++;
+            try { File.Move(FilePath, $"{FilePath}.bad-{n}"); }
+            catch { _loadFailed = true; }
         }
     }
 
     static void Save()
     {
+        if (_loadFailed)
+        {
+            Console.WriteLine("[secrets] not saving: the existing password file could not be read nor moved aside");
+            return;
+        }
         // Write through a private temp file + rename, so the file is never
         // seen half-written and the new file is created with mode 0600.
         var tmp = FilePath + ".tmp-" + Environment.ProcessId;

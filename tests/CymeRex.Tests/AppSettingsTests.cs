@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 using ZaldeDor.Bindings;
 using ZaldeDor.Relay;
@@ -71,5 +72,23 @@ public class AppSettingsTests : IDisposable
         Assert.Contains(s.Warnings, w => w.Contains(path + ".bad-1"));
         Assert.Equal(7, s.OappsMaxIconsPerRow);
         Assert.Equal(ClickBindings.Defaults().All, s.Clicks.All);
+    }
+
+    [Fact]
+    public void AnUnreadablePasswordFileIsKeptAsideAndNotSavedOver()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SecretStore.FilePath)!);
+        File.WriteAllText(SecretStore.FilePath, "{ \"EmailSmtpPassword\": ");
+        // As at a start: the passwords are read afresh from the file.
+        typeof(SecretStore).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        var s = AppSettings.Default();
+        try
+        {
+            s.FtpPassword = "pw-51c2e0";
+
+            Assert.Equal("{ \"EmailSmtpPassword\": ", File.ReadAllText(SecretStore.FilePath + ".bad-1"));
+            Assert.Contains("pw-51c2e0", File.ReadAllText(SecretStore.FilePath));
+        }
+        finally { s.FtpPassword = ""; }
     }
 }
