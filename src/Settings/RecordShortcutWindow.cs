@@ -50,7 +50,7 @@ public sealed class RecordShortcutWindow : Window
     {
         var w = new RecordShortcutWindow(conflicts, excludeId);
         await w.ShowDialog(owner);
-        return w.RecordedShortcut;
+        return w._accept.IsVisible ? null : w.RecordedShortcut;
     }
 
     private static IBrush B(byte r, byte g, byte b) => new SolidColorBrush(Color.FromRgb(r, g, b));
@@ -105,7 +105,7 @@ public sealed class RecordShortcutWindow : Window
             BorderBrush = B(85, 85, 85), BorderThickness = new Thickness(1),
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
-        _accept.Click += (_, _) => { Close(); };
+        _accept.Click += (_, _) => { _accept.IsVisible = false; Close(); };
 
         var bp = new StackPanel
         {
@@ -320,7 +320,7 @@ public sealed class RecordShortcutWindow : Window
             text += "\n\n  • " + string.Join("\n  • ", recommendations.Take(3).Select(r => $"{r.KeyCombo} ({r.Reasoning})"));
         _status.Text = text;
         // RecordedShortcut stays set while the conflict is shown, so Accept Anyway only has to
-        // close; Cancel sets it back to null first.
+        // hide this button and close; Cancel sets it back to null first.
         _accept.IsVisible = true;
     }
 
