@@ -440,17 +440,20 @@ namespace ZaldeDor.Surface
             }
 
             var (wox, woy) = WindowOrigin();
+            // Window coordinates are DIPs; this scaling turns them into screen pixels.
+            double ws = RenderScaling > 0 ? RenderScaling : 1.0;
             // The screen is chosen by the floater's centre in screen pixels, so a dot straddling
             // two monitors is kept on the one holding most of it.
-            var pt = new Avalonia.PixelPoint(wox + (int)(wantL + fw / 2), woy + (int)(wantT + fh / 2));
+            var pt = new Avalonia.PixelPoint(wox + (int)((wantL + fw / 2) * ws), woy + (int)((wantT + fh / 2) * ws));
             var scr = Screens.ScreenFromPoint(pt) ?? Screens.Primary ?? Screens.All.FirstOrDefault();
             if (scr is null) return (wantL, wantT);
 
             var wa = scr.WorkingArea;  // physical pixels
             // The working area is in screen pixels and the floater in window coordinates, so the
-            // window origin is subtracted to compare both in one space.
-            double minL = wa.X - wox, minT = wa.Y - woy;
-            double maxR = wa.Right - wox, maxB = wa.Bottom - woy;
+            // window origin is subtracted and the result divided by the scaling to compare both
+            // in one space.
+            double minL = (wa.X - wox) / ws, minT = (wa.Y - woy) / ws;
+            double maxR = (wa.Right - wox) / ws, maxB = (wa.Bottom - woy) / ws;
 
             // If the whole footprint fits horizontally, the floater's left edge is clamped so
             // every panel stays on screen; otherwise only the dot itself is kept inside. Example:

@@ -197,7 +197,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
     private (double X, double Y) ToCanvas(int screenX, int screenY)
     {
         var o = WindowOrigin();
-        return (screenX - o.X, screenY - o.Y);
+        // Screen pixels turn into window coordinates (DIPs) through the window's scaling.
+        double s = RenderScaling > 0 ? RenderScaling : 1.0;
+        return ((screenX - o.X) / s, (screenY - o.Y) / s);
     }
 
     private void PlaceFloaterAtPointer()
