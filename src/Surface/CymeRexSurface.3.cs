@@ -469,8 +469,8 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         var oapps = PrimaryOapps;
         if (oapps is null || AppSettings.Current.OappsPanelUseCustomPosition)
             return;
-        // A panel currently on a custom anchor or being dragged is left where it is.
-        if (oapps.Anchor == AnchorEdge.Custom || oapps.IsInteracting)
+        // A panel already beside the floater or being dragged is left where it is.
+        if (oapps.Anchor == AnchorEdge.OappsRight || oapps.IsInteracting)
             return;
         oapps.Anchor = AnchorEdge.OappsRight;
         oapps.CustomOffset = new Point(0, 0);

@@ -284,6 +284,17 @@ public class SurfaceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnchoringOpenAppsToTheFloaterAgainBringsAMovedPanelBack()
+    {
+        var oapps = await Ui.Run(() => _s.LayoutPanels.Single(p => p.Name == "Open Apps"));
+        // Where a drag by hand leaves it, then Settings' Anchor Open Apps to Floater is ticked.
+        await Ui.Run(() => oapps.Restore(AnchorEdge.Custom, new Point(700, -200), 240, 280));
+        AppSettings.Current.OappsPanelUseCustomPosition = false;
+        AppSettings.NotifyChanged(nameof(AppSettings.OappsPanelUseCustomPosition));
+        Assert.True(await ToolWindowsTests.Until(() => Ui.Run(() => oapps.Anchor == AnchorEdge.OappsRight)));
+    }
+
+    [Fact]
     public async Task TheSetupWindowOpensFromSettingsAfterAKeyPress()
     {
         // A key press reaches the surface's raw-input handler on the raw-input thread first.
