@@ -436,7 +436,8 @@ internal sealed class GrepToolWindow : Window
                     // when the include list is empty.
                     string ext = Path.GetExtension(file).TrimStart('.');
                     if (includeExt.Count > 0 && !includeExt.Contains(ext)) continue;
-                    if (excludeExt.Count > 0 && excludeExt.Contains(ext)) continue;
+                    // Excluded extensions are matched at the name's end, so "min.js" skips a.min.js.
+                    if (excludeExt.Any(x => Path.GetFileName(file).EndsWith("." + x, StringComparison.OrdinalIgnoreCase))) continue;
                     // A read or open failure also counts as binary, so locked or unreadable files
                     // are skipped without stopping the search.
                     if (LooksBinary(file)) continue;
