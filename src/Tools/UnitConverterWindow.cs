@@ -116,7 +116,7 @@ internal sealed class UnitConverterWindow : Window
 
         // Parsing uses the invariant culture, so "1.5" always means one and a half, whatever the
         // locale. Text that does not parse shows a dash instead of a result.
-        if (!double.TryParse((_value.Text ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var v))
+        if (!double.TryParse((_value.Text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
         { _result.Text = "—"; return; }
 
         var from = cat.Units[_fromBox.SelectedIndex].Name;
