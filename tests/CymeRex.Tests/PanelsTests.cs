@@ -174,7 +174,7 @@ public class PanelsTests
         user.UseLoadedList("Images");
         using var win = new Shown(user);
 
-        await Until(() => Names(user).Count == 3);
+        await Until(() => Names(user).Contains("a.png"));
         Assert.Equal(new[] { "a.png", "b.JPG", "d.gif" }, Names(user).Order());
     }).Unwrap();
 

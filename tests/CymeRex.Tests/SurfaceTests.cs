@@ -604,7 +604,7 @@ public class StartTests
             ToolWindowsTests.Xdotool("type --delay 30 \"typed at the start\"");
             var notes = Path.Combine(env["XDG_DATA_HOME"]!, "cymerex", "notes");
             Assert.True(await ToolWindowsTests.Until(() => Directory.Exists(notes)
-                && Directory.GetFiles(notes).Any(f => File.ReadAllText(f).Contains("typed at the start")), 10000));
+                && Directory.GetFiles(notes, "*.txt").Any(f => File.ReadAllText(f).Contains("typed at the start")), 10000));
         }
         finally { app.Kill(); app.WaitForExit(); }
     }
