@@ -110,11 +110,8 @@ namespace ZaldeDor.Capture
             MenuItem CaptureTimerMenu(string tip)
             {
                 var root = Item("⏱ Start Timer", tip);
-                foreach (var sec in CaptureService.CaptureTimerChoices)
+                foreach (var v in CaptureService.CaptureTimerChoices)
                 {
-                    // A fresh local per iteration keeps each Click handler and tooltip bound to
-                    // its own delay value.
-                    int v = sec;   // loop copy — a lambda must capture this iteration's value, not a later one's
                     string label = v switch { 0 => "Off (start immediately)", 60 => "1 minute", _ => $"{v} seconds" };
                     var mi = new MenuItem
                     {

@@ -280,15 +280,15 @@ public sealed class CaptureService
             string path = Path.Combine(dir, $"CymeRex_Capture_{DateTime.Now:yyyyMMdd_HHmmss}.png");
             await File.WriteAllBytesAsync(path, png);
             await SetClipboardText(path);
-            CaptureRecord? shot = History.AddCapture(path, "Screenshot", frame.Width, frame.Height);
+            CaptureRecord? record = History.AddCapture(path, "Screenshot", frame.Width, frame.Height);
             await OpenAfterSave(path, Settings.CaptureImageOpenFolder, Settings.CaptureImageOpenFile);
             if (Settings.CaptureOpenInEditor) OpenInImageEditor(path);
             CaptureToast.Show("✂ Capture saved: " + Path.GetFileName(path));
 
             // Posted at Background priority so the prompt opens after the save handling and the
             // CaptureSaved handlers have run.
-            if (App.CapturePromptForCaption && shot != null)
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(shot),
+            if (App.CapturePromptForCaption && record != null)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(record),
                     Avalonia.Threading.DispatcherPriority.Background);
             CaptureSaved?.Invoke(path);
         }
@@ -402,13 +402,13 @@ public sealed class CaptureService
             await SetClipboardText(path);
             // The rect is read before EndRecordingState clears it in finally; if it were missing,
             // 0×0 would be recorded.
-            CaptureRecord? shot = History.AddCapture(path, "Video", _recordingRect?.Width ?? 0, _recordingRect?.Height ?? 0);
+            CaptureRecord? record = History.AddCapture(path, "Video", _recordingRect?.Width ?? 0, _recordingRect?.Height ?? 0);
             await OpenAfterSave(path, Settings.CaptureVideoOpenFolder, Settings.CaptureVideoOpenFile);
             CaptureToast.Show("🎥 Recording saved: " + Path.GetFileName(path));
 
             // Same caption popup as screenshots.
-            if (App.CapturePromptForCaption && shot != null)
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(shot),
+            if (App.CapturePromptForCaption && record != null)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(record),
                     Avalonia.Threading.DispatcherPriority.Background);
             CaptureSaved?.Invoke(path);
         }
@@ -590,7 +590,7 @@ public sealed class CaptureService
                 return;
             }
             await SetClipboardText(path);
-            CaptureRecord? shot = History.AddCapture(path, "Video", rec.Width, rec.Height);
+            CaptureRecord? record = History.AddCapture(path, "Video", rec.Width, rec.Height);
             await OpenAfterSave(path, Settings.CaptureVideoOpenFolder, Settings.CaptureVideoOpenFile);
             // When the audio mix failed, rec.AudioError carries the reason — surface it so silent videos aren't confusing.
             CaptureToast.Show(rec.AudioError != null
@@ -599,8 +599,8 @@ public sealed class CaptureService
             if (Settings.CaptureVideoOpenInEditor) OpenRecordingInVideoEditor(path);
 
             // Same caption popup as screenshots.
-            if (App.CapturePromptForCaption && shot != null)
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(shot),
+            if (App.CapturePromptForCaption && record != null)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => ShowCapturePrompt(record),
                     Avalonia.Threading.DispatcherPriority.Background);
             CaptureSaved?.Invoke(path);
         }

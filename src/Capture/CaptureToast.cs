@@ -49,14 +49,14 @@ internal static class CaptureToast
                 var scale = win.RenderScaling;
                 // Bounds are device-independent; scaling them gives the pixel units that
                 // WorkingArea uses.
-                int px = (int)(win.Bounds.Width * scale), py = (int)(win.Bounds.Height * scale);
+                int toastW = (int)(win.Bounds.Width * scale), toastH = (int)(win.Bounds.Height * scale);
                 var wa = win.Screens.Primary?.WorkingArea ?? new PixelRect(0, 0, 1920, 1040);
                 // With a 1920x1040 area at 0,0 and a 200x40 px toast, x = 860 and y = 960, which
                 // sits 40 px above the working-area bottom.
-                int x = wa.X + (wa.Width - px) / 2, y = wa.Y + wa.Height - py - 40;
+                int x = wa.X + (wa.Width - toastW) / 2, y = wa.Y + wa.Height - toastH - 40;
                 // Half-open rectangle overlap test, so touching edges don't count as overlap. On
                 // overlap the toast is closed without ever being positioned.
-                if (avoid is { } a && x < a.X + a.Width && x + px > a.X && y < a.Y + a.Height && y + py > a.Y)
+                if (avoid is { } a && x < a.X + a.Width && x + toastW > a.X && y < a.Y + a.Height && y + toastH > a.Y)
                 {
                     win.Close();
                     return;

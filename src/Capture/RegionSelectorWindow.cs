@@ -152,7 +152,6 @@ internal sealed class RegionSelectorWindow : Window
         // a valid fixed entry.
         if (index == 2)
         {
-            index = 2;
             for (int i = 4; i < combo.Items.Count; i++)
             {
                 if (combo.Items[i] is ComboBoxItem it && it.Tag is ValueTuple<int, string?>(int kind, var id) && id == app.VoiceToTextInputDeviceId)
@@ -234,7 +233,7 @@ internal sealed class RegionSelectorWindow : Window
     {
         if (!_dragging) return;
         _dragging = false;
-        e.Pointer.Capture((IInputElement?)null);
+        e.Pointer.Capture(null);
 
         var end = e.GetPosition(_canvas);
         double x = System.Math.Min(_start.X, end.X), y = System.Math.Min(_start.Y, end.Y);

@@ -40,7 +40,7 @@ namespace ZaldeDor.Capture
 
         private static readonly IBrush Accent = new SolidColorBrush(Color.Parse("#FF2196F3"));
         private static readonly IBrush TextBrush = Brushes.White;
-        private static readonly IBrush BorderBrushC = new SolidColorBrush(Color.Parse("#FF2A3A55"));
+        private static readonly IBrush InputBorderBrush = new SolidColorBrush(Color.Parse("#FF2A3A55"));
         private static readonly IBrush InputBg = new SolidColorBrush(Color.Parse("#FF252526"));
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace ZaldeDor.Capture
             FontSize = 12,
             Background = InputBg,
             Foreground = TextBrush,
-            BorderBrush = BorderBrushC,
+            BorderBrush = InputBorderBrush,
             BorderThickness = new Thickness(1)
         };
 

@@ -529,8 +529,7 @@ public sealed class WebcamEngine : IDisposable
         string err;
         lock (_stderr) err = _stderr.ToString().Trim();
         if (err.Length == 0) return "no error text";
-        var lines = err.Split('\n');
-        return lines[^1].Trim();
+        return err.Split('\n')[^1].Trim();
     }
 
     // ---- controls -----------------------------------------------------------

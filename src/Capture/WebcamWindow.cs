@@ -70,7 +70,7 @@ internal sealed class WebcamWindow : Window
     private readonly CaptureHistory _history;
     private readonly WebcamEngine _cam = new();
     private readonly DispatcherTimer _tick;
-    private WriteableBitmap? _wb;
+    private WriteableBitmap? _previewBitmap;
     private DateTime _recStart;
     private bool _busy;
     private bool _loadingCams;
@@ -400,12 +400,12 @@ internal sealed class WebcamWindow : Window
             if (w <= 0 || h <= 0 || _cam.Frame.Length < w * h * 4) return;
             // The bitmap is recreated only when the camera's size changes, since a
             // WriteableBitmap's pixel size is fixed.
-            if (_wb == null || _wb.PixelSize.Width != w || _wb.PixelSize.Height != h)
+            if (_previewBitmap == null || _previewBitmap.PixelSize.Width != w || _previewBitmap.PixelSize.Height != h)
             {
-                _wb = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
-                _preview.Source = _wb;
+                _previewBitmap = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
+                _preview.Source = _previewBitmap;
             }
-            using (var fb = _wb.Lock())
+            using (var fb = _previewBitmap.Lock())
             {
                 // When the bitmap's rows have no padding the whole frame goes in one copy;
                 // otherwise each row is copied to its own stride, e.g. 2,560 source bytes per row

@@ -104,9 +104,8 @@ public static class CommandPalette
 
         try
         {
-            foreach (var item in ZaldeDor.Panels.UserAppsSource.LoadAll())
+            foreach (var it in ZaldeDor.Panels.UserAppsSource.LoadAll())
             {
-                var it = item;
                 items.Add(new PaletteItem
                 {
                     Icon = "🚀",
@@ -168,9 +167,8 @@ public static class CommandPalette
         catch { /* clipboard history unavailable — not fatal */ }
 
         // Text snippets — type into the app you were just in.
-        foreach (var sn in ToolsSettings.Current.TextSnippets)
+        foreach (var snippet in ToolsSettings.Current.TextSnippets)
         {
-            var snippet = sn;
             items.Add(new PaletteItem
             {
                 Icon = "✍",
@@ -186,12 +184,11 @@ public static class CommandPalette
             var history = CaptureHistory;
             if (history is not null)
             {
-                foreach (var cap in history.RecentCaptureFiles(10))
+                foreach (var path in history.RecentCaptureFiles(10))
                 {
                     // Files that no longer exist are dropped, so fewer than ten captures may
                     // appear.
-                    if (!File.Exists(cap)) continue;
-                    string path = cap;
+                    if (!File.Exists(path)) continue;
                     items.Add(new PaletteItem
                     {
                         Icon = "📸", Title = Path.GetFileName(path), Subtitle = "Open recent capture",

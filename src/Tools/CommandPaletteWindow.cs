@@ -146,10 +146,10 @@ internal sealed class CommandPaletteWindow : Window
                 .Take(40);
 
         // Dynamic results go first and don't count toward the 40-item cap.
-        var sel = dynamicItems.Concat(matched).ToList();
+        var shown = dynamicItems.Concat(matched).ToList();
 
         var children = new List<ListBoxItem>();
-        foreach (var item in sel)
+        foreach (var item in shown)
         {
             var li = new ListBoxItem { Padding = new Thickness(8, 5), Tag = item };
             var row = new StackPanel { Orientation = Orientation.Horizontal };

@@ -12,8 +12,8 @@ internal static class DevTransforms
 {
     public static List<(string Label, string Value)> Build(string query, string clipboardText)
     {
-        var outl = new List<(string Label, string Value)>();
-        if (string.IsNullOrWhiteSpace(query)) return outl;
+        var rows = new List<(string Label, string Value)>();
+        if (string.IsNullOrWhiteSpace(query)) return rows;
 
         // The command is the first space-separated word, lowercased. The argument is everything
         // after that first space, untrimmed. For example, "SHA256 abc" gives cmd "sha256" and arg
@@ -76,21 +76,21 @@ internal static class DevTransforms
                         Add("Title Case", System.Globalization.CultureInfo.CurrentCulture.TextInfo.ToTitleCase(ti.ToLowerInvariant()));
                     break;
                 case "epoch":
-                    AddEpoch(Operand(), outl);
+                    AddEpoch(Operand(), rows);
                     break;
                 case "jwt":
-                    AddJwt(Operand(), outl);
+                    AddJwt(Operand(), rows);
                     break;
             }
         }
         catch (Exception ex)
         {
-            outl.Add(($"{cmd}: error — {ex.Message}", ""));
+            rows.Add(($"{cmd}: error — {ex.Message}", ""));
         }
-        return outl;
+        return rows;
 
         // The row label shows "label: value", while the payload holds only the value.
-        void Add(string label, string value) => outl.Add(($"{label}: {value}", value));
+        void Add(string label, string value) => rows.Add(($"{label}: {value}", value));
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ internal static class DevTransforms
     /// </summary>
     private static string Hex(byte[] b) => string.Concat(b.Select(x => x.ToString("x2")));
 
-    private static void AddEpoch(string? input, List<(string Label, string Value)> outl)
+    private static void AddEpoch(string? input, List<(string Label, string Value)> rows)
     {
         // Input that isn't a number produces no rows.
         if (!long.TryParse(input!.Trim(), out long n)) return;
@@ -109,11 +109,11 @@ internal static class DevTransforms
             : DateTimeOffset.FromUnixTimeSeconds(n);
         string local = t.LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
         string utc = t.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss'Z'");
-        outl.Add(($"Local: {local}", local));
-        outl.Add(($"UTC: {utc}", utc));
+        rows.Add(($"Local: {local}", local));
+        rows.Add(($"UTC: {utc}", utc));
     }
 
-    private static void AddJwt(string? token, List<(string Label, string Value)> outl)
+    private static void AddJwt(string? token, List<(string Label, string Value)> rows)
     {
         var parts = token!.Trim().Split('.');
         // At least header and payload are needed. Any third part is ignored.
@@ -121,8 +121,8 @@ internal static class DevTransforms
         string headerRaw = B64UrlDecode(parts[0]);
         string payloadRaw = B64UrlDecode(parts[1]);
         // The payload is listed before the header. A part that fails to decode is left out.
-        if (payloadRaw.Length > 0) outl.Add(($"JWT payload: {Trunc(payloadRaw)}", payloadRaw));
-        if (headerRaw.Length > 0)  outl.Add(($"JWT header: {Trunc(headerRaw)}",  headerRaw));
+        if (payloadRaw.Length > 0) rows.Add(($"JWT payload: {Trunc(payloadRaw)}", payloadRaw));
+        if (headerRaw.Length > 0)  rows.Add(($"JWT header: {Trunc(headerRaw)}",  headerRaw));
     }
 
     // URL-safe base64 without padding → bytes → text; "" on any failure.

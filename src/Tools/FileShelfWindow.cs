@@ -110,13 +110,12 @@ internal sealed class FileShelfWindow : Window
             Margin = new Thickness(10, 2, 10, 8),
         };
 
-        Border frame = new()
+        Content = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(238, 28, 28, 46)), BorderBrush = new SolidColorBrush(Color.FromRgb(68, 68, 119)),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
             Child = new StackPanel { Children = { header, _rows, hint } },
         };
-        Content = frame;
 
         // ---- drops INTO the shelf ----
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
@@ -166,9 +165,6 @@ internal sealed class FileShelfWindow : Window
         // rows are being built.
         foreach (string path in _paths.ToList())
         {
-            // Each row's handlers close over this copy, so remove, drag and open act on the row's
-            // own path.
-            string captured = path;
             // Checked once per rebuild; a path that no longer exists is treated as a file and
             // shows the file icon.
             bool isDir = Directory.Exists(path);
@@ -183,7 +179,7 @@ internal sealed class FileShelfWindow : Window
                 Content = "✕", FontSize = 10, Padding = new Thickness(5, 0), Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0), Foreground = ToolUi.Muted, Cursor = new Cursor(StandardCursorType.Hand),
             };
-            remove.Click += (_, _) => { _paths.Remove(captured); RebuildRows(); };
+            remove.Click += (_, _) => { _paths.Remove(path); RebuildRows(); };
             DockPanel.SetDock(remove, Dock.Right);
             dock.Children.Add(remove);
             // The trailing slash is trimmed so a folder path like "/home/a/docs/" shows "docs"
@@ -217,7 +213,7 @@ internal sealed class FileShelfWindow : Window
                 // Only rows whose path has finished resolving can be dragged; a drag started
                 // before that is dropped silently, and the press is already consumed above, so the
                 // user must press again.
-                if (!_items.TryGetValue(captured, out IStorageItem? file)) return;   // not resolved yet
+                if (!_items.TryGetValue(path, out IStorageItem? file)) return;   // not resolved yet
                 DataTransfer dt = new();
                 dt.Add(DataTransferItem.CreateFile(file));
                 try
@@ -232,7 +228,7 @@ internal sealed class FileShelfWindow : Window
                 // A release always ends any pending drag, so a later move without a fresh press
                 // does nothing.
                 _pressArgs = null;
-                if (e.InitialPressMouseButton == MouseButton.Right) UserAppsSource.Open(captured);   // right-click opens it in its default app
+                if (e.InitialPressMouseButton == MouseButton.Right) UserAppsSource.Open(path);   // right-click opens it in its default app
             };
             _rows.Children.Add(row);
         }

@@ -44,7 +44,7 @@ internal static class MixSaviourEngine
         int devices = 0, apps = 0;
         // Devices and streams are listed once, up front, for both flows, so each saved device is
         // matched against one consistent snapshot.
-        var sinks = new Dictionary<bool, List<AudioEndpoint>>
+        var endpoints = new Dictionary<bool, List<AudioEndpoint>>
         {
             [true] = PactlDevices.Get(true),
             [false] = PactlDevices.Get(false),
@@ -59,9 +59,9 @@ internal static class MixSaviourEngine
             var render = !saved.IsInput;
             // A match by pactl name (Id) is tried first; the description (Name) is the fallback,
             // so a device that was renamed or re-created can still be found.
-            var ep = sinks[render]
+            var ep = endpoints[render]
                 .FirstOrDefault(d => d.Id == saved.DeviceId)
-                 ?? sinks[render].FirstOrDefault(d => d.Name == saved.DeviceName);
+                 ?? endpoints[render].FirstOrDefault(d => d.Name == saved.DeviceName);
             // Saved devices that aren't present now are skipped and left out of the returned
             // count.
             if (ep is null) continue;

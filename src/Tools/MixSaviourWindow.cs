@@ -55,8 +55,7 @@ internal sealed class MixSaviourWindow : Window
         _status = new TextBlock { FontSize = 11, Foreground = ToolUi.Good, Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(_status);
 
-        var scroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
-        Content = scroll;
+        Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
         RenderProfiles();
         Opened += (_, _) =>
         {
@@ -108,7 +107,7 @@ internal sealed class MixSaviourWindow : Window
         }
         // The loop walks a copy, because the delete handlers change the settings list and then
         // rebuild these rows.
-        foreach (var captured in profiles.ToList())
+        foreach (var profile in profiles.ToList())
         {
             var row = new Border { Padding = new Thickness(8, 6, 8, 6), Margin = new Thickness(0, 2, 0, 2), Background = ToolUi.Card, CornerRadius = new CornerRadius(4) };
             var inner = new DockPanel();
@@ -116,30 +115,30 @@ internal sealed class MixSaviourWindow : Window
             var applyBtn = SmallButton("Apply", "Re-apply this whole mix now. Devices or apps that aren't present are skipped.");
             applyBtn.Click += async (_, _) =>
             {
-                var (d, a) = await Task.Run(() => MixSaviourEngine.Apply(captured));
-                _status.Text = $"Applied \"{captured.Name}\": {d} device(s), {a} app level(s) set.";
+                var (d, a) = await Task.Run(() => MixSaviourEngine.Apply(profile));
+                _status.Text = $"Applied \"{profile.Name}\": {d} device(s), {a} app level(s) set.";
             };
             var overwriteBtn = SmallButton("Overwrite", "Replace this profile with the current mixer state.");
             overwriteBtn.Click += async (_, _) =>
             {
                 // The new capture keeps the profile's name but gets a new CreatedAt.
-                var fresh = await Task.Run(() => MixSaviourEngine.Capture(captured.Name));
+                var fresh = await Task.Run(() => MixSaviourEngine.Capture(profile.Name));
                 // The profile is found by reference. If it was removed or replaced while the
                 // capture was running, IndexOf returns -1 and the fresh capture is dropped, though
                 // the status still reports it as overwritten.
-                var i = _settings.MixerProfiles.IndexOf(captured);
+                var i = _settings.MixerProfiles.IndexOf(profile);
                 if (i >= 0) _settings.MixerProfiles[i] = fresh;
                 _settings.Save();
                 RenderProfiles();
-                _status.Text = $"\"{captured.Name}\" overwritten with the current mix.";
+                _status.Text = $"\"{profile.Name}\" overwritten with the current mix.";
             };
             var deleteBtn = SmallButton("✕", "Delete this profile.");
             deleteBtn.Click += (_, _) =>
             {
-                _settings.MixerProfiles.Remove(captured);
+                _settings.MixerProfiles.Remove(profile);
                 _settings.Save();
                 RenderProfiles();
-                _status.Text = $"\"{captured.Name}\" deleted.";
+                _status.Text = $"\"{profile.Name}\" deleted.";
             };
 
             // The right-docked buttons are added delete first, so they appear left to right as
@@ -152,10 +151,10 @@ internal sealed class MixSaviourWindow : Window
             inner.Children.Add(applyBtn);
 
             var label = new StackPanel();
-            label.Children.Add(new TextBlock { Text = captured.Name, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis });
+            label.Children.Add(new TextBlock { Text = profile.Name, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis });
             label.Children.Add(new TextBlock
             {
-                Text = $"{captured.CreatedAt:g} · {captured.Devices.Count} device(s) · {captured.Devices.Sum(d => d.Apps.Count)} app level(s)",
+                Text = $"{profile.CreatedAt:g} · {profile.Devices.Count} device(s) · {profile.Devices.Sum(d => d.Apps.Count)} app level(s)",
                 FontSize = 10, Foreground = ToolUi.Muted,
             });
             inner.Children.Add(label);

@@ -73,15 +73,13 @@ internal sealed class PortPeekWindow : Window
     /// </summary>
     private async Task ReloadAsync()
     {
-        // Reading /proc is quick, but keep it off the UI thread all the same.
-        var listening = await Task.Run(() => ProcNet.Listeners()
+        // Reading /proc is quick, but keep it off the UI thread all the same. The list is replaced
+        // in one assignment rather than edited in place, so Render never sees a half-built list.
+        _all = await Task.Run(() => ProcNet.Listeners()
             .Select(l => (l.Port, l.Pid, Name: ProcNet.ProcName(l.Pid)))
             .Distinct()
             .OrderBy(l => l.Port)
             .ToList());
-        // The list is replaced in one assignment rather than edited in place, so Render never sees
-        // a half-built list.
-        _all = listening;
         Render();
     }
 

@@ -148,14 +148,14 @@ internal sealed class ScreenRulerOverlay : Window
     /// <summary>Draws the frozen screen and the ruler on top of it.</summary>
     private sealed class RulerSurface : Control
     {
-        private readonly ScreenRulerOverlay _o;
+        private readonly ScreenRulerOverlay _ruler;
 
-        public RulerSurface(ScreenRulerOverlay o) => _o = o;
+        public RulerSurface(ScreenRulerOverlay ruler) => _ruler = ruler;
 
         public override void Render(DrawingContext ctx)
         {
-            var s = _o._s;
-            ctx.DrawImage(_o._shot, new Rect(Bounds.Size));
+            var s = _ruler._s;
+            ctx.DrawImage(_ruler._shot, new Rect(Bounds.Size));
             double ui = Math.Clamp(s.RulerUiScale, 0.5, 3);
             var cross = new Pen(Brush(s.RulerCrosshairColor, Colors.Red), 1);
             var tickBrush = Brush(s.RulerTickColor, Colors.Gold);
@@ -170,22 +170,22 @@ internal sealed class ScreenRulerOverlay : Window
             {
                 if (s.RulerShowGraduations) Graduations(ctx, ticks, ui, font, Text);
 
-                if (_o._pointer is { } p)
+                if (_ruler._pointer is { } p)
                 {
                     ctx.DrawLine(cross, new Point(0, p.Y), new Point(Bounds.Width, p.Y));
                     ctx.DrawLine(cross, new Point(p.X, 0), new Point(p.X, Bounds.Height));
 
-                    var lines = $"X {_o._origin.X + (int)(p.X * _o._scale)}   Y {_o._origin.Y + (int)(p.Y * _o._scale)}";
-                    var colour = _o.ColourAt(p);
+                    var lines = $"X {_ruler._origin.X + (int)(p.X * _ruler._scale)}   Y {_ruler._origin.Y + (int)(p.Y * _ruler._scale)}";
+                    var colour = _ruler.ColourAt(p);
                     if (colour is { } c) lines += "\n" + Hex(c);
-                    if (_o._dragStart is { } start)
+                    if (_ruler._dragStart is { } start)
                     {
                         ctx.DrawLine(new Pen(tickBrush, 2), start, p);
                         ctx.DrawEllipse(tickBrush, null, start, 3, 3);
-                        double dx = Math.Abs(p.X - start.X) * _o._scale, dy = Math.Abs(p.Y - start.Y) * _o._scale;
-                        lines += $"\n{_o.Length(_o.Distance(start, p))}   (Δx {_o.Length(dx)}, Δy {_o.Length(dy)})";
+                        double dx = Math.Abs(p.X - start.X) * _ruler._scale, dy = Math.Abs(p.Y - start.Y) * _ruler._scale;
+                        lines += $"\n{_ruler.Length(_ruler.Distance(start, p))}   (Δx {_ruler.Length(dx)}, Δy {_ruler.Length(dy)})";
                     }
-                    lines += $"\n[{_o._units}]  U units · C copy colour · Esc";
+                    lines += $"\n[{_ruler._units}]  U units · C copy colour · Esc";
 
                     var ft = Text(lines, font);
                     // Beside the pointer, flipped inwards near the right and bottom edges.
@@ -204,8 +204,8 @@ internal sealed class ScreenRulerOverlay : Window
         /// pixels, with a minor tick every fifth of that when there is room.</summary>
         private void Graduations(DrawingContext ctx, Pen pen, double ui, double font, Func<string, double, FormattedText> text)
         {
-            var s = _o._s;
-            double step = Math.Max(2, s.RulerTickSpacing), scale = _o._scale;
+            var s = _ruler._s;
+            double step = Math.Max(2, s.RulerTickSpacing), scale = _ruler._scale;
             double minor = step / 5 >= 4 ? step / 5 : step;
             for (int axis = 0; axis < 2; axis++)
             {
@@ -217,8 +217,8 @@ internal sealed class ScreenRulerOverlay : Window
                     if (axis == 0) ctx.DrawLine(pen, new Point(at, 0), new Point(at, len));
                     else ctx.DrawLine(pen, new Point(0, at), new Point(len, at));
                     if (!major || !s.RulerShowTickLabels || px == 0) continue;
-                    var label = _o._units == "Pixels" ? px.ToString(CultureInfo.InvariantCulture)
-                        : _o.Length(px).Split(' ')[0];
+                    var label = _ruler._units == "Pixels" ? px.ToString(CultureInfo.InvariantCulture)
+                        : _ruler.Length(px).Split(' ')[0];
                     var ft = text(label, font * 0.75);
                     ctx.DrawText(ft, axis == 0 ? new Point(at + 2, len) : new Point(len + 2, at - ft.Height / 2));
                 }

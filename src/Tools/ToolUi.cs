@@ -53,7 +53,7 @@ internal static class ToolUi
     /// </summary>
     public static TextBox Input(double fontSize = 12, bool deep = false, bool multiline = false)
     {
-        var t = new TextBox
+        return new TextBox
         {
             FontSize = fontSize,
             AcceptsReturn = multiline,
@@ -64,7 +64,6 @@ internal static class ToolUi
             BorderThickness = new Thickness(1),
             Padding = new Thickness(6, 4, 6, 4),
         };
-        return t;
     }
 
     /// <summary>

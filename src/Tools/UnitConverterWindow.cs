@@ -33,8 +33,7 @@ internal sealed class UnitConverterWindow : Window
         // new category.
         _catBox.SelectionChanged += (_, _) => { PopulateUnits(); Recalc(); };
 
-        var catPanel = Labeled("Category", _catBox);
-        panel.Children.Add(catPanel);
+        panel.Children.Add(Labeled("Category", _catBox));
 
         _value = ToolUi.Input(18);
         _value.Padding = new Thickness(8, 6, 8, 6);
