@@ -28,7 +28,7 @@ public static class FloaterAnchor
     /// Anchored windows in the order they were taken in; re-anchoring an id moves it to the end.
     /// Sync walks this list backwards so RemoveAt leaves the unvisited indices valid.
     /// </summary>
-    private static readonly List<nint> _pinned = [];
+    private static readonly List<nint> _anchored = [];
     /// <summary>
     /// The last target and tick sent to each window, used to hold off an identical repeat move.
     /// Cleared whenever positions are recomputed from scratch.
@@ -48,11 +48,11 @@ public static class FloaterAnchor
     public static event System.Action? CountChanged;
 
     /// <summary>How many windows are anchored.</summary>
-    public static int Count => _pinned.Count;
+    public static int Count => _anchored.Count;
 
     /// <summary>Where the anchored windows are - physical pixels.</summary>
     public static IReadOnlyList<PixelRect> FrameRects =>
-        _hidden || _pinned.Count == 0 ? [] : _rects;
+        _hidden || _anchored.Count == 0 ? [] : _rects;
 
     public static void OpenFolderAnchored(string folderPath)
     {
@@ -244,11 +244,11 @@ public static class FloaterAnchor
         if (id == 0) return;
         // Remove then Add keeps each id once, with a re-anchored id last, and its move history is
         // reset.
-        _pinned.Remove(id);
-        _pinned.Add(id);
+        _anchored.Remove(id);
+        _anchored.Add(id);
         _lastMove.Remove(id);
         Console.WriteLine($"[anchor] window 0x{id:x} anchored to the floater " +
-            $"({_pinned.Count} anchored)");
+            $"({_anchored.Count} anchored)");
         // A single timer, created lazily on first anchor and reused. OnRemoved and ReleaseAll only
         // stop it; they never discard it.
         if (_timer is null)
@@ -288,7 +288,7 @@ public static class FloaterAnchor
     public static void Sync()
     {
         // Nothing to keep in place while the floater is hidden.
-        if (_pinned.Count == 0 || _hidden) return;
+        if (_anchored.Count == 0 || _hidden) return;
         try
         {
             // Does nothing while the floater has no window or reports itself not visible.
@@ -297,12 +297,12 @@ public static class FloaterAnchor
             // Every tenth sync checks the full client list for closed windows.
             var live = ++_tick % 10 == 0 ? ClientIds() : null;
 
-            var rects = new List<PixelRect>(_pinned.Count);
+            var rects = new List<PixelRect>(_anchored.Count);
             var removed = false;
             var now = Environment.TickCount64;
-            for (int i = _pinned.Count - 1; i >= 0; i--)
+            for (int i = _anchored.Count - 1; i >= 0; i--)
             {
-                var id = _pinned[i];
+                var id = _anchored[i];
 
                 // A window without a frame, or any window on a full check, is
                 // looked up in the client list; one no longer there is dropped.
@@ -313,7 +313,7 @@ public static class FloaterAnchor
                 {
                     live ??= ClientIds();
                     if (!live.Contains(id))
-                    { _pinned.RemoveAt(i); _lastMove.Remove(id); removed = true; continue; }
+                    { _anchored.RemoveAt(i); _lastMove.Remove(id); removed = true; continue; }
                 }
                 if (rect is null) continue;
 
@@ -349,7 +349,7 @@ public static class FloaterAnchor
     /// <summary>Called when windows have left the set; stops the timer once none remain.</summary>
     private static void OnRemoved()
     {
-        if (_pinned.Count == 0)
+        if (_anchored.Count == 0)
         {
             _timer?.Stop();
             _rects = [];
@@ -368,7 +368,7 @@ public static class FloaterAnchor
         // _hidden is updated even with nothing anchored, so windows anchored later follow the
         // current state.
         _hidden = !show;
-        if (_pinned.Count == 0) return;
+        if (_anchored.Count == 0) return;
         if (show == was)
         {
             // Already showing - just put the windows where they belong.
@@ -381,12 +381,12 @@ public static class FloaterAnchor
             var live = ClientIds();
             // Closed windows are dropped before acting, so no minimise or restore is sent to an id
             // that is gone.
-            bool removed = _pinned.RemoveAll(id => !live.Contains(id)) > 0;
+            bool removed = _anchored.RemoveAll(id => !live.Contains(id)) > 0;
 
             // The position is recomputed, not taken from the last move.
             _lastMove.Clear();
             var floater = Floater?.Invoke();
-            foreach (var id in _pinned)
+            foreach (var id in _anchored)
             {
                 // On hide, a window is only minimised; it is not moved.
                 if (!show) { X11Windows.Minimise(id); continue; }
@@ -415,7 +415,7 @@ public static class FloaterAnchor
     /// to bring it back.</summary>
     public static void ReleaseAll()
     {
-        if (_pinned.Count == 0) return;
+        if (_anchored.Count == 0) return;
         try
         {
             // Restore only windows still there - a restore would otherwise
@@ -424,13 +424,13 @@ public static class FloaterAnchor
             {
                 // Restore runs only when hidden. Visible windows are simply let go where they are.
                 var live = ClientIds();
-                foreach (var id in _pinned)
+                foreach (var id in _anchored)
                     if (live.Contains(id)) X11Windows.Restore(id);
             }
         }
         catch { }
         // The set is cleared even if restoring threw.
-        _pinned.Clear();
+        _anchored.Clear();
         _lastMove.Clear();
         _rects = [];
         _timer?.Stop();

@@ -166,9 +166,9 @@ public sealed class HoverPreview : Border
             double w = Width, h = Height;
             if (w > 0 && h > 0)
             {
-                var ga = w / h;
-                if (w < 15) { w = 15; h = 15 / ga; }
-                if (h < 15) { h = 15; w = 15 * ga; }
+                var ratio = w / h;
+                if (w < 15) { w = 15; h = 15 / ratio; }
+                if (h < 15) { h = 15; w = 15 * ratio; }
             }
             // Releasing the grip switches to Custom, so later source-size changes keep the dragged
             // size.
@@ -413,9 +413,9 @@ public sealed class HoverPreview : Border
         {
             // Any failure while listing client windows is swallowed, and the preview stays up
             // until the next tick.
-            var now = ZaldeDor.Behaviour.X11Behaviour.ClientWindows();
+            var clients = ZaldeDor.Behaviour.X11Behaviour.ClientWindows();
             bool present = false;
-            foreach (var win in now)
+            foreach (var win in clients)
                 if (win.Item1 == Target) { present = true; break; }
             if (!present) { Hide(true); return; }
         }

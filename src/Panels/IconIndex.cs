@@ -206,7 +206,7 @@ public static class IconIndex
         var map = new Dictionary<string, string>(8192, StringComparer.Ordinal);
         // Best rank seen so far per name; a later candidate only replaces it
         // when it ranks strictly better.
-        var attempted = new Dictionary<string, int>(8192, StringComparer.Ordinal);
+        var bestRank = new Dictionary<string, int>(8192, StringComparer.Ordinal);
 
         int count = 0;
         foreach (var root in Roots())
@@ -234,9 +234,9 @@ public static class IconIndex
                 var rank = Score(file, extRank);
                 // Only a strictly lower rank replaces the entry, so on a tie the file walked first
                 // keeps the name.
-                if (!attempted.TryGetValue(key, out var bestSoFar) || rank < bestSoFar)
+                if (!bestRank.TryGetValue(key, out var bestSoFar) || rank < bestSoFar)
                 {
-                    attempted[key] = rank;
+                    bestRank[key] = rank;
                     map[key] = file;
                 }
             }
@@ -255,11 +255,11 @@ public static class IconIndex
     {
         int sizeFromPath = SizeFromPath(file);
         // An unknown size is worse than any known one.
-        int size = sizeFromPath > 0 ? Math.Abs(sizeFromPath - 64) : 400;
+        int sizePenalty = sizeFromPath > 0 ? Math.Abs(sizeFromPath - 64) : 400;
         // Weights keep the tiers apart: size tops out below 1,000 and format below 100,000, so a
         // better theme always wins. Example: Adwaita at list position 1, PNG, in 48x48 scores
         // 1*100,000 + 0 + |48-64| = 100,016; the same file as XPM scores 101,016.
-        return ThemeRank(file) * 100_000 + extRank * 1_000 + size;
+        return ThemeRank(file) * 100_000 + extRank * 1_000 + sizePenalty;
     }
 
     private static int ThemeRank(string file)

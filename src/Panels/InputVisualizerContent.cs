@@ -201,8 +201,7 @@ public sealed class InputVisualizerContent : UserControl, IPanelContent, IPanelC
             // Unsubscribed first so a fast remount can't double-subscribe.
             X11RawKeys.RawInput -= OnRawInput;
             X11RawKeys.RawInput += OnRawInput;
-            Action ensureObserver = X11RawKeys.EnsureObserver;
-            DispatcherTimer.RunOnce(ensureObserver, TimeSpan.FromSeconds(3));
+            DispatcherTimer.RunOnce(X11RawKeys.EnsureObserver, TimeSpan.FromSeconds(3));
         };
         DetachedFromVisualTree += (_, _) =>
         {

@@ -240,9 +240,6 @@ namespace ZaldeDor.Panels
 
             foreach (string name in names)
             {
-                // Each loop iteration gets its own copy of the name, so each handler acts on its
-                // own input.
-                string captured = name;
                 var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
 
                 var playPauseBtn = RowButton("▶", "Play / pause " + name, 26);
@@ -253,7 +250,7 @@ namespace ZaldeDor.Panels
                     bool playing = Equals(playPauseBtn.Content, "⏸");
                     await _client.RequestAsync("TriggerMediaInputAction", new
                     {
-                        inputName = captured,
+                        inputName = name,
                         mediaAction = playing ? "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_PAUSE" : "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_PLAY",
                     }, 5000);
                 };
@@ -265,7 +262,7 @@ namespace ZaldeDor.Panels
                 {
                     await _client.RequestAsync("TriggerMediaInputAction", new
                     {
-                        inputName = captured,
+                        inputName = name,
                         mediaAction = "OBS_WEBSOCKET_MEDIA_INPUT_ACTION_RESTART",
                     }, 5000);
                 };
@@ -289,10 +286,10 @@ namespace ZaldeDor.Panels
                 // find it. Status requests are awaited one after another, once per input.
                 _mediaPlayPauseButtons[name] = playPauseBtn;
 
-                if (TryData(await _client.RequestAsync("GetMediaInputStatus", new { inputName = captured }, 5000), out var status)
+                if (TryData(await _client.RequestAsync("GetMediaInputStatus", new { inputName = name }, 5000), out var status)
                     && status.TryGetProperty("mediaState", out var state))
                 {
-                    UpdateMediaButtonState(captured, state.GetString() ?? "");
+                    UpdateMediaButtonState(name, state.GetString() ?? "");
                 }
             }
         }
@@ -454,10 +451,9 @@ namespace ZaldeDor.Panels
                     MinHeight = 0,
                 };
                 ToolTip.SetTip(button, name);
-                string capturedHk = name;
                 button.Click += async (_, _) =>
                 {
-                    await _client.RequestAsync("TriggerHotkeyByName", new { hotkeyName = capturedHk }, 5000);
+                    await _client.RequestAsync("TriggerHotkeyByName", new { hotkeyName = name }, 5000);
                 };
                 wrap.Children.Add(button);
             }

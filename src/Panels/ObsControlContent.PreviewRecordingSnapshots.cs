@@ -310,12 +310,9 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
         }
         catch { }
 
-        // The button is held in a local so the label restore after 900 ms targets the same
-        // control.
-        var markerBtn = _markerBtn;
-        markerBtn.Content = "✓ " + name;
+        _markerBtn.Content = "✓ " + name;
         await Task.Delay(900);
-        markerBtn.Content = "🔖 Marker";
+        _markerBtn.Content = "🔖 Marker";
     }
 
     /// <summary>Arm/disarm automatic stop of the recording after a number of minutes.</summary>
@@ -366,29 +363,26 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
         }
         foreach (ObsStateSnapshot snap in snaps)
         {
-            // Each item captures its own snapshot object, so the handlers act on the snapshot it
-            // was built for.
-            ObsStateSnapshot captured = snap;
             var item = new MenuItem { Header = snap.Name };
             ToolTip.SetTip(item, $"Scene \"{snap.Scene}\" · {snap.InputVolumes.Count} audio input(s) · {snap.SourceVisibility.Count} source(s)");
             var recall = new MenuItem { Header = "Recall", IsEnabled = _client.IsConnected };
-            recall.Click += (_, _) => _ = ApplySnapshotAsync(captured);
+            recall.Click += (_, _) => _ = ApplySnapshotAsync(snap);
             var overwrite = new MenuItem { Header = "Overwrite with Current State", IsEnabled = _client.IsConnected };
             overwrite.Click += async (_, _) =>
             {
                 try
                 {
-                    ObsStateSnapshot fresh = await CaptureSnapshotAsync(captured.Name);
+                    ObsStateSnapshot fresh = await CaptureSnapshotAsync(snap.Name);
                     // Overwrite looks the snapshot up again because the list may have changed
                     // while the capture awaited.
-                    int idx = snaps.IndexOf(captured);
+                    int idx = snaps.IndexOf(snap);
                     if (idx >= 0) snaps[idx] = fresh;
                     _config.Save();
                 }
                 catch (Exception ex) { ReportPanelError("saving the snapshot", ex); }
             };
             var del = new MenuItem { Header = "Delete" };
-            del.Click += (_, _) => { snaps.Remove(captured); _config.Save(); };
+            del.Click += (_, _) => { snaps.Remove(snap); _config.Save(); };
             item.Items.Add(recall);
             item.Items.Add(overwrite);
             item.Items.Add(del);

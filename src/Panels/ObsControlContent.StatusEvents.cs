@@ -200,12 +200,11 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
         _audioPanel.Children.Add(SectionHeader("AUDIO"));
         foreach (var (name, mul, muted) in found)
         {
-            string captured = name;
             var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
             var muteBtn = RowButton("🔊", "Mute / unmute " + name, 26);
             ShowMute(muteBtn, muted);
             muteBtn.Click += async (_, _) => await _client.RequestAsync("SetInputMute",
-                new { inputName = captured, inputMuted = !Equals(muteBtn.Content, "🔇") }, 5000);
+                new { inputName = name, inputMuted = !Equals(muteBtn.Content, "🔇") }, 5000);
             DockPanel.SetDock(muteBtn, Dock.Left);
             row.Children.Add(muteBtn);
             var label = new TextBlock
@@ -227,7 +226,7 @@ public sealed partial class ObsControlContent : UserControl, IPanelContent, IPan
             {
                 // Set while OBS's own changes are shown, so they are not sent back.
                 if (_suppressAudioUi) return;
-                await _client.RequestAsync("SetInputVolume", new { inputName = captured, inputVolumeMul = e.NewValue }, 5000);
+                await _client.RequestAsync("SetInputVolume", new { inputName = name, inputVolumeMul = e.NewValue }, 5000);
             };
             var meter = new ProgressBar { Minimum = 0, Maximum = 1, Height = 3, MinHeight = 0, Foreground = DotGreen };
             row.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { slider, meter } });

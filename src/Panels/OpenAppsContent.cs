@@ -794,13 +794,13 @@ namespace ZaldeDor.Panels
                     _rightPressRestored = w.Hidden ? w.Id : IntPtr.Zero;
                     _rightPressAt = DateTime.UtcNow;
                     // True when this window is itself the topmost foreign window.
-                    bool hasCover = X11Behaviour.TopmostForeignWindow(w.Id) == w.Id;
-                    var r = hasCover
+                    bool isTopmost = X11Behaviour.TopmostForeignWindow(w.Id) == w.Id;
+                    var r = isTopmost
                         ? X11Windows.ToggleMaximise(w.Id)
                         : X11Windows.SetMaximised(w.Id, true);
                     // A window that was not on top is also activated after being maximised, so it
                     // comes up.
-                    if (!hasCover && r.Ok) X11Windows.Activate(w.Id);
+                    if (!isTopmost && r.Ok) X11Windows.Activate(w.Id);
                     SetStatus(r.Ok ? $"{w.Label}: {r.Message}" : $"FAILED: {r.Message}");
                     RefreshShortly();
                     break;
@@ -813,7 +813,7 @@ namespace ZaldeDor.Panels
                     break;
                 }
                 case PanelAction.ShowContextMenu:
-                    ShowTaskMenu(w, _menuAnchor ?? (Control)this);
+                    ShowTaskMenu(w, _menuAnchor ?? this);
                     NoteAction();
                     break;
                 default:
@@ -918,7 +918,7 @@ namespace ZaldeDor.Panels
             // ---- CymeRex-setting-only overrides ----
             bool top = X11WindowArrange.IsAbove(id);
             var topmostItem = new MenuItem { Header = Localizer.T("always_on_top"), ToggleType = MenuItemToggleType.CheckBox, IsChecked = top, StaysOpenOnClick = true };
-            ToolTip.SetTip(topmostItem, "Keeps this window above every other window. Ctrl+Right-Click its Open Apps icon → ↩ Undo puts every window back at once.");
+            ToolTip.SetTip(topmostItem, "Keeps this window above every other window. " + OverrideEscapeHint);
             // Keep the menu open while flipping Always on Top.
             topmostItem.Click += (_, e) => 
             { 

@@ -736,7 +736,7 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
     {
         try
         {
-            double percent = 0;          // 0..1 for the fill bar
+            double fillFraction = 0;          // 0..1 for the fill bar
             string valueText = "--";
             string tip = "";
 
@@ -744,14 +744,14 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
             {
                 case "cpu":
                 {
-                    percent = LinuxMetrics.CpuPercent / 100.0;
+                    fillFraction = LinuxMetrics.CpuPercent / 100.0;
                     valueText = $"{LinuxMetrics.CpuPercent:0}%";
                     tip = $"CPU usage: {LinuxMetrics.CpuPercent:0.#}%";
                     break;
                 }
                 case "mem":
                 {
-                    percent = LinuxMetrics.MemPercent / 100.0;
+                    fillFraction = LinuxMetrics.MemPercent / 100.0;
                     valueText = $"{LinuxMetrics.MemPercent:0}%";
                     double usedGb = LinuxMetrics.MemUsedBytes / (1024.0 * 1024 * 1024);
                     double totalGb = LinuxMetrics.MemTotalBytes / (1024.0 * 1024 * 1024);
@@ -764,7 +764,7 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
                     // an empty bar and "--".
                     if (LinuxMetrics.GpuPercent >= 0)
                     {
-                        percent = LinuxMetrics.GpuPercent / 100.0;
+                        fillFraction = LinuxMetrics.GpuPercent / 100.0;
                         valueText = $"{LinuxMetrics.GpuPercent:0}%";
                         tip = $"GPU usage (3D engine): {LinuxMetrics.GpuPercent:0.#}%";
                     }
@@ -782,7 +782,7 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
                         var total = LinuxMetrics.GpuMemTotalBytes;
                         // A total of zero or less means the total is unknown. The bar then stays
                         // empty while the used amount is still shown.
-                        percent = total > 0 ? Math.Clamp(used / total, 0, 1) : 0;
+                        fillFraction = total > 0 ? Math.Clamp(used / total, 0, 1) : 0;
                         valueText = LinuxMetrics.FormatBytesShort(used);
                         tip = total > 0
                             ? $"GPU memory (dedicated): {used / (1024.0 * 1024 * 1024):0.#} / {total / (1024.0 * 1024 * 1024):0.#} GB"
@@ -804,7 +804,7 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
                         var d = LinuxMetrics.Disks.FirstOrDefault(x => x.Letter == mount);
                         if (d != null)
                         {
-                            percent = d.UsedFrac;
+                            fillFraction = d.UsedFrac;
                             valueText = LinuxMetrics.FormatBytesShort(d.FreeBytes);
                             tip = $"{d.Letter} {d.FreeBytes / (1024.0 * 1024 * 1024):0.#} GB free of " +
                                   $"{d.TotalBytes / (1024.0 * 1024 * 1024):0.#} GB ({d.UsedFrac * 100:0}% used)";
@@ -814,7 +814,7 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
                 }
             }
 
-            w.FillRect.Width = Math.Max(0, Math.Min(1.0, percent) * w.BarWidth);
+            w.FillRect.Width = Math.Max(0, Math.Min(1.0, fillFraction) * w.BarWidth);
             w.ValueText.Text = valueText;
             // An empty tip removes the tooltip rather than showing an empty one.
             ToolTip.SetTip(w.WidgetBorder, tip.Length > 0 ? tip : null);
@@ -945,11 +945,10 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
         {
             // WidgetSize is a double, so the match allows a half-pixel difference.
             var item = new MenuItem { Header = sz.ToString(), ToggleType = MenuItemToggleType.CheckBox, IsChecked = Math.Abs(_settings.WidgetSize - sz) < 0.5 };
-            int captured = sz;
             item.Click += (_, _) =>
             {
-                _settings.WidgetSize = captured; _settings.Save();
-                PopulateWidgetContainer(captured);
+                _settings.WidgetSize = sz; _settings.Save();
+                PopulateWidgetContainer(sz);
             };
             sizeMenu.Items.Add(item);
         }
@@ -981,9 +980,8 @@ public sealed class WidgetsContent : UserControl, IPanelContent, IPanelContextMe
         var adapters = LinuxMetrics.GetAvailableAdapters();
         foreach (var (name, desc) in adapters)
         {
-            var captured = name;
             var item = new MenuItem { Header = desc, ToggleType = MenuItemToggleType.CheckBox, IsChecked = _settings.BandwidthNetworkAdapter == name };
-            item.Click += (_, _) => SelectAdapter(captured);
+            item.Click += (_, _) => SelectAdapter(name);
             adapterMenu.Items.Add(item);
         }
 

@@ -109,15 +109,15 @@ public static class ToolsMenu
             item.IsVisible = tool.Visible();
 
             // Long tooltips open beside the menu rather than over it.
-            if (tool.Id is "Tool.CommandPalette" or "Tool.VoiceToText") ToolTip.SetPlacement(item, PlacementMode.Left);
+            if (tool.Id is Ids.CommandPalette or Ids.VoiceToText) ToolTip.SetPlacement(item, PlacementMode.Left);
             // Only the two Fitts items get checkbox styling; nothing here sets IsChecked, so they
             // render unchecked.
-            if (tool.Id is "Tool.FittsOverlay" or "Tool.FittsInsights") item.ToggleType = MenuItemToggleType.CheckBox;
+            if (tool.Id is Ids.FittsOverlay or Ids.FittsInsights) item.ToggleType = MenuItemToggleType.CheckBox;
             t.Items.Add(item);
 
             // The panel adders are inserted directly after the Color Picker row, so their position
             // follows that tool's place in Tools().
-            if (tool.Id == "Tool.ColorPicker")
+            if (tool.Id == Ids.ColorPicker)
             {
                 // A null adder means the caller has no floater panels to offer, and that row is
                 // left out entirely.
@@ -287,8 +287,7 @@ public static class ToolsMenu
     private sealed record Tool(string Id, string Header, string Tip, System.Action Open, System.Func<bool> Visible);
 
     /// <summary>
-    /// These strings are matched against literal ids in Build, so changing a value here breaks the
-    /// per-id tooltip and checkbox tweaks.
+    /// Build's per-id tooltip and checkbox tweaks match these ids.
     /// </summary>
     public static class Ids
     {
