@@ -151,20 +151,20 @@ public static class GpuCounters
         catch { yield break; }
         foreach (var card in cards)
         {
-            string[] relatives = [
+            string[] candidates = [
                 Path.Combine(card, "gt", "gt0", "rc6_residency_ms"),
                 Path.Combine(card, "gt", "rc6_residency_ms"),
                 Path.Combine(card, "power", "rc6_residency_ms"),
                 Path.Combine(card, "device", "tile0", "gt0", "gtidle", "idle_residency_ms")
             ];
-            foreach (var rel in relatives)
+            foreach (var path in candidates)
             {
                 bool readable;
-                try { readable = File.Exists(rel) && long.TryParse(File.ReadAllText(rel).Trim(), out _); }
+                try { readable = File.Exists(path) && long.TryParse(File.ReadAllText(path).Trim(), out _); }
                 catch { readable = false; }
                 if (readable)
                 {
-                    yield return rel;
+                    yield return path;
                     // Only the first readable counter per card is used, so one GT is never counted
                     // twice.
                     break;

@@ -85,7 +85,7 @@ public sealed class NewItemBar : Border
             VerticalAlignment = VerticalAlignment.Center,
             Background = bg is null ? Brushes.Transparent : new SolidColorBrush(Color.Parse(bg)),
         };
-        ((InputElement)b).Cursor = new(StandardCursorType.Hand);
+        b.Cursor = new(StandardCursorType.Hand);
         if (tip is not null) ToolTip.SetTip(b, tip);
         return b;
     }

@@ -13,7 +13,7 @@ internal sealed class PressureSparkline : Control
     /// <summary>
     /// Alpha 90 of 255 keeps the dashed threshold faint against the accent line.
     /// </summary>
-    private static readonly IPen GridPen = new Pen(
+    private static readonly IPen ThresholdPen = new Pen(
         new SolidColorBrush(Color.FromArgb(90, 255, 255, 255), 1), 1,
         new DashStyle(new[] { 3d, 3d }, 0));
 
@@ -63,7 +63,7 @@ internal sealed class PressureSparkline : Control
 
         // threshold line
         var ly = Y(_threshold);
-        dc.DrawLine(GridPen, new Point(0, ly), new Point(w, ly));
+        dc.DrawLine(ThresholdPen, new Point(0, ly), new Point(w, ly));
 
         // Fewer than two samples cannot form a line; the plate and threshold are still drawn.
         if (_values.Length < 2) return;

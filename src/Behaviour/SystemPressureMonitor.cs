@@ -349,7 +349,7 @@ internal static class SystemPressureMonitor
                     if (ticks > prev.CpuTicks)
                     {
                         // ticks are 100 Hz (CLK_TCK); %CPUs = dTicks/100s / interval → /dtMs
-                        double pct = (ticks - prev.CpuTicks) / 100.0 * 1000.0 / dtMs * 100.0;
+                        double pct = (ticks - prev.CpuTicks) / ClockTicksPerSecond * 1000.0 / dtMs * 100.0;
                         if (pct > bestCpu) { bestCpu = pct; topCpuName = name; }
                     }
                     // The io figure is the raw byte delta per walk, not per second. Walks only run

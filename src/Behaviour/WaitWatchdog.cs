@@ -190,11 +190,11 @@ public static class WaitWatchdog
         {
             // Tunnel as well as bubble, with handledEventsToo, so presses swallowed by a control
             // still count as interaction.
-            const RoutingStrategies bubble = RoutingStrategies.Tunnel | RoutingStrategies.Bubble;
+            const RoutingStrategies tunnelAndBubble = RoutingStrategies.Tunnel | RoutingStrategies.Bubble;
             InputElement.PointerPressedEvent.AddClassHandler<TopLevel>(
-                (_, _) => NoteUserInteraction(), bubble, handledEventsToo: true);
+                (_, _) => NoteUserInteraction(), tunnelAndBubble, handledEventsToo: true);
             InputElement.KeyDownEvent.AddClassHandler<TopLevel>(
-                (_, _) => NoteUserInteraction(), bubble, handledEventsToo: true);
+                (_, _) => NoteUserInteraction(), tunnelAndBubble, handledEventsToo: true);
         }
         catch (Exception ex) { Console.WriteLine("[wait] interaction watch: " + ex.Message); }
     }
@@ -367,7 +367,6 @@ public static class WaitWatchdog
         // If an update is already queued, this tick's values are dropped. The next tick posts
         // fresh ones.
         if (Interlocked.Exchange(ref _uiUpdateQueued, 1) == 1) return; // one already pending
-        var snap = readings;
         Dispatcher.UIThread.Post(() =>
         {
             // Cleared first, so a tick that arrives while this update runs can queue the next one.
@@ -378,7 +377,7 @@ public static class WaitWatchdog
             try
             {
                 _popup ??= CreatePopup();
-                _popup.Update(detail, canCancel, snap);
+                _popup.Update(detail, canCancel, readings);
                 if (renag) _popup.Renag();
             }
             catch (Exception ex) { Console.WriteLine("[wait] notice failed: " + ex.Message); }

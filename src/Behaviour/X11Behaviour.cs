@@ -571,14 +571,14 @@ internal static class X11Behaviour
             {
                 try
                 {
-                    var now = PointerPosition();
-                    if (now is null) return;
+                    var pointer = PointerPosition();
+                    if (pointer is null) return;
                     // The very first sample is a baseline, not an observed move —
                     // stamping it would leave the estimate permanently zero on a
                     // pointer-free server with no key events.
-                    if (_lastPointer is { } last && last != now.Value)
+                    if (_lastPointer is { } last && last != pointer.Value)
                         Interlocked.Exchange(ref _lastInputTick, Environment.TickCount64);
-                    _lastPointer = now;
+                    _lastPointer = pointer;
                 }
                 catch { }
             }, null, 100, 100);

@@ -70,7 +70,7 @@ public static class DeskspaceDesktop
     // `schemas` directory; then every call goes through `--schemadir`.
     private static readonly Dictionary<string, Schema?> _schemas = new();
 
-    private static Schema? FindSchema(string id, params string[] extensionDirs)
+    private static Schema? FindSchema(string id, params string[] extensionUuids)
     {
         lock (_schemas)
         {
@@ -88,7 +88,7 @@ public static class DeskspaceDesktop
                 {
                     // Try the extension's own schema directory, user install first.
                     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                    foreach (string uuid in extensionDirs)
+                    foreach (string uuid in extensionUuids)
                         foreach (string root in new[] { Path.Combine(home, ".local/share/gnome-shell/extensions"),
                                                         "/usr/share/gnome-shell/extensions",
                                                         "/usr/local/share/gnome-shell/extensions" })

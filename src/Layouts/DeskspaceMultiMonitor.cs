@@ -147,16 +147,16 @@ public static class DeskspaceMultiMonitor
             // Spaces removed in (b) are gone from cur, so only spaces staying on the same monitor
             // are skipped.
             if (cur.ContainsKey(name)) continue;                    // already out, and where intended
-            DeskspaceInfo? arr = Find(f, name);
-            if (arr == null) { errors.Add("Deskspace \"" + name + "\" not found."); continue; }
+            DeskspaceInfo? arriving = Find(f, name);
+            if (arriving == null) { errors.Add("Deskspace \"" + name + "\" not found."); continue; }
             DeskspaceMonitor? dest = monitors.FirstOrDefault(m => m.Id == newMonitorOf[name]);
             // Icon positions are written onto the files while they are still in the space folder,
             // before the move below, so they land already arranged.
-            if (dest != null) PlaceParked(arr, dest, monitors);
+            if (dest != null) PlaceParked(arriving, dest, monitors);
             List<string> movedOut = new();
-            enclosuresMoved += Deskspaces.MoveNamed(Deskspaces.FolderFor(arr.Name), desktop, null, errors, movedOut, true);
-            foreach (string n in movedOut) ownership[n] = arr.Name;
-            arr.OutIconNames = movedOut;
+            enclosuresMoved += Deskspaces.MoveNamed(Deskspaces.FolderFor(arriving.Name), desktop, null, errors, movedOut, true);
+            foreach (string n in movedOut) ownership[n] = arriving.Name;
+            arriving.OutIconNames = movedOut;
         }
 
         // (d) the new map, the active space, and the physical wallpaper
@@ -244,9 +244,9 @@ public static class DeskspaceMultiMonitor
     {
         Dictionary<string, string> dict = new(StringComparer.Ordinal);
         if (!f.DeskspacesPerMonitorMode) return dict;
-        foreach (DeskspaceMonitorSlot bs in f.DeskspaceMonitorSlots)
-            if (!string.IsNullOrEmpty(bs.MonitorId) && !string.IsNullOrEmpty(bs.SpaceName))
-                dict[bs.MonitorId] = bs.SpaceName;
+        foreach (DeskspaceMonitorSlot slot in f.DeskspaceMonitorSlots)
+            if (!string.IsNullOrEmpty(slot.MonitorId) && !string.IsNullOrEmpty(slot.SpaceName))
+                dict[slot.MonitorId] = slot.SpaceName;
         return dict;
     }
 
@@ -305,8 +305,8 @@ public static class DeskspaceMultiMonitor
     {
         Dictionary<string, string> dict = new(StringComparer.Ordinal);
         if (f.DeskspacesPerMonitorMode)
-            foreach (DeskspaceMonitorSlot bs in f.DeskspaceMonitorSlots)
-                if (!string.IsNullOrEmpty(bs.SpaceName)) dict[bs.SpaceName] = bs.MonitorId;
+            foreach (DeskspaceMonitorSlot slot in f.DeskspaceMonitorSlots)
+                if (!string.IsNullOrEmpty(slot.SpaceName)) dict[slot.SpaceName] = slot.MonitorId;
         // The active space always counts as out, on "" (no monitor) unless a slot places it.
         if (!string.IsNullOrEmpty(f.Active) && !dict.ContainsKey(f.Active)) dict[f.Active] = "";
         return dict;
@@ -345,15 +345,15 @@ public static class DeskspaceMultiMonitor
             if (active != null && active.OutIconNames.Contains(name)) continue;
             if (DeskspaceDesktop.IconPlacementAvailable
                 && DeskspaceDesktop.ReadIconPosition(Path.Combine(desktop, name), monitors) is (int ix, int iy)
-                && MonitorContaining(monitors, ix, iy) is DeskspaceMonitor im
-                && current.TryGetValue(im.Id, out string? owner) && owner != f.Active)
+                && MonitorContaining(monitors, ix, iy) is DeskspaceMonitor iconMonitor
+                && current.TryGetValue(iconMonitor.Id, out string? owner) && owner != f.Active)
             {
                 ownership[name] = owner;
-                DeskspaceInfo? od = Find(f, owner);
+                DeskspaceInfo? ownerSpace = Find(f, owner);
                 // The owner's slot names a space that no longer exists; the file is still marked
                 // owned so it is not given to the active space.
-                if (od == null) continue;
-                od.OutIconNames.Add(name);
+                if (ownerSpace == null) continue;
+                ownerSpace.OutIconNames.Add(name);
                 continue;
             }
             active?.OutIconNames.Add(name);

@@ -286,11 +286,11 @@ public static class Deskspaces
         string? desktop = DesktopPath;
         string target = destOut && desktop != null ? desktop : FolderFor(dest);
         var movedNames = new List<string>();
-        int failed = errors.Count;
+        int errorsBefore = errors.Count;
         moved = MoveNamed(FolderFor(name), target, null, errors, movedNames, true);
         // Names that join a space out on a monitor are that space's from now on.
         if (target == desktop && dest != f.Active) into.OutIconNames.AddRange(movedNames);
-        if (errors.Count > failed) return false;
+        if (errors.Count > errorsBefore) return false;
         try { Directory.Delete(FolderFor(name)); }   // never recursive: only an empty folder goes
         catch (Exception ex) { errors.Add($"The folder of \"{name}\" was left: {ex.Message}"); return false; }
         f.Spaces.Remove(space);

@@ -28,7 +28,7 @@ public sealed partial class LayoutFeatures
     /// panel is built.</summary>
     private static LayoutFeatures? _current;
 
-    private readonly ILayoutSurface _s;
+    private readonly ILayoutSurface _surface;
     /// <summary>The surface's window: its screens and its place on them.</summary>
     private readonly TopLevel _top;
 
@@ -36,7 +36,7 @@ public sealed partial class LayoutFeatures
 
     private LayoutFeatures(ILayoutSurface surface, TopLevel top)
     {
-        _s = surface;
+        _surface = surface;
         _top = top;
         _current = this;
         Deskspaces.Leaving = RememberLayouts;
@@ -73,7 +73,7 @@ public sealed partial class LayoutFeatures
     public int QuickLoadPanels()
     {
         if (!FeatureTier.Require("Layout.QuickSave")) return 0;
-        return LayoutSync.Apply(_s, PanelLayout.Load(PanelLayout.QuickPath()));
+        return LayoutSync.Apply(_surface, PanelLayout.Load(PanelLayout.QuickPath()));
     }
 
     // ---------------- Workspaces ----------------
@@ -88,9 +88,8 @@ public sealed partial class LayoutFeatures
             }));
             var all = LayoutStore.LoadWorkspaces();
             if (all.Count > 0) menu.Items.Add(new Separator());
-            foreach (var ws in all)
+            foreach (var w in all)
             {
-                var w = ws;
                 menu.Items.Add(Item(w.Name, $"{w.SectionsSummary} - saved {w.Saved:g}", async () =>
                 {
                     if (!FeatureTier.Require("Layout.Workspaces")) return;
@@ -105,7 +104,7 @@ public sealed partial class LayoutFeatures
     {
         var e = new WorkspaceEntry { Name = name, Saved = DateTime.Now };
         var parts = new List<string>();
-        if (cymerexLayout) { e.CymerexLayout = _s.CapturePanelLayout(); parts.Add("CymeRex Layout"); }
+        if (cymerexLayout) { e.CymerexLayout = _surface.CapturePanelLayout(); parts.Add("CymeRex Layout"); }
         if (cymerexContents) { e.CymerexContents = CaptureContents(); parts.Add("CymeRex Contents"); }
         // Both apps sections are the same record of the windows: one places them, the other
         // starts the programs that are missing.
@@ -134,7 +133,7 @@ public sealed partial class LayoutFeatures
     private async Task ApplySectionsAsync(WorkspaceEntry ws, bool cymerexLayout, bool cymerexContents,
         bool windowsLayout, bool windowsContents)
     {
-        _s.NoteAction();
+        _surface.NoteAction();
         var contents = cymerexContents ? ws.CymerexContents : null;
         if (contents != null)
         {
@@ -143,11 +142,11 @@ public sealed partial class LayoutFeatures
         }
         // The library keeps its copy: the surface may change the layout it is given.
         if (cymerexLayout && ws.CymerexLayout != null)
-            LayoutSync.Apply(_s, LayoutStore.Clone(ws.CymerexLayout), contents?.Files);
+            LayoutSync.Apply(_surface, LayoutStore.Clone(ws.CymerexLayout), contents?.Files);
         else if (contents != null)
-            LayoutSync.ApplyFiles(_s, contents.Files);
+            LayoutSync.ApplyFiles(_surface, contents.Files);
         if (contents != null)
-            foreach (var p in _s.LayoutPanels)
+            foreach (var p in _surface.LayoutPanels)
                 if (p.Content is UserAppsContent u)
                 {
                     if (contents.Lists.ContainsKey(p.Name)) u.UseLoadedList(p.Name);
@@ -163,10 +162,10 @@ public sealed partial class LayoutFeatures
     {
         var c = new WorkspaceContents
         {
-            Files = LayoutSync.CaptureFiles(_s),
+            Files = LayoutSync.CaptureFiles(_surface),
             Pins = LayoutStore.ReadRaw(UserAppsSource.PinListPath()),
         };
-        foreach (var p in _s.LayoutPanels)
+        foreach (var p in _surface.LayoutPanels)
             if (p.Content is UserAppsContent && PanelLoader.HasSavedList(p.Name))
                 c.Lists[p.Name] = PanelLoader.LoadSavedPaths(p.Name);
         return c;
@@ -186,16 +185,15 @@ public sealed partial class LayoutFeatures
                     all.Select(l => l.Name));
                 if (name == null) return;
                 all.RemoveAll(l => l.Name == name);
-                all.Add(new NamedPanelLayout { Name = name, Saved = DateTime.Now, Layout = _s.CapturePanelLayout(), Files = LayoutSync.CaptureFiles(_s) });
+                all.Add(new NamedPanelLayout { Name = name, Saved = DateTime.Now, Layout = _surface.CapturePanelLayout(), Files = LayoutSync.CaptureFiles(_surface) });
                 LayoutStore.SavePanelLayouts(all);
                 LayoutToast.Show("Panel Layouts", $"\"{name}\" saved.", 2000);
             }));
             var layouts = LayoutStore.LoadPanelLayouts();
             if (layouts.Count == 0) return;
             menu.Items.Add(new Separator());
-            foreach (var l in layouts)
+            foreach (var layout in layouts)
             {
-                var layout = l;
                 menu.Items.Add(Item(layout.Name, $"Saved {layout.Saved:g}", () =>
                 {
                     if (FeatureTier.Require("Layout.PanelLayouts")) ApplyPanelLayout(layout);
@@ -212,12 +210,12 @@ public sealed partial class LayoutFeatures
 
     private void ApplyPanelLayout(NamedPanelLayout layout)
     {
-        var before = _s.CapturePanelLayout();
-        _s.NoteAction();
-        int placed = LayoutSync.Apply(_s, LayoutStore.Clone(layout.Layout), layout.Files);
+        var before = _surface.CapturePanelLayout();
+        _surface.NoteAction();
+        int placed = LayoutSync.Apply(_surface, LayoutStore.Clone(layout.Layout), layout.Files);
         UndoService.Push($"Apply panel layout \"{layout.Name}\"",
-            redo: () => LayoutSync.Apply(_s, LayoutStore.Clone(layout.Layout), layout.Files),
-            undo: () => LayoutSync.Apply(_s, before));
+            redo: () => LayoutSync.Apply(_surface, LayoutStore.Clone(layout.Layout), layout.Files),
+            undo: () => LayoutSync.Apply(_surface, before));
         LayoutToast.Show("Panel Layouts", $"\"{layout.Name}\": {placed} panel(s) placed.", 2000);
     }
 
@@ -246,9 +244,8 @@ public sealed partial class LayoutFeatures
             }));
             var snaps = LayoutStore.LoadSnapshots();
             if (snaps.Count > 0) menu.Items.Add(new Separator());
-            foreach (var sn in snaps)
+            foreach (var snap in snaps)
             {
-                var snap = sn;
                 menu.Items.Add(Item(snap.Name, $"{snap.Windows.Count} window(s), saved {snap.Saved:g}. Restoring closes the windows that are not in it.", async () =>
                 {
                     if (!FeatureTier.Require("Layout.Snapshots")) return;
@@ -410,7 +407,7 @@ public sealed partial class LayoutFeatures
     /// <summary>The floater's top-left in screen pixels.</summary>
     private PixelPoint? FloaterScreenPoint()
     {
-        try { return _top.PointToScreen(_s.FloaterCanvasPosition); }
+        try { return _top.PointToScreen(_surface.FloaterCanvasPosition); }
         catch { return null; }
     }
 
@@ -427,7 +424,7 @@ public sealed partial class LayoutFeatures
     private void RememberLayouts(DeskspaceInfo space)
     {
         if (!space.AutoRememberLayouts) return;
-        _s.CommitGeometry();
+        _surface.CommitGeometry();
         AppSettings.Current.Save();
         var auto = new DeskspaceAutoLayout();
         foreach (var path in DiscreteFiles()) auto.Files[Path.GetFileName(path)] = LayoutStore.ReadRaw(path);
@@ -449,7 +446,7 @@ public sealed partial class LayoutFeatures
                 AppSettings.Current.CopyFrom(settings);
                 AppSettings.NotifyChanged("*");
             }
-            LayoutSync.Apply(_s, PanelLayout.Load());
+            LayoutSync.Apply(_surface, PanelLayout.Load());
             if (auto.Windows != null && SnapshotsWork()) await WindowSnapshots.RestoreAsync(auto.Windows, true, false, false);
         }
         if (space.LinkedWorkspace.Length > 0 && FeatureTier.Includes("Layout.Workspaces")
@@ -457,7 +454,7 @@ public sealed partial class LayoutFeatures
             await ApplySectionsAsync(ws, ws.CymerexLayout != null, ws.CymerexContents != null, ws.WindowsLayout != null, false);
         if (space.LinkedPanelLayout.Length > 0 && FeatureTier.Includes("Layout.PanelLayouts")
             && LayoutStore.LoadPanelLayouts().FirstOrDefault(l => l.Name == space.LinkedPanelLayout) is { } pl)
-            LayoutSync.Apply(_s, LayoutStore.Clone(pl.Layout), pl.Files);
+            LayoutSync.Apply(_surface, LayoutStore.Clone(pl.Layout), pl.Files);
         if (space.LinkedSnapshot.Length > 0 && FeatureTier.Includes("Layout.Snapshots") && SnapshotsWork()
             && LayoutStore.LoadSnapshots().FirstOrDefault(x => x.Name == space.LinkedSnapshot) is { } snap)
             await WindowSnapshots.RestoreAsync(snap, true, false, false);
@@ -516,11 +513,11 @@ public sealed partial class LayoutFeatures
 
     private void SaveHome(string name)
     {
-        var fl = _s.FloaterCanvasPosition;
+        var fl = _surface.FloaterCanvasPosition;
         var layout = new PanelLayout();
         // Homes keep where each panel actually is, as an offset from the floater, which is what a
         // glide moves it back to.
-        foreach (var p in _s.LayoutPanels)
+        foreach (var p in _surface.LayoutPanels)
         {
             var b = p.Bounds;
             if (!double.IsFinite(b.X) || !double.IsFinite(b.Y) || b.Width <= 0 || b.Height <= 0) continue;
@@ -545,12 +542,12 @@ public sealed partial class LayoutFeatures
         var file = LayoutStore.LoadHomes();
         if (file.Homes.FirstOrDefault(h => h.Name == name) is not { } home) return;
         var targets = new List<PanelAnimator.Target>();
-        foreach (var p in _s.LayoutPanels)
+        foreach (var p in _surface.LayoutPanels)
             if (home.Layout.For(p.Name) is { } g)
                 targets.Add(new PanelAnimator.Target(p, g.Dx, g.Dy, g.Width, g.Height));
-        _s.NoteAction();
-        PanelAnimator.Slide(targets, _s.FloaterCanvasPosition, _s.SurfaceSize, true,
-            onFrame: _s.RefreshInputShape, onDone: _s.CommitGeometry);
+        _surface.NoteAction();
+        PanelAnimator.Slide(targets, _surface.FloaterCanvasPosition, _surface.SurfaceSize, true,
+            onFrame: _surface.RefreshInputShape, onDone: _surface.CommitGeometry);
         file.LastUsed = name;
         if (name != file.Homes[0].Name) file.LastOther = name;
         LayoutStore.SaveHomes(file);
@@ -621,9 +618,8 @@ public sealed partial class LayoutFeatures
     private static MenuItem RemoveMenu(string header, IEnumerable<string> names, Action<string> remove)
     {
         var menu = new MenuItem { Header = header };
-        foreach (var n in names)
+        foreach (var name in names)
         {
-            string name = n;
             menu.Items.Add(Item(name, null, async () =>
             {
                 if (await NetworkDialogs.ConfirmAsync(header, $"Remove \"{name}\"?")) remove(name);

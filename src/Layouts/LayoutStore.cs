@@ -72,8 +72,7 @@ public static class LayoutStore
         try
         {
             if (!File.Exists(path)) return new T();
-            var decoded = JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options);
-            return decoded ?? new T();
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options) ?? new T();
         }
         catch (Exception ex)
         {

@@ -156,9 +156,8 @@ public static class PanelColors
         {
             list.Children.Clear();
             var file = Load();
-            foreach (var key in Keys(surface, file))
+            foreach (var k in Keys(surface, file))
             {
-                string k = key;
                 var host = surface?.LayoutPanels.FirstOrDefault(p => p.Name == Name(k));
                 var color = ColorFor(k, host, file);
                 var row = new DockPanel();

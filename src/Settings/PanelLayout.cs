@@ -79,8 +79,7 @@ public sealed class PanelLayout
             // literal null; the error is only logged, so a later Save overwrites the bad file.
             if (!File.Exists(path))
                 return new PanelLayout();
-            var layout = JsonSerializer.Deserialize<PanelLayout>(File.ReadAllText(path), Options);
-            return layout ?? new PanelLayout();
+            return JsonSerializer.Deserialize<PanelLayout>(File.ReadAllText(path), Options) ?? new PanelLayout();
         }
         catch (Exception e)
         {

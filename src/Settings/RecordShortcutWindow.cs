@@ -332,9 +332,9 @@ public sealed class RecordShortcutWindow : Window
         // in the key name.
         if (k >= Key.A && k <= Key.Z) return ((char)('a' + (k - Key.A))).ToString();
         if (k >= Key.D0 && k <= Key.D9) return ((char)('0' + (k - Key.D0))).ToString();
-        if (k >= Key.F1 && k <= Key.F24) return "F" + (int)(k - Key.F1 + 1);
+        if (k >= Key.F1 && k <= Key.F24) return "F" + (k - Key.F1 + 1);
         // Example: NumPad7 gives "KP_7".
-        if (k >= Key.NumPad0 && k <= Key.NumPad9) return "KP_" + (int)(k - Key.NumPad0);
+        if (k >= Key.NumPad0 && k <= Key.NumPad9) return "KP_" + (k - Key.NumPad0);
         return k switch
         {
             Key.Space => "space", Key.Return => "Return", Key.Tab => "Tab",

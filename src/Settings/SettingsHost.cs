@@ -16,10 +16,10 @@ public sealed class SettingsHost
     public Action? ResetPanelSizes { get; init; }
     public Action? SetDefaultLayout { get; init; }
     public Action? ResetLayoutToDefaults { get; init; }
-    /// <summary>The panels currently on screen: (GUID, display name) pairs.</summary>
-    public Func<IReadOnlyList<(string Guid, string Name)>>? ListPanels { get; init; }
+    /// <summary>The panels currently on screen: (name, type) pairs.</summary>
+    public Func<IReadOnlyList<(string Name, string Type)>>? ListPanels { get; init; }
     /// <summary>
-    /// Given a panel GUID from ListPanels.
+    /// Given a panel name from ListPanels.
     /// </summary>
     public Func<string, string>? TitleOf { get; init; }
     /// <summary>

@@ -60,12 +60,12 @@ namespace ZaldeDor.Settings
             {
                 // A missing type, Theme or any unknown value hides every optional row.
                 string t = (string?)GetV(S, Key("Type")) ?? "Theme";
-                bool solid = t == "Solid", grad = t == "Gradient", img2 = t == "Image";
+                bool solid = t == "Solid", grad = t == "Gradient", image = t == "Image";
                 solidRow.IsVisible = solid;
                 g1.IsVisible = g2.IsVisible = grad;
                 dir.IsVisible = grad;
-                img.IsVisible = img2;
-                stretch.IsVisible = img2;
+                img.IsVisible = image;
+                stretch.IsVisible = image;
             }
             // This runs once at build time so the visible rows match the stored type before any
             // selection change happens.
@@ -81,7 +81,7 @@ namespace ZaldeDor.Settings
         // its AppSettings.Default() value.
         private void ResetTabToDefaults(int tab)
         {
-            var shoot = AppSettings.Default();
+            var defaults = AppSettings.Default();
             var changed = new List<string>();
             foreach (var b in _bound)
             {
@@ -95,7 +95,7 @@ namespace ZaldeDor.Settings
                     // Each value comes from a fresh AppSettings.Default() instance. Only
                     // properties that are readable and writable are copied, and names that don't
                     // resolve are skipped.
-                    prop.SetValue(S, prop.GetValue(shoot));
+                    prop.SetValue(S, prop.GetValue(defaults));
                     changed.Add(p);
                 }
             }
@@ -314,7 +314,7 @@ namespace ZaldeDor.Settings
             // whenever IdleImageTracePaths changes, including after a tab reset.
             void Fill() { l.Items.Clear(); foreach (var p in S.IdleImageTracePaths) l.Items.Add(p); }
             Fill();
-            Track(S, new[] { nameof(AppSettings.IdleImageTracePaths) }, new Action(Fill));
+            Track(S, new[] { nameof(AppSettings.IdleImageTracePaths) }, Fill);
 
             var add = new Button { Content = "+ Add Photo...", Padding = new Thickness(8, 3), Margin = new Thickness(0, 0, 6, 0) };
             add.Click += async (_, _) =>

@@ -155,7 +155,7 @@ public partial class SettingsWindow : Window
 
             Btn("Panel Click Bindings...",
                 "Choose what each mouse button does on the Open Apps, User Apps, Files and Notepad panels.",
-                () => OpenKeybindEditor()),
+                () => OpenClickBindings()),
 
             Btn("Set how to open CymeRex...",
                 "Reopen the welcome prompt to record the click or key you use to open CymeRex (captures whatever gesture your mouse/keyboard actually sends).",
@@ -171,7 +171,7 @@ public partial class SettingsWindow : Window
         Row(iv, "  ↳ Background Opacity:", "Adjust the opacity of the visualizer panel's background.", Sld(V, nameof(V.InputVizBgOpacity), 0, 1, 0.1, true, Pct, null, double.NaN));
     }
 
-    private void OpenKeybindEditor()
+    private void OpenClickBindings()
     {
         // The editor works on S.Clicks directly. Each change is saved at once, and listeners are
         // notified even if the save failed, so the running app follows the edit either way.

@@ -37,7 +37,7 @@ public partial class SettingsWindow : Window
         };
         // The handler captures node and check directly, so it stays tied to this item even after a
         // rebuild discards it.
-        check.IsCheckedChanged += (_, _) => ToggleHidden(node, check.IsChecked ?? false);
+        check.IsCheckedChanged += (_, _) => SetShown(node, check.IsChecked ?? false);
 
         var header = new StackPanel { Orientation = Orientation.Horizontal };
         header.Children.Add(check);
@@ -64,7 +64,7 @@ public partial class SettingsWindow : Window
         if (!result.Ok) SetStatus(result.Message);
     }
 
-    private void ToggleHidden(MenuNode node, bool show)
+    private void SetShown(MenuNode node, bool show)
     {
         if (show)
             S.MenuHidden.Remove(node.Key);
@@ -233,8 +233,8 @@ public partial class SettingsWindow : Window
         bool visible = !S.MenuHidden.Contains(node.Key);
         // Passing !visible flips the current state: a visible item gets hidden and a hidden one
         // gets shown.
-        ToggleHidden(node, !visible);
-        // ToggleHidden only reapplies the live menu, so the tree is rebuilt here to refresh the
+        SetShown(node, !visible);
+        // SetShown only reapplies the live menu, so the tree is rebuilt here to refresh the
         // checkbox states.
         RebuildMenuTree();
         SelectByKey(node.Key);

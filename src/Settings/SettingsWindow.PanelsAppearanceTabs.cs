@@ -47,7 +47,7 @@ public partial class SettingsWindow : Window
         var l = Sec(t, "Layout & Position Defaults", "#E64A19");
         Buttons(l,
             Btn("📌 Set Default Layout", "Save current panel positions and sizes as the default layout. This layout will be restored when resetting layouts to default.", _host.SetDefaultLayout, 160),
-            Btn("↺ Reset Layout to Defaults", "Reset panel layouts and configurations back to default settings.", _host.ResetLayoutToDefaults == null ? null : () => _host.ResetLayoutToDefaults!(), 170));
+            Btn("↺ Reset Layout to Defaults", "Reset panel layouts and configurations back to default settings.", _host.ResetLayoutToDefaults, 170));
         Row(l, "Startup Layout Animation:", new TT("Slide Panels Into Place", "When enabled, panels smoothly slide back into place when you click Startup Layout. When disabled, they snap instantly.", null), Chk(S, "RackEmUpAnimateSlide", "Slide panels into place instead of snapping instantly."));
 
         var f = Sec(t, "Panel Movement & Bounds", "#00796B", 8);
@@ -95,7 +95,7 @@ public partial class SettingsWindow : Window
         Gate(Row(tp, "Long Tooltips (Full Path):", new TT("Show Full File Paths in Tooltips", "When enabled, tooltips will display the complete absolute directory path of files and folders in the Files panel. When disabled, only the short file or folder name is shown.", "This is highly recommended if you work with projects containing duplicate file names across different folders."), Chk(S, "LongTooltips", "Show full file path in tooltips. When off, only the display name is shown.")), Platform.Feature.FilesPanel);
 
         var list = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        ((Panel)t).Children.Add(list);
+        t.Children.Add(list);
         // Fill the list once now. Later updates go through _refreshPanelList.
         RebuildPanelList(list);
         // Keep this delegate pointing at the same list instance. Later refreshes rebuild into the
@@ -128,7 +128,7 @@ public partial class SettingsWindow : Window
         Row(flo, "Label Font Size:", "Size of the text labels under icons in the Open Apps and user panels.", Sld(S, "LabelFontSize", 6, 24, 1, false, null, "Size of the text labels under icons in the Open Apps and user panels."));
         Row(flo, "Bold Labels:", "Make the text labels bold for better readability.", Chk(S, "LabelFontBold", "Make the text labels bold for better readability."));
         Row(flo, "Theme:", "Overall color theme for all CymeRex panels.", Cmb(S, "Theme", [("Dark", "Dark"), ("Light", "Light"), ("High Contrast Dark", "HighContrastDark"), ("High Contrast Light", "HighContrastLight")], "Overall color theme for all CymeRex panels."));
-        ((Panel)flo).Children.Add(new TextBlock { Text = "Floater Background", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 10, 0, 6), Foreground = Brush("#4FA3E8"), FontSize = 10 });
+        flo.Children.Add(new TextBlock { Text = "Floater Background", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 10, 0, 6), Foreground = Brush("#4FA3E8"), FontSize = 10 });
         // "Floater" is the prefix for the background settings this helper builds. The second value
         // in each pair is what gets stored, so the display labels can differ between the floater
         // and panel calls.
@@ -212,6 +212,6 @@ public partial class SettingsWindow : Window
             () => ResetTabToDefaults(appearanceTab));
         appearanceReset.HorizontalAlignment = HorizontalAlignment.Left;
         appearanceReset.Margin = new Thickness(0, 12, 0, 2);
-        ((Panel)t).Children.Add(appearanceReset);
+        t.Children.Add(appearanceReset);
     }
 }

@@ -430,7 +430,7 @@ public partial class SettingsWindow : Window
     {
         _searchBox.Text = "";
         _searchPanel.IsVisible = false;
-        ((SelectingItemsControl)_tabs).SelectedIndex = e.Tab;
+        _tabs.SelectedIndex = e.Tab;
         if (e.Row is not { } row) return;
         // Once the tab's content is attached, so there is a scroll viewer to move.
         Dispatcher.UIThread.Post(() =>
@@ -450,7 +450,7 @@ public partial class SettingsWindow : Window
         var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 6, 0, 0) };
         bar.Children.Add(_status);
         var buttons = Buttons(bar,
-            Btn("Revert Tab", "Undo the changes made on this tab since the window was opened.", () => Revert(((SelectingItemsControl)_tabs).SelectedIndex)),
+            Btn("Revert Tab", "Undo the changes made on this tab since the window was opened.", () => Revert(_tabs.SelectedIndex)),
             Btn("Revert All", "Undo every change made since the window was opened, on every tab.", () => Revert(null)),
             Btn("Reset Defaults", "Put every setting in this window back to its factory value.", () => _ = ResetDefaultsAsync()),
             Btn("Export...", "Save your settings to a file.", () => _ = ExportAsync()),
@@ -618,7 +618,7 @@ public partial class SettingsWindow : Window
         if (_host.ListPanels == null || _host.AddPanel == null) { hint.IsVisible = false; return; }
         bool anyWidget = W.ShowClock || W.ShowBandwidthMonitor || W.ShowCpuWidget || W.ShowMemoryWidget || W.ShowDiskWidgets;
         // Showing widgets in Oapps counts as having a widgets panel.
-        bool hasPanel = S.ShowWidgetsInOapps || _host.ListPanels().Any(p => p.Item2 == "Widgets");
+        bool hasPanel = S.ShowWidgetsInOapps || _host.ListPanels().Any(p => p.Type == "Widgets");
         hint.IsVisible = anyWidget && !hasPanel;
     }
 

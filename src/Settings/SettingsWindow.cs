@@ -166,19 +166,19 @@ public partial class SettingsWindow : Window
         Grid.SetRow(_searchPanel, 1);
         grid.Children.Add(_searchPanel);
 
-        ((ItemsControl)_tabs).ItemsSource = _tabItems;
+        _tabs.ItemsSource = _tabItems;
         // Reopen on the last tab the user was on.
-        ((SelectingItemsControl)_tabs).SelectedIndex = Math.Clamp(S.LastSettingsTab, 0, Math.Max(0, _tabItems.Count - 1));
+        _tabs.SelectedIndex = Math.Clamp(S.LastSettingsTab, 0, Math.Max(0, _tabItems.Count - 1));
         // Remember the selected tab and save it with the next debounced save.
-        ((SelectingItemsControl)_tabs).SelectionChanged += (_, _) =>
+        _tabs.SelectionChanged += (_, _) =>
         {
             // SelectedIndex is -1 while nothing is selected. The initial selection above happens
             // while _loading is true, so opening the window never marks settings dirty.
-            if (_loading || ((SelectingItemsControl)_tabs).SelectedIndex < 0 || S.LastSettingsTab == ((SelectingItemsControl)_tabs).SelectedIndex)
+            if (_loading || _tabs.SelectedIndex < 0 || S.LastSettingsTab == _tabs.SelectedIndex)
             {
                 return;
             }
-            S.LastSettingsTab = ((SelectingItemsControl)_tabs).SelectedIndex;
+            S.LastSettingsTab = _tabs.SelectedIndex;
             _dirty.Add(S);
             _saveTimer.Stop();
             _saveTimer.Start();

@@ -125,7 +125,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 		Power = (string a) => Power(a),
 		RestartApp = () => RestartApp(),
 		ResetPanelSizes = () => HomePositions(),
-		ListPanels = () => (IReadOnlyList<(string, string)>)_panels.Select(p => (p.Name, p.Type)).ToList(),
+		ListPanels = () => _panels.Select(p => (p.Name, p.Type)).ToList(),
 		TitleOf = (string n) => _panels.FirstOrDefault(p => p.Name == n)?.Title ?? n,
 		CanDelete = (string n) => _panels.FirstOrDefault(p => p.Name == n) is { } pp && !IsPrimaryPanel(pp),
 		DeletePanel = (string n) => DeletePanel(n),
