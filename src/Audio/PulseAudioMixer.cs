@@ -116,7 +116,7 @@ public sealed class PulseAudioMixer : IAudioMixer
             // A failed listing clears the cached probe so the next call rechecks whether the
             // server is still running.
             if (r.ExitCode != 0) { _available = null; return list; }
-            foreach (TextBlock b in TextBlocks(r.StdOut, "Sink Input #"))
+            foreach (PactlBlock b in TextBlocks(r.StdOut, "Sink Input #"))
             {
                 var s = new AudioSession
                 {
@@ -223,8 +223,8 @@ public sealed class PulseAudioMixer : IAudioMixer
 
             Result r = Run("list sinks");
             if (r.ExitCode != 0) { _available = null; return false; }
-            TextBlock? chosenBlock = null;
-            foreach (TextBlock b in TextBlocks(r.StdOut, "Sink #"))
+            PactlBlock? chosenBlock = null;
+            foreach (PactlBlock b in TextBlocks(r.StdOut, "Sink #"))
             {
                 // Same rule as the JSON path: the first block stands in until a block named like
                 // the default sink is found.
@@ -357,7 +357,7 @@ public sealed class PulseAudioMixer : IAudioMixer
         return d;
     }
 
-    private sealed class TextBlock
+    private sealed class PactlBlock
     {
         public int Index;
         public string Name = "";
@@ -369,17 +369,17 @@ public sealed class PulseAudioMixer : IAudioMixer
 
     // One listing is blocks keyed by "Sink Input #n" / "Sink #n", each
     // carrying "Key: value" lines and a "Properties:" section of quoted ones.
-    private static IEnumerable<TextBlock> TextBlocks(string text,
+    private static IEnumerable<PactlBlock> TextBlocks(string text,
                                                      string header)
     {
-        TextBlock? cur = null;
+        PactlBlock? cur = null;
         foreach (string raw in text.Split('\n'))
         {
             string line = raw.TrimEnd('\r');
             if (line.StartsWith(header, StringComparison.Ordinal))
             {
                 if (cur != null) yield return cur;
-                cur = new TextBlock();
+                cur = new PactlBlock();
                 // A header whose number does not parse leaves Index at 0 rather than skipping the
                 // block.
                 int.TryParse(line[header.Length..].Trim(),

@@ -208,10 +208,10 @@ public sealed class ClipboardHistory
         // A Max of zero or below still keeps one unpinned entry. With Max 100 and 103 unpinned
         // entries, the three oldest go, because Entries runs newest first.
         int keep = Math.Max(1, Max);
-        var overflow = Entries.Where(e => !e.Pinned).ToList();
+        var unpinned = Entries.Where(e => !e.Pinned).ToList();
         // When two trimmed entries share an image file, the file survives the first removal and is
         // deleted with the last one.
-        for (int i = keep; i < overflow.Count; i++) { Entries.Remove(overflow[i]); DeleteImage(overflow[i]); }
+        for (int i = keep; i < unpinned.Count; i++) { Entries.Remove(unpinned[i]); DeleteImage(unpinned[i]); }
     }
 
     /// <summary>Only delete an image file once no entry references it any more — a

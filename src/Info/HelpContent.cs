@@ -31,21 +31,21 @@ public static class HelpContent
         // Adds the section to the list and hands the same instance back, so rows can be chained
         // straight onto it or added later through a variable, as Open Apps, Files, User Apps and
         // Notepad do.
-        HelpSection cx(HelpSection s) { list.Add(s); return s; }
+        HelpSection AddSection(HelpSection s) { list.Add(s); return s; }
 
         // Which AI models the development-time code review used.
-        cx(new HelpSection { Id = "Section_Safety", Title = "AI Models Used for Safety & Quality Control (development-time code review)",
+        AddSection(new HelpSection { Id = "Section_Safety", Title = "AI Models Used for Safety & Quality Control (development-time code review)",
             DetailTitle = "AI Models Used for Safety & Quality Control", Detail = safety.Body })
             .Items.Add(new HelpItem(safety.Heading, safety.Summary));
 
         // CymeRex itself is AI-free; the review above refers only to development-time tooling.
-        cx(new HelpSection { Id = "Section_AiFree", Title = "CymeRex Is AI-Free", Detail =
+        AddSection(new HelpSection { Id = "Section_AiFree", Title = "CymeRex Is AI-Free", Detail =
             "CymeRex is AI-free. The CymeRex application contains no AI models, no AI features or functions, and connects to no AI service. The review note below refers only to tools that checked CymeRex's source code during development, like an outside code reviewer; none of that is inside the program you're running.\n\n" +
             "Capture Text (OCR) is performed by the tesseract program on your own computer, only when you press the button. There is no voice typing on this build. The website's help-chat mascot is the only AI anywhere near CymeRex, and it lives on the website, not in the app." })
             .Items.Add(new HelpItem("No AI inside", "No AI models, no AI functions, no AI service"));
 
         // How the summon gestures reach CymeRex no matter which app has the focus.
-        cx(new HelpSection { Id = "Section_GlobalHooks", Title = "Opening and Closing CymeRex", DetailTitle = "Opening and Closing CymeRex Details", Detail =
+        AddSection(new HelpSection { Id = "Section_GlobalHooks", Title = "Opening and Closing CymeRex", DetailTitle = "Opening and Closing CymeRex Details", Detail =
             "CymeRex watches for its summon gestures from anywhere, whatever app has focus. The backtick and the forward mouse button are observed rather than taken over, so they still reach the app you are using; Ctrl + Alt + Space belongs to CymeRex while it runs. These keys depend on the desktop: on X11 they work everywhere, on Wayland the desktop does not let one app see another's input, so CymeRex hides what it cannot do there.\n\n" +
             "How it behaves: a summon brings the Floater Dot to your pointer and shows the panels around it. Moving the pointer well away from the dot and its panels (further than the Hover Buffer in Settings) hides everything again, unless 🔒 Lock Open is on, the dot is 💤 Dormant, a menu is open, or you are dragging or resizing a panel. Hovering the dot for about a quarter of a second shows the panels too.\n\n" +
             "Tips & Tricks: which mouse gesture does what on each panel is yours to change in Settings › Inputs › Panel Click Bindings…. The forward button is often lost over VNC or remote-desktop sessions; Ctrl + Alt + Space still works there."
@@ -59,7 +59,7 @@ public static class HelpContent
 
         // Help you can give back: everything CymeRex does is written to one local file on
         // request, and nothing about what you type is ever recorded.
-        cx(new HelpSection { Id = "Section_Diagnostics", Title = "Reporting a Bug (Diagnostic Log)",
+        AddSection(new HelpSection { Id = "Section_Diagnostics", Title = "Reporting a Bug (Diagnostic Log)",
             DetailTitle = "Diagnostic Log Details", Detail =
             "Turn it on under Settings › Help › 🩺 Diagnostics, reproduce the problem, turn it back off, then send the log — the '🔎 View Log', 'Open Log Folder' and 'Copy Log Path' buttons are right beside the switch. It beats describing a fault from memory, because it records what CymeRex actually did and decided.\n\n" +
             "What goes in: every menu item and action CymeRex runs, what succeeded and what failed and why, which parts of the desktop it could and could not use, and the same status lines CymeRex prints when started from a terminal. The file opens with your CymeRex version, your distribution, whether the session is X11 or Wayland, your desktop and how many of CymeRex's features this desktop allows, so none of that has to be asked for afterwards. Your computer's name and your user name are not written.\n\n" +
@@ -76,7 +76,7 @@ public static class HelpContent
         // The Available lambda does not run here. It runs once per Build, in the final filter
         // through Safe, after every page exists. Pages that never set Available depend on its
         // default, or on Safe's catch, and stay in the guide.
-        cx(new HelpSection { Id = "Section_Floater", Title = "Floater Dot", DetailTitle = "Floater Dot Details", Contexts = new[] { "Floater" },
+        AddSection(new HelpSection { Id = "Section_Floater", Title = "Floater Dot", DetailTitle = "Floater Dot Details", Contexts = new[] { "Floater" },
             Available = () => Has(Platform.Feature.FloaterDot), Detail =
             "The Floater Dot is the anchor for every panel. A left click shows or hides the panels (or wakes CymeRex when the dot is dormant); hold the button and drag to move the dot. " +
             "Right-clicking opens CymeRex's menu, where panels are added, layouts saved and recalled, captures started and tools opened. Middle-clicking the dot presses the Super key, which opens your desktop's launcher (the Linux Start menu). With Swap Floater Buttons on (Settings › Inputs) the right and middle buttons swap roles.\n\n" +
@@ -94,7 +94,7 @@ public static class HelpContent
 
         // No Available is set, so this page stays even where the Floater page is gated out,
         // although both share the "Floater" context.
-        cx(new HelpSection { Id = "Section_VNote", Title = "VNote (Visual Sticky Note)", DetailTitle = "VNote Details", Contexts = new[] { "Floater" }, Detail =
+        AddSection(new HelpSection { Id = "Section_VNote", Title = "VNote (Visual Sticky Note)", DetailTitle = "VNote Details", Contexts = new[] { "Floater" }, Detail =
             "A VNote is a screenshot snippet you slap on top of your screen super quick and get rid of just as quick - a visual sticky note. Right-click and drag the dot, pick a region, and the snippet appears beside the dot at about a quarter of the monitor, always on top. It is never saved or listed anywhere: it exists exactly as long as you are looking at it." })
             .Items.AddRange(new[] {
                 new HelpItem("Right-Click + Drag on Floater", "Start a VNote — region selector appears"),
@@ -109,7 +109,7 @@ public static class HelpContent
 
         // Uses the "Global" context, which ContextForPanelType never returns, so this page is not
         // reached by mapping a panel type.
-        cx(new HelpSection { Id = "Section_License", Title = "Free Version, Demo and Licence", Contexts = new[] { "Global" }, Detail =
+        AddSection(new HelpSection { Id = "Section_License", Title = "Free Version, Demo and Licence", Contexts = new[] { "Global" }, Detail =
             "CymeRex is free forever. Every new install runs the whole program unlocked for 1440 hours (60 days) of actual running time; when those hours are up CymeRex keeps running on the free version - three each of the core panels, the capture toolkit, the accessibility tools and the Color Picker - and the panels over that ceiling are set aside, never deleted. A licence key from licence-portal.example unlocks the full version on this machine, and one key covers Windows and Linux installs alike (each machine takes one seat). Settings > Help shows the hours left and has the Activate License button." })
             .Items.AddRange(new[] {
                 new HelpItem("Settings › Help › Activate License", "Enter a key, see which account it belongs to, or deactivate this machine to free its seat"),
@@ -119,7 +119,7 @@ public static class HelpContent
 
         // Two contexts, so this page belongs to both the Floater and any-panel help. The same
         // wheel and double-click gestures are repeated in the Panel Management detail text.
-        cx(new HelpSection { Id = "Section_HomeLayouts", Title = "Saved Home Positions", Contexts = new[] { "Floater", "Panel Management" }, Detail =
+        AddSection(new HelpSection { Id = "Section_HomeLayouts", Title = "Saved Home Positions", Contexts = new[] { "Floater", "Panel Management" }, Detail =
             "Several saved arrangements of every panel's size and position — all compact, one panel opened up to work in, another set — each restored with the same slide as Home Positions. Arrange the panels, then right-click the Floater, 🏠 Saved Home Positions, Save current as…, ＋ New home (or replace an existing one). Recall one by name in that menu (the one used last is marked with a dot), or one-handed with the mouse: the mouse wheel over any panel title bar steps through the saved homes, and a double-click on a title bar flips between Home 1 and the last one used. Rename… and Remove… are in the same menu.\n\n" +
             "No keyboard shortcuts are involved: Ctrl + wheel is still the icon zoom and a drag still moves the panel. 🏠 Home Positions (in the main menu) puts every panel back to the size and place it had when CymeRex started.",
         }).Items.AddRange(new[] {
@@ -129,7 +129,7 @@ public static class HelpContent
 
         // Kept in a variable because the bound-gesture rows have to go in before the fixed
         // keyboard rows added next.
-        var oapps = cx(new HelpSection { Id = "Section_OappsPanel", Title = "Open Apps", DetailTitle = "Open Apps Details", Contexts = new[] { "Open Apps" },
+        var oapps = AddSection(new HelpSection { Id = "Section_OappsPanel", Title = "Open Apps", DetailTitle = "Open Apps Details", Contexts = new[] { "Open Apps" },
             Available = () => Has(Platform.Feature.OpenAppsPanel), Detail =
             "The Open Apps panel shows one icon for every window that is open, plus a clock and date tile. Click an icon to bring that window to the front, middle-click to close it gently, and right-click to minimise or restore it (these are the default gestures; change any of them in Settings › Inputs › Panel Click Bindings…). Hover an icon to see the window's class and whether it is minimised or maximised.\n\n" +
             "What CymeRex can do to other programs' windows is up to the window manager. If it refuses something — some refuse to close or minimise another app's window — the gesture is not offered, or the panel's status line says why instead of silently doing nothing." });
@@ -143,7 +143,7 @@ public static class HelpContent
 
         // No Available is set, so the Files page is always listed. Only its gesture rows depend on
         // the bindings and on FeatureGate.IsActionAvailable.
-        var files = cx(new HelpSection { Id = "Section_FilesPanel", Title = "Files Panel", DetailTitle = "Files Panel Details", Contexts = new[] { "Files Panel" }, Detail =
+        var files = AddSection(new HelpSection { Id = "Section_FilesPanel", Title = "Files Panel", DetailTitle = "Files Panel Details", Contexts = new[] { "Files Panel" }, Detail =
             "The Files Panel gives you instant access to your folders. It opens in your home folder; a click on a folder opens it inside the panel and a click on a file opens it with its default program (the default gestures — change them in Settings › Inputs › Panel Click Bindings…). " +
             "The \"..\" row goes up a level, ◀ / ▶ step through the folders you visited, 🖥 jumps to the top of the file system and ✕ closes the panel and resets it to your home folder. Hovering an item shows its full path.\n\n" +
             "Tips & Tricks: Ctrl + Scroll Wheel cycles the view from super-small icons up to Details (Name, Size, Modified, Accessed, Created, Type). " +
@@ -169,7 +169,7 @@ public static class HelpContent
 
         // No Available is set. The page is always kept, and its bound rows come from the UserApps
         // click table.
-        var userApps = cx(new HelpSection { Id = "Section_UserPanel", Title = "User Apps", DetailTitle = "User Apps Details", Contexts = new[] { "User Apps" }, Detail =
+        var userApps = AddSection(new HelpSection { Id = "Section_UserPanel", Title = "User Apps", DetailTitle = "User Apps Details", Contexts = new[] { "User Apps" }, Detail =
             "User Apps is your quick-launch grid: the applications installed on this computer plus the files and folders you pinned. Click to launch (the default gesture — change it in Settings › Inputs › Panel Click Bindings…); an icon pulses until the program's window appears, so you can tell a slow start from a missed click. The status line under the grid shows how many items are listed.\n\n" +
             "Tips & Tricks: Ctrl + Scroll Wheel resizes the icons. ➕ Add Panel › 📥 Panel Loader fills a new User Apps panel with every image, video, document, audio file or archive found in a folder (or a wildcard / regular-expression match), sized and stacked to match; running the same scan again refreshes that panel in place." });
         // Generated rows first. Ctrl + Scroll Wheel and the folder/app rows below are fixed text
@@ -188,7 +188,7 @@ public static class HelpContent
 
         // Notepad gets no GestureItems rows, so this page shows only the fixed rows listed here,
         // whatever is bound for Notepad in Panel Click Bindings.
-        var notepad = cx(new HelpSection { Id = "Section_NotepadPanel", Title = "Notepad Panel", DetailTitle = "Notepad Panel Details", Contexts = new[] { "Notepad Panel" },
+        var notepad = AddSection(new HelpSection { Id = "Section_NotepadPanel", Title = "Notepad Panel", DetailTitle = "Notepad Panel Details", Contexts = new[] { "Notepad Panel" },
             Available = () => Has(Platform.Feature.NotepadPanel), Detail =
             "The Notepad keeps quick, persistent plain-text notes. Everything you type is saved automatically a moment after you stop typing — there is no Save button to forget — and the note's file is named after its first line. Press Ctrl+F for the inline search bar (Enter finds the next match, Shift+Enter the previous one, Esc closes it).\n\n" +
             "Tips & Tricks: A− and A+ change the text size (6 to 36 pt). 📋 inserts anything from your clipboard history at the cursor. 🗑 clears the whole note after asking. The notes are ordinary text files in ~/.local/share/cymerex/notes." });
@@ -214,7 +214,7 @@ public static class HelpContent
             notepad.Items.RemoveAll(i => i.KeyCombo.StartsWith("📋", System.StringComparison.Ordinal));
 
         // The Input Visualizer panel — its own page.
-        cx(new HelpSection { Id = "Section_InputViz", Title = "Input Visualizer Panel", DetailTitle = "Input Visualizer Details", Contexts = new[] { "Input Visualizer Panel" },
+        AddSection(new HelpSection { Id = "Section_InputViz", Title = "Input Visualizer Panel", DetailTitle = "Input Visualizer Details", Contexts = new[] { "Input Visualizer Panel" },
             Available = () => Cap(Platform.Capability.GlobalMouseHook), Detail =
             "The Input Visualizer panel is a live on-screen drawing of your mouse and keyboard that lights up for every key and button you press — handy for streaming, recording tutorials, or diagnosing a flaky mouse button. Keys without a place on the drawing appear as small pills. Add it from 🛠 Tools › ⌨ Add Input Visualizer Panel; there is only ever one.\n\n" +
             "Tips & Tricks: the mouse wheel zooms the drawing. Right-click its title bar to show or hide the mouse or the keyboard, reset the zoom, or change its opacity." })
@@ -226,7 +226,7 @@ public static class HelpContent
 
         // Gated on the same ClipboardHistory feature that removes the Notepad's 📋 row, so the two
         // always appear or vanish together.
-        cx(new HelpSection { Id = "Section_Clipboard", Title = "Clipboard History Panel", DetailTitle = "Clipboard History Details", Contexts = new[] { "Clipboard Panel" },
+        AddSection(new HelpSection { Id = "Section_Clipboard", Title = "Clipboard History Panel", DetailTitle = "Clipboard History Details", Contexts = new[] { "Clipboard Panel" },
             Available = () => Has(Platform.Feature.ClipboardHistory), Detail =
             "CymeRex keeps your last 100 copies (adjustable 10–1000 in Settings › Capture › Clipboard Panel Keeps), text and images, saved as you go and reloaded at startup. Everything stays on this computer — text in ~/.config/cymerex/clipboard.json and images as PNG files in ~/.local/share/cymerex/clipboard — and is never transmitted anywhere. Pinned favorites survive restarts and don't count against the limit; deleting an image entry deletes its file. Recent entries also appear in the Command Palette and in the Notepad's 📋 menu." })
             .Items.AddRange(new[] {
@@ -240,7 +240,7 @@ public static class HelpContent
             });
 
         // The Screen Ruler.
-        cx(new HelpSection { Id = "Section_Ruler", Title = "Screen Ruler", DetailTitle = "Screen Ruler Details",
+        AddSection(new HelpSection { Id = "Section_Ruler", Title = "Screen Ruler", DetailTitle = "Screen Ruler Details",
             Available = () => Has(Platform.Feature.ScreenRuler), Detail =
             "Open it from 🛠 Tools › 📏 Screen Ruler (choosing it again closes it). Metric and Imperial need a pixels-per-inch value: by default it is worked out from the size your monitor reports, which many monitors report wrongly, so treat it as an estimate. For an accurate value, measure a real object of known length in Pixels mode, then enter (pixel length ÷ its length in inches) as the Pixels per Inch value in Settings › Capture › Screen Ruler." })
             .Items.AddRange(new[] {
@@ -256,7 +256,7 @@ public static class HelpContent
 
         // No Available is set, so Deskspaces is always listed. The gsettings and GNOME caveats
         // live only in the detail text.
-        cx(new HelpSection { Id = "Section_Deskspaces", Title = "Deskspaces (desktop icon sets)", DetailTitle = "Deskspaces Details", Detail =
+        AddSection(new HelpSection { Id = "Section_Deskspaces", Title = "Deskspaces (desktop icon sets)", DetailTitle = "Deskspaces Details", Detail =
             "A desktop's own workspaces switch windows but keep the same icons; Deskspaces switch the ICONS — Work, Gaming, Social, each with its own set. A parked deskspace is just a folder of your real files under \"CymeRex Deskspaces\" in your home folder: files are only ever moved, never copied or deleted.\n\n" +
             "Removing a deskspace: use 🗑 Remove Deskspace… — its icons are moved to the space you pick and only the empty folder is removed. Fair warning about the folders: \"CymeRex Deskspaces\" holds your real files, and the folders on disk are the source of truth — delete one in the file manager and those files are gone along with the space.\n\n" +
             "Desktop notes: switching the wallpaper with a deskspace needs gsettings (GNOME, Cinnamon, MATE, Budgie); where it is missing, the menu says so. GNOME shows desktop icons only with its desktop-icons extension installed." })
@@ -270,7 +270,7 @@ public static class HelpContent
 
         // Gated on the OpenAppsPanel feature, the same gate as Open Apps and Window Management.
         // Window snapping is listed only where the Open Apps page is.
-        cx(new HelpSection { Id = "Section_SnapZones", Title = "Snap Zones (window layouts)", DetailTitle = "Snap Zones Details",
+        AddSection(new HelpSection { Id = "Section_SnapZones", Title = "Snap Zones (window layouts)", DetailTitle = "Snap Zones Details",
             Available = () => Has(Platform.Feature.OpenAppsPanel), Detail =
             "A quick way to place windows: choose 🛠 Tools › 🪟 Snap Window to Zone while a window is active, click a highlighted zone, and the window jumps to fill that part of the monitor. Choose the zone layout in 🛠 Tools › 🪟 Snap Zone Layout. Whether CymeRex may move another program's window is up to the window manager; X11 window managers allow it." })
             .Items.AddRange(new[] {
@@ -281,7 +281,7 @@ public static class HelpContent
 
         // No context and no gate. This page is always listed but never chosen by
         // ContextForPanelType.
-        cx(new HelpSection { Id = "Section_FileShelf", Title = "File Shelf (Tools menu)", Detail =
+        AddSection(new HelpSection { Id = "Section_FileShelf", Title = "File Shelf (Tools menu)", Detail =
             "The File Shelf is a floating drop zone for gathering files from several folders before dropping them all in one place. It lasts for the current session only; nothing on it is copied or moved until you drag it somewhere." })
             .Items.AddRange(new[] {
                 new HelpItem("Drag files onto the Floater", "Stage them on the File Shelf, a floating drop-zone window"),
@@ -292,7 +292,7 @@ public static class HelpContent
 
         // No gate. The tools listed here appear in the guide even if some of them cannot run on
         // this desktop.
-        cx(new HelpSection { Id = "Section_Tools", Title = "Tools Menu", DetailTitle = "Tools Menu Details", Detail =
+        AddSection(new HelpSection { Id = "Section_Tools", Title = "Tools Menu", DetailTitle = "Tools Menu Details", Detail =
             "Everything under 🛠 Tools runs on your own computer. A few tools call standard Linux programs and tell you the package to install if one is missing: the audio tools use pactl (pulseaudio-utils, or pipewire-pulse), and Text Snippets types into the focused app through the X server. The WhoIs lookup is the only tool that contacts the internet, and only when you press Look Up.\n\n" +
             "Command Palette developer keywords: type b64enc, b64dec, urlenc, urldec, md5, sha1, sha256, jwt, epoch, uuid, upper, lower or title followed by text (or nothing, to use the clipboard); Enter copies the result." })
             .Items.AddRange(new[] {
@@ -309,7 +309,7 @@ public static class HelpContent
 
         // No gate. The pactl dependency is described in the text rather than checked before
         // listing.
-        cx(new HelpSection { Id = "Section_Volume", Title = "Volume Mixer Panel", DetailTitle = "Volume Mixer Details", Contexts = new[] { "Volume Mixer Panel" }, Detail =
+        AddSection(new HelpSection { Id = "Section_Volume", Title = "Volume Mixer Panel", DetailTitle = "Volume Mixer Details", Contexts = new[] { "Volume Mixer Panel" }, Detail =
             "Shows every app currently producing sound with its own volume slider and mute, plus the output device's master volume at the top — without opening your desktop's sound settings. The list refreshes every couple of seconds as apps start and stop making sound. It uses pactl (package pulseaudio-utils, or pipewire-pulse on PipeWire systems) and says so if it is missing. All local; nothing is transmitted." })
             .Items.AddRange(new[] {
                 new HelpItem("App slider", "Set that app's volume (0–100%)"),
@@ -318,7 +318,7 @@ public static class HelpContent
             });
 
         // No Available is set, so the Chat Channel page is kept on every desktop.
-        cx(new HelpSection { Id = "Section_Messenger", Title = "Chat Channel (Messenger Panel)", DetailTitle = "Chat Channel Details", Contexts = new[] { "Messenger Panel" }, Detail =
+        AddSection(new HelpSection { Id = "Section_Messenger", Title = "Chat Channel (Messenger Panel)", DetailTitle = "Chat Channel Details", Contexts = new[] { "Messenger Panel" }, Detail =
             "The Chat Channel sends text, files and folders directly to other CymeRex users on your local network — encrypted, peer-to-peer, never through any server of ours. Choose who you are writing to with the contact picker, or a group-send mode with 👥. Attachments are staged and sent together when you press Enter.\n\n" +
             "Contacts who are not running CymeRex, or cannot be reached directly, can be sent the message by email through your own outgoing mail server (Settings › Network › Email) with the ✉ button. Attachments over 25 MB go through your own FTP server instead (Settings › Network › FTP), with a progress window and a Cancel button on both ends.\n\n" +
             "Tips & Tricks: right-click a chat line to copy it or the whole conversation; right-click the title bar to clear the conversation or add an address-book entry." })
@@ -337,7 +337,7 @@ public static class HelpContent
 
         // Always listed. The "Who's Online Panel" context must match the ContextForPanelType entry
         // for "WhoIsOnline" exactly.
-        cx(new HelpSection { Id = "Section_WhosOnline", Title = "Who's Online Panel", DetailTitle = "Who's Online Panel Details", Contexts = new[] { "Who's Online Panel" }, Detail =
+        AddSection(new HelpSection { Id = "Section_WhosOnline", Title = "Who's Online Panel", DetailTitle = "Who's Online Panel Details", Contexts = new[] { "Who's Online Panel" }, Detail =
             "The Who's Online panel shows which of your contacts are reachable right now. It uses local-network discovery to find nearby CymeRex users automatically (switch that off in Settings › Network › Discovery). You can broadcast your own status to others, and they will see you as long as you're not set to Invisible. Your contacts are saved locally and checked for reachability in the background." })
             .Items.AddRange(new[] {
                 new HelpItem("Status Dropdown", "Set your broadcast status (Online, Away, DND, Invisible, BRB)"),
@@ -349,7 +349,7 @@ public static class HelpContent
 
         // Gated on the Magnifier feature. Where it is off, a Magnifier panel mapped by
         // ContextForPanelType finds no page with its context.
-        cx(new HelpSection { Id = "Section_Magnifier", Title = "Magnifier Panel", DetailTitle = "Magnifier Panel Details", Contexts = new[] { "Magnifier Panel" },
+        AddSection(new HelpSection { Id = "Section_Magnifier", Title = "Magnifier Panel", DetailTitle = "Magnifier Panel Details", Contexts = new[] { "Magnifier Panel" },
             Available = () => Has(Platform.Feature.Magnifier), Detail =
             "The Magnifier panel shows a live magnified view of your screen, from 1× to 32×. Scroll to zoom toward the pointer and drag to pan. Useful for reading fine print or checking pixel-level detail without leaving CymeRex. Add it from 🛠 Tools › 🔍 Add Magnifier Panel." })
             .Items.AddRange(new[] {
@@ -358,7 +358,7 @@ public static class HelpContent
             });
 
         // Always listed. The "Widgets Panel" context is the target of the "Widgets" panel type.
-        cx(new HelpSection { Id = "Section_Widgets", Title = "Widgets Panel", DetailTitle = "Widgets Panel Details", Contexts = new[] { "Widgets Panel" }, Detail =
+        AddSection(new HelpSection { Id = "Section_Widgets", Title = "Widgets Panel", DetailTitle = "Widgets Panel Details", Contexts = new[] { "Widgets Panel" }, Detail =
             "The Widgets panel holds CymeRex's small live gadgets: the clock, the bandwidth monitor, and the CPU, memory and per-drive disk-space monitors. Add it from ➕ Add Panel › 📊 Add Widgets Panel. Hover any widget for a graph of its recent history. Everything is read from this computer; nothing is sent anywhere." })
             .Items.AddRange(new[] {
                 new HelpItem("Hover a widget", "Live history graph"),
@@ -367,7 +367,7 @@ public static class HelpContent
             });
 
         // The OBS Control panel — its own page.
-        cx(new HelpSection { Id = "Section_ObsControl", Title = "OBS Control Panel", DetailTitle = "OBS Control Panel Details", Contexts = new[] { "OBS Control Panel" }, Detail =
+        AddSection(new HelpSection { Id = "Section_ObsControl", Title = "OBS Control Panel", DetailTitle = "OBS Control Panel Details", Contexts = new[] { "OBS Control Panel" }, Detail =
             "Add one from the Floater's menu (➕ Add Panel › Add OBS Control).\n\n" +
             "This panel remote-controls OBS Studio through the WebSocket server OBS has built in — no OBS plugin needed. In OBS, open Tools › WebSocket Server Settings, tick 'Enable WebSocket server', and copy the password from 'Show Connect Info' into this panel's OBS Connection Settings (right-click the title bar). It only ever talks to the address you enter — your own computer by default.\n\n" +
             "Once connected you get a small live preview of OBS's output, one-click record, pause and stream with live timecodes, chapter markers, an auto-stop timer, a last-recording strip (play, rename, open folder, copy path), the replay buffer, the virtual camera, Studio Mode with Transition, a one-click screenshot, quick encoder presets, an audio mixer with level meters, media controls, scene buttons with ⭐ favorites, source groups, per-source show/hide and filter toggles, Profile and Scene Collection pickers, live text-source editing, a grid of OBS hotkeys, and named OBS Snapshots of the whole current state — all kept in step with OBS in both directions. The panel reconnects by itself when OBS starts." })
@@ -386,7 +386,7 @@ public static class HelpContent
 
         // This is the fallback context from ContextForPanelType, so any panel type without its own
         // entry lands on this page.
-        cx(new HelpSection { Id = "Section_PanelManagement", Title = "Panel Management (Any Panel)", DetailTitle = "Panel Management Details", Contexts = new[] { "Panel Management" }, Detail =
+        AddSection(new HelpSection { Id = "Section_PanelManagement", Title = "Panel Management (Any Panel)", DetailTitle = "Panel Management Details", Contexts = new[] { "Panel Management" }, Detail =
             "Every panel can be moved by dragging its title bar (or any empty part of it), and resized from any edge or corner. Panels snap to each other as you drag, with guide lines showing the match, and they travel with the Floater Dot. ⚓ Anchor Panels in the Floater's menu locks them in place so a stray drag cannot move them.\n\n" +
             "Panels that have been hidden come back from the Floater's menu › Unhide Hidden Panels. A panel you no longer want is removed in Settings › Panels, where every panel is listed with a Delete button.\n\n" +
             "Tips & Tricks: the mouse wheel over a title bar steps through your Saved Home Positions, and a double-click on a title bar flips between Home 1 and the last one used. 🗂 Workspaces, 📐 Panel Layouts and Quick Panels Save / Load keep whole arrangements for different kinds of work." })
@@ -398,7 +398,7 @@ public static class HelpContent
 
         // Shares the "Panel Management" context with the page above and with Saved Home Positions,
         // so that context matches three pages.
-        cx(new HelpSection { Id = "Section_Layouts", Title = "Workspaces, Layouts and Snapshots", DetailTitle = "Workspaces, Layouts and Snapshots Details", Contexts = new[] { "Panel Management", "Window Management" }, Detail =
+        AddSection(new HelpSection { Id = "Section_Layouts", Title = "Workspaces, Layouts and Snapshots", DetailTitle = "Workspaces, Layouts and Snapshots Details", Contexts = new[] { "Panel Management", "Window Management" }, Detail =
             "🗂 Workspaces save everything about a way of working — the panel layout, the pinned User Apps, and the positions of your programs' windows (relaunching any that are closed) — and bring it all back from one menu entry. 📐 Panel Layouts keep just CymeRex's own panels. Quick Panels Save / Load and Quick Apps Save / Load are one-slot versions for panels and for application windows.\n\n" +
             "💾 Snapshots record the windows that are open and where they are. Restoring a snapshot puts those windows back — and closes any open window that is not in the snapshot, so save your work first. ❓ About Snapshots in the same menu explains it." })
             .Items.AddRange(new[] {
@@ -409,7 +409,7 @@ public static class HelpContent
             });
 
         // Arranging every open application window (not CymeRex's own panels).
-        cx(new HelpSection { Id = "Section_WindowManagement", Title = "Window Management", DetailTitle = "Window Management Details", Contexts = new[] { "Window Management" },
+        AddSection(new HelpSection { Id = "Section_WindowManagement", Title = "Window Management", DetailTitle = "Window Management Details", Contexts = new[] { "Window Management" },
             Available = () => Has(Platform.Feature.OpenAppsPanel), Detail =
             "The 🪟 Window Layout menu in the Floater's menu arranges every open window at once: stacked, side by side, in a grid (pick the grid, let CymeRex choose the best fit, or span all monitors), or cascaded. Minimize All / Restore All clears the desktop and brings it back; 🔔 Dismiss All Flashing silences every window asking for attention. Force Close All Windows closes everything and can lose unsaved work — it says so in its name.\n\n" +
             "What CymeRex may do to other programs' windows is decided by the window manager; this menu is only shown where it can list windows." })
@@ -422,7 +422,7 @@ public static class HelpContent
             });
 
         // The Region Selector and capture — its own page.
-        cx(new HelpSection { Id = "Section_RegionSelector", Title = "Screen Region Selector (Capture)", DetailTitle = "Screen Region Selector Details", Contexts = new[] { "Screen Region Selector" },
+        AddSection(new HelpSection { Id = "Section_RegionSelector", Title = "Screen Region Selector (Capture)", DetailTitle = "Screen Region Selector Details", Contexts = new[] { "Screen Region Selector" },
             Available = () => Has(Platform.Feature.ScreenRecorder), Detail =
             "The Region Selector appears when you take a screenshot, record a GIF or video, or capture text. Drag to mark the area. Each capture entry offers Exclude CymeRex (CymeRex hides itself first) and Include CymeRex (CymeRex stays on screen for the shot).\n\n" +
             "Start Timer: each capture menu has a '⏱ Start Timer' submenu. Pick a delay and, after you mark the region, a small countdown pill counts it down before the capture is taken or the recording starts — time to open the menu you want in the shot or get ready to narrate. It is one shared setting for all of them.\n\n" +
@@ -440,7 +440,7 @@ public static class HelpContent
 
         // Shares the "Screen Region Selector" context with the capture page but has its own Webcam
         // gate. Either page can be dropped while the other stays.
-        cx(new HelpSection { Id = "Section_Webcam", Title = "📷 Webcam (Photo / Video)", DetailTitle = "Webcam Details", Contexts = new[] { "Screen Region Selector" },
+        AddSection(new HelpSection { Id = "Section_Webcam", Title = "📷 Webcam (Photo / Video)", DetailTitle = "Webcam Details", Contexts = new[] { "Screen Region Selector" },
             Available = () => Has(Platform.Feature.Webcam), Detail =
             "The 📷 Webcam (Photo / Video) menu sits with the other capture entries. Open Webcam shows the window with a live preview, a camera picker, a Mirror switch (for the preview only — saved photos and videos are never flipped) and Record mic. 📷 Take Photo Now opens the window and takes the photo as soon as the picture is live, after the shared ⏱ Start Timer if one is set; ⏺ Record Video Now opens it and starts recording until you click ⏹ Stop.\n\n" +
             "CymeRex asks once before it first turns the camera on, and the camera is on only while the window is open. Photos are saved as PNG to the Capture image folder, videos as MP4 to the Capture video folder, and each saved file is put on the clipboard so Ctrl+V pastes it straight into a chat. Nothing is transmitted.\n\n" +
@@ -459,7 +459,7 @@ public static class HelpContent
 
         // The "Settings" context is also used by the Menu Organizer page that follows, so the two
         // are matched together.
-        cx(new HelpSection { Id = "Section_Settings", Title = "Settings Window", DetailTitle = "Settings Window Details", Contexts = new[] { "Settings" }, Detail =
+        AddSection(new HelpSection { Id = "Section_Settings", Title = "Settings Window", DetailTitle = "Settings Window Details", Contexts = new[] { "Settings" }, Detail =
             "Every change in Settings takes effect the moment you make it and is saved automatically. Use the search box at the top to find any setting by name or description — it forgives small typos, Enter jumps to the first match, and ☆ keeps a setting in your favorites.\n\n" +
             "Experiment freely: 'Revert Tab' and 'Revert All' at the bottom undo the changes made since the window was opened — Revert Tab just the current tab, Revert All every tab. (Different from 'Reset Defaults', which restores factory values.) Export and Import save and load your settings as a file; Favorite Settings File keeps one file a click away.\n\n" +
             "Settings › Inputs has two editors. The Keybind Editor gives any CymeRex action your own extra keyboard or mouse triggers, and shows a conflict warning if two actions end up on the same one. Panel Click Bindings… chooses what each mouse button does on the Open Apps, User Apps, Files and Notepad panels: click a gesture box, then click it again with the mouse button and modifier keys you want; Esc cancels.\n\n" +
@@ -473,7 +473,7 @@ public static class HelpContent
             });
 
         // Reorganising the Floater menu — Settings › Menus.
-        cx(new HelpSection { Id = "Section_MenuOrganizer", Title = "Organizing the Floater Menu (Settings › Menus)", DetailTitle = "Menu Organizer Details", Contexts = new[] { "Settings", "Floater" }, Detail =
+        AddSection(new HelpSection { Id = "Section_MenuOrganizer", Title = "Organizing the Floater Menu (Settings › Menus)", DetailTitle = "Menu Organizer Details", Contexts = new[] { "Settings", "Floater" }, Detail =
             "Settings › Menus rearranges the Floater's right-click menu to suit you. It works on whatever the menu contains, so new features appear on their own and removed ones are ignored.\n\n" +
             "Order by: Default (as built), Custom (your own order), Most Used, Most Recent, Alphabetical, or Categorized (grouped under headings). Untick an entry to hide it; select one and use ▲ / ▼ to move it, ◀ to pull it out of its submenu, or ▶ to push it into the submenu above it. ↺ Reset to Default puts everything back.\n\n" +
             "Menu Presets save the whole arrangement under a name, and Export… / Import… share it as a file — a preset made on the Windows edition of CymeRex works here too." })

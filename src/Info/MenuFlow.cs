@@ -18,7 +18,7 @@ namespace ZaldeDor.Info;
 /// </summary>
 public static class MenuFlow
 {
-    private static readonly Dictionary<Popup, (PlacementMode P, double O)> _original = new();
+    private static readonly Dictionary<Popup, (PlacementMode Placement, double HorizontalOffset)> _original = new();
     private static bool _initialized;
 
     /// <summary>Route every opened submenu through <see cref="OnSubmenuOpened"/>.</summary>
@@ -81,8 +81,8 @@ public static class MenuFlow
         {
             if (_original.Remove(popup, out var orig))
             {
-                popup.Placement = orig.P;
-                popup.HorizontalOffset = orig.O;
+                popup.Placement = orig.Placement;
+                popup.HorizontalOffset = orig.HorizontalOffset;
             }
             return;
         }

@@ -90,11 +90,11 @@ public static class SafetyReview
         {
             // A single reviewer is named in the heading; two or more are counted so the heading
             // stays one line.
-            string aiList = Reviewers.Length == 1
+            string heading = Reviewers.Length == 1
                 ? "Reviewed by " + Models
                 : $"Reviewed by {Reviewers.Length} AI models";
             return (
-                aiList,
+                heading,
                 "for code integrity, safety, and vulnerabilities to hacking",
                 AiFreeStatement + "\n\n" +
                 $"This version of CymeRex for Linux ({ReviewedVersion}) has been reviewed for code integrity, safety, and vulnerabilities to hacking by the following AI model(s): {joined}. No malware, data exfiltration, or damaging behavior was found; everything CymeRex does acts on your own machine at your request.\n\n" +

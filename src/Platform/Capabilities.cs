@@ -293,11 +293,11 @@ namespace ZaldeDor.Platform
 
             // Minimise is offered when either atom is present. The reason records which route
             // applies, with XIconifyWindow when only _NET_WM_STATE exists.
-            bool min1 = supported.Contains("_NET_WM_STATE_HIDDEN");
-            bool min2 = supported.Contains("_NET_WM_STATE");
-            Set(Capability.WindowMinimise, min1 || min2,
-                min1 ? "_NET_WM_STATE_HIDDEN advertised"
-                : min2 ? "_NET_WM_STATE advertised; XIconifyWindow is the fallback"
+            bool hasHiddenAtom = supported.Contains("_NET_WM_STATE_HIDDEN");
+            bool hasWmState = supported.Contains("_NET_WM_STATE");
+            Set(Capability.WindowMinimise, hasHiddenAtom || hasWmState,
+                hasHiddenAtom ? "_NET_WM_STATE_HIDDEN advertised"
+                : hasWmState ? "_NET_WM_STATE advertised; XIconifyWindow is the fallback"
                 : "neither _NET_WM_STATE_HIDDEN nor _NET_WM_STATE advertised");
             Set(Capability.WindowMaximise, supported.Contains("_NET_WM_STATE_MAXIMIZED_HORZ"),
                 supported.Contains("_NET_WM_STATE_MAXIMIZED_HORZ")

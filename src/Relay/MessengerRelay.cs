@@ -47,7 +47,7 @@ public static class MessengerRelay
 
             // SMTP servers commonly cap message size at 25 MB — route larger
             // files through FTP instead.
-            if (fi.Length > 25L * 1024 * 1024)
+            if (fi.Length > EmailRelay.MaxAttachmentBytes)
             {
                 var ftpEntry = new NetworkLogEntry
                 {

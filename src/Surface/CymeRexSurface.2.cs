@@ -549,7 +549,7 @@ namespace ZaldeDor.Surface
                             ? new SolidColorBrush(Opaque(c)) : null;   // alpha dropped
                     case "Gradient":
                         return !Color.TryParse(g1, out var c1) || !Color.TryParse(g2, out var c2)
-                            ? null : (IBrush)Gradient(Opaque(c1), Opaque(c2), dir);
+                            ? null : Gradient(Opaque(c1), Opaque(c2), dir);
                     case "Image":
                         var bmp = LoadImage(imagePath);
                         if (bmp == null) return null;

@@ -24,7 +24,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
     /// <summary>Builds the right content widget for a panel's persisted type.</summary>
     private Control CreateContent(string type)
     {
-        Control content = type switch
+        return type switch
         {
             "User" => new UserAppsContent(_bindings),
             "Files" => new FilesContent(_bindings),
@@ -40,7 +40,6 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             "WhoIsOnline" => new WhoIsOnlineContent(),
             _ => throw new ArgumentException($"unknown panel type '{type}'"),
         };
-        return content;
     }
 
     private PanelHost Add(string name, string type, AnchorEdge anchor, double w, double h)
@@ -183,19 +182,19 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             anchor = host.Anchor;
         // Saved sizes under 60 wide or 44 tall are ignored and the panel keeps its current size,
         // so a collapsed or zeroed entry cannot restore an unusable panel.
-        var saveWidth = g.Width >= 60 ? g.Width : host.Container.Width;
-        var saveHeight = g.Height >= 44 ? g.Height : host.Container.Height;
-        if (anchor == AnchorEdge.Custom && !OffsetIsReachable(g.Dx, g.Dy, saveWidth, saveHeight))
+        var restoreWidth = g.Width >= PanelHost.MinWidth ? g.Width : host.Container.Width;
+        var restoreHeight = g.Height >= PanelHost.MinHeight ? g.Height : host.Container.Height;
+        if (anchor == AnchorEdge.Custom && !OffsetIsReachable(g.Dx, g.Dy, restoreWidth, restoreHeight))
         {
             Console.WriteLine($"[surface] {host.Name} was saved at offset {g.Dx:0},{g.Dy:0}, " +
                               $"which is off a {Width:0}x{Height:0} screen - keeping its size " +
                               "and putting it back beside the dot");
             // Only the offset is dropped; the restored size still applies, and the panel returns
             // to its own current anchor rather than Custom.
-            host.Restore(host.Anchor, new Point(0, 0), saveWidth, saveHeight);
+            host.Restore(host.Anchor, new Point(0, 0), restoreWidth, restoreHeight);
             return true;
         }
-        host.Restore(anchor, new Point(g.Dx, g.Dy), saveWidth, saveHeight);
+        host.Restore(anchor, new Point(g.Dx, g.Dy), restoreWidth, restoreHeight);
         return true;
     }
 
@@ -544,7 +543,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
                 best = packed;
         }
 
-        var width = Math.Max(60, Math.Ceiling(best.Item2 + chromeWidth));
+        var width = Math.Max(PanelHost.MinWidth, Math.Ceiling(best.Item2 + chromeWidth));
         var bar = o.NewItemBar;
         if (bar is not null && bar.IsVisible)
         {
@@ -555,7 +554,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         }
         // Open Apps uses a 44 px height floor, matching the minimum height a restored size must
         // reach.
-        var height = Math.Max(44, Math.Ceiling(best.Item3 + chromeHeight + 2));
+        var height = Math.Max(PanelHost.MinHeight, Math.Ceiling(best.Item3 + chromeHeight + 2));
         var oldHeight = double.IsNaN(container.Height) ? container.Bounds.Height : container.Height;
         if (Math.Abs(width - container.Width) < 0.5 && Math.Abs(height - oldHeight) < 0.5)
             return;
@@ -578,7 +577,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             return;
         // Growth is capped at a 44 px minimum height; a host already closed or with no measured
         // height is ignored.
-        host.Container.Height = Math.Max(44, height + delta);
+        host.Container.Height = Math.Max(PanelHost.MinHeight, height + delta);
         if (host.Anchor == AnchorEdge.Custom && host.CustomOffset.Y < 0)
             host.CustomOffset = new Point(host.CustomOffset.X, host.CustomOffset.Y - delta);
         RepositionPanels();

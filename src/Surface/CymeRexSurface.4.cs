@@ -153,8 +153,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 
     internal void OpenTerminal()
     {
-        var r = AppLauncher.OpenTerminal(null);
-        Console.WriteLine($"[surface] terminal: {r.Message}");
+        Console.WriteLine($"[surface] terminal: {AppLauncher.OpenTerminal(null).Message}");
     }
 
     internal void Power(string verb)
@@ -281,10 +280,10 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             return;
         }
 
-        bool fireSuper = swap && p.IsMiddleButtonPressed;
-        bool orbit = !swap && p.IsMiddleButtonPressed;
+        bool openMenu = swap && p.IsMiddleButtonPressed;
+        bool tapSuper = !swap && p.IsMiddleButtonPressed;
 
-        if (fireSuper)
+        if (openMenu)
         {
             _lastAction = DateTime.UtcNow;
             _floaterMenu.Open(_floater);
@@ -292,7 +291,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             return;
         }
 
-        if (orbit)
+        if (tapSuper)
         {
             // Super is not tapped within 800 ms of a summon, so the middle click that follows a
             // summon does not also open the desktop launcher.
@@ -315,7 +314,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         _floaterDragActive = true;
         _dragging = false;
         _floaterDownPt = e.GetPosition(_canvas);
-        _floaterDownTick = Environment.TickCount64;
+        _floaterDownMs = Environment.TickCount64;
         _floaterStart = new Point(Canvas.GetLeft(_floater), Canvas.GetTop(_floater));
         _dragOffset = new Point(_floaterDownPt.X - _floaterStart.X, _floaterDownPt.Y - _floaterStart.Y);
         e.Pointer.Capture(_floater);
@@ -332,7 +331,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         {
             // A press counts as a drag only once the pointer moves more than 4 px on either axis;
             // smaller jitter leaves the floater where it is and the release is treated as a click.
-            if (Math.Abs(pt.X - _floaterDownPt.X) <= 4 && Math.Abs(pt.Y - _floaterDownPt.Y) <= 4)
+            if (Math.Abs(pt.X - _floaterDownPt.X) <= FloaterDragDistance && Math.Abs(pt.Y - _floaterDownPt.Y) <= FloaterDragDistance)
                 return;
             _dragging = true;
         }
@@ -359,7 +358,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             // A drag shorter than 300 ms that travelled less than FloaterClickMaxPx is undone and
             // treated as a click, so a slightly shaky quick click still toggles instead of nudging
             // the floater.
-            bool quick = Environment.TickCount64 - _floaterDownTick < 300;
+            bool quick = Environment.TickCount64 - _floaterDownMs < FloaterClickMaxMs;
             if (quick && travel < FloaterClickMaxPx)
             {
                 SetFloater(_floaterStart.X, _floaterStart.Y);
@@ -578,7 +577,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
                 // Two left Ctrl presses no more than 400 ms apart summon; the stamp is reset to
                 // MinValue afterwards so a third quick press starts a new pair instead of firing
                 // again.
-                if ((now - _lastLeftCtrlTap).TotalMilliseconds <= 400)
+                if ((now - _lastLeftCtrlTap).TotalMilliseconds <= DoubleTapWindowMs)
                 {
                     _lastLeftCtrlTap = DateTime.MinValue;
                     if (_behaviours?.SuppressMouseSummon != true && !recording)
@@ -713,7 +712,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 
         // The pointer must be outside the boundary on three samples in a row before dismissing, so
         // one stray reading or a fast pass across a gap does not hide the panels.
-        if (++_outsideSamples < 3) return;
+        if (++_outsideSamples < OutsideSamplesToHide) return;
         _outsideSamples = 0;
         Dismiss();
     }

@@ -44,8 +44,8 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 
 	public Avalonia.Point FloaterCanvasPosition
 		=> new Avalonia.Point(
-			Avalonia.Controls.Canvas.GetLeft((Avalonia.AvaloniaObject)_floater),
-			Avalonia.Controls.Canvas.GetTop((Avalonia.AvaloniaObject)_floater)
+			Avalonia.Controls.Canvas.GetLeft(_floater),
+			Avalonia.Controls.Canvas.GetTop(_floater)
 		);
 
 	public Avalonia.Size SurfaceSize => new Avalonia.Size(Width, Height);
@@ -142,28 +142,28 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 	{
 		var l = new PanelLayout();
 		Snapshot(l);
-		bool okL = l.Save(DefaultLayoutPath());
+		bool saved = l.Save(DefaultLayoutPath());
 		try
 		{
 			var pins = UserAppsSource.PinListPath();
 			// Copying the pins is best effort; a missing pin file or a failed copy still reports
-			// the layout as saved, since the message depends only on okL.
+			// the layout as saved, since the message depends only on the layout's own save.
 			if (File.Exists(pins)) File.Copy(pins, DefaultPinsPath(), overwrite: true);
 		}
 		catch (Exception ex) { Console.WriteLine("[surface] default shortcuts not saved: " + ex.Message); }
-		NetworkDialogs.MessageAsync(okL ? "Default Layout Saved" : "Default Layout",
-			okL ? "Current panel layout and User Apps shortcuts saved as the new default.\nReset to Defaults will now restore this layout."
+		NetworkDialogs.MessageAsync(saved ? "Default Layout Saved" : "Default Layout",
+			saved ? "Current panel layout and User Apps shortcuts saved as the new default.\nReset to Defaults will now restore this layout."
 				: "The layout could not be saved - see the log.");
 	}
 
 	private void ResetLayoutToDefaults()
 	{
-		string dl = DefaultLayoutPath();
-		if (File.Exists(dl))
+		string defaultLayoutPath = DefaultLayoutPath();
+		if (File.Exists(defaultLayoutPath))
 		{
 			// The layout is applied before the pins are copied back, so the refreshed User panels
 			// below already exist.
-			LayoutSync.Apply(this, PanelLayout.Load(dl));
+			LayoutSync.Apply(this, PanelLayout.Load(defaultLayoutPath));
 			try
 			{
 				if (File.Exists(DefaultPinsPath()))
@@ -172,9 +172,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 						UserAppsSource.PinListPath(), overwrite: true);
 					// Every User Apps panel rereads the pin list, because the file was replaced
 					// underneath them.
-					foreach (var p0 in _panels)
+					foreach (var p in _panels)
 					{
-						if (p0.Content is UserAppsContent uax) uax.Refresh();
+						if (p.Content is UserAppsContent ua) ua.Refresh();
 					}
 				}
 			}
@@ -311,11 +311,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 		{
 			var colMenu = new MenuItem { Header = "Icon Columns" };
 			// A value of 0 means no fixed column count; icons wrap according to the panel width.
-			foreach ((string lbl, int val) in new[] { ("Auto (wrap by width)", 0), ("1", 1), ("2", 2), ("3", 3),
+			foreach ((string lbl, int v) in new[] { ("Auto (wrap by width)", 0), ("1", 1), ("2", 2), ("3", 3),
 				("4", 4), ("5", 5), ("6", 6), ("7", 7), ("8", 8), ("10", 10), ("12", 12) })
 			{
-				// A local copy of val is made for the click handler to capture.
-				int v = val;
 				colMenu.Items.Add(Check(lbl, host.OappsIconColumns == v, () => { host.OappsIconColumns = v; ApplyColumnLayout(host); SaveLayout(); }));
 			}
 			menu.Items.Add(colMenu);

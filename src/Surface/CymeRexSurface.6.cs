@@ -144,7 +144,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         // A move counts as a drag only beyond 4 logical pixels on either axis while the right
         // button is held; once set, it stays set until release.
         if (!_vnotePending && e.GetCurrentPoint(_floater).Properties.IsRightButtonPressed)
-        { var p = e.GetPosition(_canvas); if (Math.Abs(p.X - _floaterRightDownPt.X) > 4 || Math.Abs(p.Y - _floaterRightDownPt.Y) > 4) _vnotePending = true; }
+        { var p = e.GetPosition(_canvas); if (Math.Abs(p.X - _floaterRightDownPt.X) > FloaterDragDistance || Math.Abs(p.Y - _floaterRightDownPt.Y) > FloaterDragDistance) _vnotePending = true; }
         return true;
     }
 
@@ -229,7 +229,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
             vx = Math.Max(mon.X / renderScale, Math.Min(vx, mon.Right / renderScale - vw));
             // Align the note's top with the floater, clamped so the note and its title bar stay
             // within the monitor.
-            double vy = Math.Max(mon.Y / renderScale, Math.Min(cys / renderScale, mon.Bottom / renderScale - vh - VNoteWindow_TitleBar));
+            double vy = Math.Max(mon.Y / renderScale, Math.Min(cys / renderScale, mon.Bottom / renderScale - vh - VNoteWindow.TitleBarHeight));
 
             var w = new VNoteWindow(bmp, vw, vh)
             {

@@ -87,8 +87,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
     private const double FloaterClickMaxPx = 12;
     private bool _floaterDragActive;
     private Point _floaterDownPt, _floaterStart;
-    private long _floaterDownTick;   // Stopwatch ticks (high resolution); the delta
-                                     // converts with Stopwatch.Frequency, not TimeSpan.TicksPerSecond
+    private long _floaterDownMs;     // Environment.TickCount64 at the press, in milliseconds
     private bool _rawWatchSupported;
     private bool _leftCtrlPhysicallyDown;
     private const int DoubleTapWindowMs = 400;
@@ -108,9 +107,8 @@ public partial class CymeRexSurface : Window, ILayoutSurface
     private bool _freeTierNoticeShown;
     private TrayIcon _tray;
     private bool _floaterRightDown;
-    private bool _vnotePending;    // first right press down on tray, not released yet
+    private bool _vnotePending;    // a right-drag on the floater passed the drag distance; its release starts a VNote
     private Point _floaterRightDownPt;
-    private const double VNoteWindow_TitleBar = 25;
 
     // ---------------- Floater anchors ----------------
 
@@ -411,10 +409,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
 
     private static Line NewSnapGuide()
     {
-        var line = new Line { Stroke = Brushes.DeepPink, StrokeThickness = 1,
+        return new Line { Stroke = Brushes.DeepPink, StrokeThickness = 1,
             StrokeDashArray = new AvaloniaList<double> { 4, 3 },
             IsHitTestVisible = false, IsVisible = false, ZIndex = 9998 };
-        return line;
     }
 
     // ---------------- Settings: apply-live ----------------

@@ -194,7 +194,7 @@ internal static class FloaterMenu
             var hidden = System.Linq.Enumerable.ToList(s.HiddenPanels);
             // A disabled placeholder keeps the submenu from opening empty when no panel is hidden.
             if (hidden.Count == 0) unhide.Items.Add(new MenuItem { Header = "(nothing is hidden)", IsEnabled = false });
-            else foreach (var host in hidden) { var h = host; unhide.Items.Add(Item(h.Title, "Show the " + h.Title + " panel again.", () => s.Unhide(h))); }
+            else foreach (var h in hidden) unhide.Items.Add(Item(h.Title, "Show the " + h.Title + " panel again.", () => s.Unhide(h)));
         };
 
         return menu;
@@ -226,9 +226,8 @@ internal static class FloaterMenu
             ["Archives"]  = "Scan for archive files (zip, rar, 7z, tar, gz) and load them all into a new panel.",
         };
 
-        foreach (var category in PanelLoader.All)
+        foreach (var cat in PanelLoader.All)
         {
-            var cat = category;
             // A category whose name has no entry in tips gets a null tip, and Item() then sets no
             // tooltip.
             var sub = Item(cat.Name, tips.TryGetValue(cat.Name, out var tip) ? tip : null);
@@ -302,9 +301,9 @@ internal static class FloaterMenu
     {
         // A null settings list gives null here through the conditional access, so an unset list is
         // treated the same as an action with no binding.
-        var clash = AppSettings.Current.CustomSummonShortcuts?.FirstOrDefault(b => b.Action == actionId);
+        var binding = AppSettings.Current.CustomSummonShortcuts?.FirstOrDefault(b => b.Action == actionId);
         // For example, a bound action becomes "↶ Undo Last CymeRex Operation" followed by six
         // spaces and the binding's text. An unbound action adds nothing.
-        return clash is null ? "" : "      " + clash;
+        return binding is null ? "" : "      " + binding;
     }
 }

@@ -158,7 +158,7 @@ public sealed class PanelHost
         _bar = bar;
         var titleBorder = new Border
         {
-            Height = 15,
+            Height = TitleBarHeight,
             Background = Brush.Parse("#33FFFFFF"), // clear title bar, slightly more visible
             CornerRadius = new CornerRadius(4, 4, 0, 0),
             Child = bar,
@@ -381,9 +381,8 @@ public sealed class PanelHost
         double dy = now.Y - _pressAt.Y;
 
         // Pointer moves under 5 px on both axes are still a click, so the title bar's right-click
-        // menu and plain clicks don't start a drag. This literal should stay equal to
-        // DragThreshold.
-        if (!_dragging && Math.Abs(dx) < 5 && Math.Abs(dy) < 5) return;   // click threshold
+        // menu and plain clicks don't start a drag.
+        if (!_dragging && Math.Abs(dx) < DragThreshold && Math.Abs(dy) < DragThreshold) return;   // click threshold
         if (!_dragging)
         {
             _dragging = true;

@@ -132,15 +132,15 @@ public static class PanelSnap
             double best = 0;
             Rect target = default;
             bool found = false;
-            foreach (var ex in list)
+            foreach (var other in list)
             {
-                double oL = Math.Max(l, ex.Left), oR = Math.Min(r, ex.Right);
-                double oT = Math.Max(t, ex.Top), oB = Math.Min(b, ex.Bottom);
+                double oL = Math.Max(l, other.Left), oR = Math.Min(r, other.Right);
+                double oT = Math.Max(t, other.Top), oB = Math.Min(b, other.Bottom);
                 if (oR <= oL || oB <= oT) continue;
                 double area = (oR - oL) * (oB - oT);
                 // Only the target with the largest overlap area is handled per pass; ties keep the
                 // first one in the list.
-                if (area > best) { best = area; target = ex; found = true; }
+                if (area > best) { best = area; target = other; found = true; }
             }
             if (!found) break;
 

@@ -94,7 +94,7 @@ public static class TileLayoutPlanner
         {
             double total = 0;
             double[] w = new double[M];
-            for (int m = 0; m < M; m++) { w[m] = Math.Max(0d, (double)monitors[m].Width) * Math.Max(0d, (double)monitors[m].Height); total += w[m]; }
+            for (int m = 0; m < M; m++) { w[m] = Math.Max(0d, monitors[m].Width) * Math.Max(0d, monitors[m].Height); total += w[m]; }
             // If every monitor reports a zero area, the shares become equal so the windows are
             // still spread evenly.
             if (total <= 0) { for (int m = 0; m < M; m++) w[m] = 1; total = M; }

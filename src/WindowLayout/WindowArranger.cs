@@ -185,10 +185,9 @@ public static class WindowArranger
         await Task.Delay(250);
         foreach (var (w, want) in placed)
         {
-            var st = X11WindowArrange.FrameRect(w.Id);
             // A 2 px tolerance absorbs rounding and border adjustments. A window whose frame
             // cannot be read is left alone.
-            if (st is { } got && (Math.Abs(got.X - want.X) > 2 || Math.Abs(got.Y - want.Y) > 2
+            if (X11WindowArrange.FrameRect(w.Id) is { } got && (Math.Abs(got.X - want.X) > 2 || Math.Abs(got.Y - want.Y) > 2
                                   || Math.Abs(got.Width - want.Width) > 2 || Math.Abs(got.Height - want.Height) > 2))
                 X11WindowArrange.Place(w.Id, want, false);   // one corrective pass, then accept
         }
