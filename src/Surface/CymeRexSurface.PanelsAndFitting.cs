@@ -498,10 +498,12 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         double cell = o.Grid.IconSize + 2 * o.Grid.CellPadding;
 
         var origin = WindowOrigin();
+        // Canvas positions are DIPs; this scaling turns them into screen pixels.
+        double scale = RenderScaling > 0 ? RenderScaling : 1.0;
         var floaterX = Canvas.GetLeft(_floater) + _floater.Width / 2;
         var floaterY = Canvas.GetTop(_floater) + _floater.Height / 2;
         var screen = (double.IsFinite(floaterX) && double.IsFinite(floaterY)
-                         ? Screens.ScreenFromPoint(new PixelPoint(origin.Item1 + (int)floaterX, origin.Item2 + (int)floaterY))
+                         ? Screens.ScreenFromPoint(new PixelPoint(origin.Item1 + (int)(floaterX * scale), origin.Item2 + (int)(floaterY * scale)))
                          : null)
                      ?? Screens.Primary ?? Screens.All.FirstOrDefault();
         if (screen is null) return;
@@ -509,7 +511,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         var left = double.IsFinite(Canvas.GetLeft(container)) ? Canvas.GetLeft(container) : 0;
         // Room is the distance from the panel's left edge to the right of the working area on the
         // floater's screen, less a 4 px margin and the chrome.
-        var room = screen.WorkingArea.Right - origin.Item1 - left - 4 - chromeWidth;
+        var room = (screen.WorkingArea.Right - origin.Item1) / scale - left - 4 - chromeWidth;
         // With less than one cell of room and several icons, the fit is skipped rather than forced
         // into a single squashed column.
         if (room < cell && slots.Count > 1) return;

@@ -265,8 +265,10 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         if (pv is { } pb) regions.Add(((int)pb.X, (int)pb.Y, (int)Math.Ceiling(pb.Width), (int)Math.Ceiling(pb.Height)));
 
         // Everything outside these rectangles passes clicks through, so this must run after any
-        // change in visibility or position.
-        X11InputShape.SetRegions(xid, regions);
+        // change in visibility or position. They are in window coordinates (DIPs); the input
+        // region is in pixels.
+        double s = RenderScaling > 0 ? RenderScaling : 1.0;
+        X11InputShape.SetRegions(xid, regions.Select(r => ((int)(r.X * s), (int)(r.Y * s), (int)Math.Ceiling(r.W * s), (int)Math.Ceiling(r.H * s))));
     }
 
     private void OnFloaterPressed(object? sender, PointerPressedEventArgs e)
