@@ -28,8 +28,13 @@ namespace ZaldeDor.Bindings
             (Action Run, Func<bool>? Available) entry;
             lock (_runners)
                 if (!_runners.TryGetValue(id, out entry!)) return false;
-            // No check means available; a check that throws counts as unavailable.
-            try { return entry.Available?.Invoke() ?? true; }
+            return Passes(entry.Available);
+        }
+
+        // No check means available; a check that throws counts as unavailable.
+        private static bool Passes(Func<bool>? check)
+        {
+            try { return check?.Invoke() ?? true; }
             catch { return false; }
         }
 
@@ -66,10 +71,7 @@ namespace ZaldeDor.Bindings
                     return;
                 }
             }
-            bool available;
-            try { available = entry.Available?.Invoke() ?? true; }
-            catch { available = false; }
-            if (!available)
+            if (!Passes(entry.Available))
             {
                 Console.WriteLine($"[actions] '{actionId}' is not available on this desktop");
                 return;
