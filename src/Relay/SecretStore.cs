@@ -64,9 +64,7 @@ public static class SecretStore
             Console.WriteLine("[secrets] could not read the password file: " + ex.Message);
             // The file is moved aside, as settings.json is, so the next save cannot erase the
             // passwords in it; where it cannot be moved, nothing is saved over it.
-            int n = 1;
-            while (File.Exists($"{FilePath}.bad-{n}")) n++;
-            try { File.Move(FilePath, $"{FilePath}.bad-{n}"); }
+            try { File.Move(FilePath, Settings.AppSettings.AsidePath(FilePath)); }
             catch { _loadFailed = true; }
         }
     }

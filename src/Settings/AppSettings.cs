@@ -324,9 +324,7 @@ public sealed class AppSettings
         catch (Exception ex)
         {
             if (!moveAside) return Failed($"{path} could not be read; the current settings are kept ({ex.Message}).");
-            int n = 1;
-            while (File.Exists($"{path}.bad-{n}")) n++;
-            var bad = $"{path}.bad-{n}";
+            var bad = AsidePath(path);
             try
             {
                 File.Move(path, bad);
@@ -337,6 +335,14 @@ public sealed class AppSettings
                 return Failed($"{path} could not be parsed ({ex.Message}) nor moved aside ({moveEx.Message}); defaults were loaded.");
             }
         }
+    }
+
+    /// <summary>Where an unreadable file is moved aside: "path.bad-N", the first N free.</summary>
+    internal static string AsidePath(string path)
+    {
+        int n = 1;
+        while (File.Exists($"{path}.bad-{n}")) n++;
+        return $"{path}.bad-{n}";
     }
 
     private static AppSettings Failed(string warning)
