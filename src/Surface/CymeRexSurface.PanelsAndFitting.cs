@@ -498,8 +498,7 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         double cell = o.Grid.IconSize + 2 * o.Grid.CellPadding;
 
         var origin = WindowOrigin();
-        // Canvas positions are DIPs; this scaling turns them into screen pixels.
-        double scale = RenderScaling > 0 ? RenderScaling : 1.0;
+        double scale = PixelScale;
         var floaterX = Canvas.GetLeft(_floater) + _floater.Width / 2;
         var floaterY = Canvas.GetTop(_floater) + _floater.Height / 2;
         var screen = (double.IsFinite(floaterX) && double.IsFinite(floaterY)

@@ -440,8 +440,7 @@ namespace ZaldeDor.Surface
             }
 
             var (wox, woy) = WindowOrigin();
-            // Window coordinates are DIPs; this scaling turns them into screen pixels.
-            double ws = RenderScaling > 0 ? RenderScaling : 1.0;
+            double ws = PixelScale;
             // The screen is chosen by the floater's centre in screen pixels, so a dot straddling
             // two monitors is kept on the one holding most of it.
             var pt = new Avalonia.PixelPoint(wox + (int)((wantL + fw / 2) * ws), woy + (int)((wantT + fh / 2) * ws));

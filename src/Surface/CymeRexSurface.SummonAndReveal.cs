@@ -193,11 +193,14 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         return (Position.X, Position.Y);
     }
 
+    /// <summary>Screen pixels per window coordinate: canvas positions are DIPs, the screen
+    /// and X11 count pixels. 1 where no scaling is reported.</summary>
+    private double PixelScale => RenderScaling > 0 ? RenderScaling : 1.0;
+
     private (double X, double Y) ToCanvas(int screenX, int screenY)
     {
         var o = WindowOrigin();
-        // Screen pixels turn into window coordinates (DIPs) through the window's scaling.
-        double s = RenderScaling > 0 ? RenderScaling : 1.0;
+        double s = PixelScale;
         return ((screenX - o.X) / s, (screenY - o.Y) / s);
     }
 
@@ -265,9 +268,9 @@ public partial class CymeRexSurface : Window, ILayoutSurface
         if (pv is { } pb) regions.Add(((int)pb.X, (int)pb.Y, (int)Math.Ceiling(pb.Width), (int)Math.Ceiling(pb.Height)));
 
         // Everything outside these rectangles passes clicks through, so this must run after any
-        // change in visibility or position. They are in window coordinates (DIPs); the input
-        // region is in pixels.
-        double s = RenderScaling > 0 ? RenderScaling : 1.0;
+        // change in visibility or position. They are in window coordinates; the input region is
+        // in pixels.
+        double s = PixelScale;
         X11InputShape.SetRegions(xid, regions.Select(r => ((int)(r.X * s), (int)(r.Y * s), (int)Math.Ceiling(r.W * s), (int)Math.Ceiling(r.H * s))));
     }
 
