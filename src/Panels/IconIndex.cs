@@ -264,12 +264,12 @@ public static class IconIndex
 
     private static int ThemeRank(string file)
     {
-        // .../icons/<Theme>/... — the directory right after `icons`.
+        // .../icons/<Theme>/... or ~/.icons/<Theme>/... — the directory right after `icons`.
         var parts = file.Split('/', '\\');
         string theme = "";
         for (int i = 0; i < parts.Length - 1; i++)
         {
-            if (parts[i].Equals("icons", StringComparison.OrdinalIgnoreCase))
+            if (parts[i].TrimStart('.').Equals("icons", StringComparison.OrdinalIgnoreCase))
             {
                 theme = parts[i + 1];
                 break;
