@@ -481,6 +481,9 @@ public sealed class PulseAudioMixer : IAudioMixer
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8,
             };
+            // The plain listing is parsed by its English labels, so pactl is kept from translating
+            // them.
+            psi.Environment["LC_ALL"] = "C";
             using var p = Process.Start(psi);
             if (p == null)
                 return new Result(true, -1, "", "");
