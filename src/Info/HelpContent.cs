@@ -320,7 +320,7 @@ public static class HelpContent
         // No Available is set, so the Chat Channel page is kept on every desktop.
         AddSection(new HelpSection { Id = "Section_Messenger", Title = "Chat Channel (Messenger Panel)", DetailTitle = "Chat Channel Details", Contexts = new[] { "Messenger Panel" }, Detail =
             "The Chat Channel sends text, files and folders directly to other CymeRex users on your local network — encrypted, peer-to-peer, never through any server of ours. Choose who you are writing to with the contact picker, or a group-send mode with 👥. Attachments are staged and sent together when you press Enter.\n\n" +
-            "Contacts who are not running CymeRex, or cannot be reached directly, can be sent the message by email through your own outgoing mail server (Settings › Network › Email) with the ✉ button. Attachments over 25 MB go through your own FTP server instead (Settings › Network › FTP), with a progress window and a Cancel button on both ends.\n\n" +
+            "Contacts who are not running CymeRex, or cannot be reached directly, can be sent the message by email through your own outgoing mail server (Settings › Network › Email) with the ✉ button. Attachments that would make the email larger than 25 MB go through your own FTP server instead (Settings › Network › FTP), with a progress window and a Cancel button on both ends.\n\n" +
             "Tips & Tricks: right-click a chat line to copy it or the whole conversation; right-click the title bar to clear the conversation or add an address-book entry." })
             .Items.AddRange(new[] {
                 new HelpItem("Enter", "Send the message and any attachments"),

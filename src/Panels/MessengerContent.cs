@@ -19,7 +19,7 @@ namespace ZaldeDor.Panels;
 /// picked contact, or in a group mode to the checked contacts, the whole address book or everyone
 /// discovered on the local network. Attachments are staged and go out with the next Enter. A
 /// contact who cannot be reached is emailed instead when email is set up and their address is
-/// known; ✉ emails on purpose. Emailed attachments over 25 MB go through FTP.
+/// known; ✉ emails on purpose. Emailed attachments that would make the email larger than 25 MB go through FTP.
 /// </summary>
 public sealed class MessengerContent : UserControl, IPanelContent, IPanelContextMenu, IFileDropTarget
 {

@@ -30,6 +30,7 @@ public static class MessengerRelay
         soften ??= m => m;
 
         var emailAttachments = new List<(string Path, FileInfo Fi)>();
+        long emailBytes = 0;
         foreach (var path in attachments)
         {
             FileInfo fi;
@@ -45,9 +46,9 @@ public static class MessengerRelay
                 continue;
             }
 
-            // SMTP servers commonly cap message size at 25 MB — route larger
-            // files through FTP instead.
-            if (fi.Length > EmailRelay.MaxAttachmentBytes)
+            // SMTP servers commonly cap message size at 25 MB, and base64 makes each attachment a
+            // third larger — route files that would take the message past it through FTP instead.
+            if ((emailBytes + fi.Length) * 4 / 3 > EmailRelay.MaxAttachmentBytes)
             {
                 var ftpEntry = new NetworkLogEntry
                 {
@@ -64,6 +65,7 @@ public static class MessengerRelay
                 changed();
                 continue;
             }
+            emailBytes += fi.Length;
             emailAttachments.Add((path, fi));
         }
 

@@ -105,7 +105,7 @@ namespace ZaldeDor.Settings
             // --- Large external files (Chat Channel's last-resort fallback for oversized attachments) ---
             var ftp = Sec(content, "FTP", "#7E57C2", top: 10);
             // The 25 MB figure is text only; nothing in this method enforces it.
-            Note(ftp, "Optional — large-file fallback for the Chat Channel. When an attachment is too big to email (over 25 MB)" +
+            Note(ftp, "Optional — large-file fallback for the Chat Channel. When an attachment is too big to email (the email would be over 25 MB)" +
                 " and this is filled in, CymeRex uploads it here automatically instead of failing; there's no size limit on this path." +
                 " Both you and a contact running CymeRex get a progress window with a Cancel button while a transfer is in flight.");
             Row(ftp, "FTP Server:", null, Str(S, "FtpHost"), 160);

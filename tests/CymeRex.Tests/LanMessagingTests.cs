@@ -319,6 +319,40 @@ public class LanRelayTests
     }
 
     [Fact]
+    public async Task AttachmentsThatWouldTakeTheEmailPastTheServersCapGoOverFtp()
+    {
+        var dir = Directory.CreateTempSubdirectory("cymerex-mail-").FullName;
+        int smtpPort = TestHost.FreePort(), ftpPort = TestHost.FreePort();
+        // A server that caps messages at 25 MB, as the relay expects.
+        using var smtp = await StartAsync(smtpPort, "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{smtpPort}", "-s", (25 * 1024 * 1024).ToString(),
+            "-c", "aiosmtpd.handlers.Mailbox", Path.Combine(dir, "Maildir"));
+        using var ftp = await StartAsync(ftpPort, "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", ftpPort.ToString(), "-w", "-d", dir);
+        try
+        {
+            // Each file is under 25 MB, but the two take the encoded email past it.
+            var files = new List<string> { Path.Combine(dir, "one.bin"), Path.Combine(dir, "two.bin") };
+            foreach (var f in files)
+                using (var fs = File.Create(f)) fs.SetLength(10L * 1024 * 1024);
+            var settings = new AppSettings
+            {
+                EmailSmtpHost = "127.0.0.1", EmailSmtpPort = smtpPort, EmailFromAddress = "ada@example.test",
+                FtpHost = "127.0.0.1", FtpPort = ftpPort, FtpUsername = "anonymous", FtpRemoteDirectory = "/"
+            };
+            var gone = new NetworkPeer { Id = "gone", Name = "Gone", Host = "127.0.0.1", Port = TestHost.FreePort() };
+            var log = new List<NetworkLogEntry>();
+
+            await await Ui.Run(() => MessengerRelay.SendCombinedViaEmailAsync(settings, gone, "", files,
+                "gone@example.test", log.Add, () => { }));
+
+            Assert.Equal(new[] { ("two.bin", "Delivered", true), ("one.bin", "Delivered", false) },
+                log.Select(e => (Path.GetFileName(e.FilePath!), e.Status, e.ViaFtp)));
+            Assert.Single(Directory.GetFiles(dir, "*_two.bin"));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(dir, "Maildir", "new")).Length);
+        }
+        finally { smtp.Kill(); ftp.Kill(); }
+    }
+
+    [Fact]
     public async Task PublicIpCheckAsksTheConfiguredService()
     {
         int port = TestHost.FreePort();
