@@ -30,7 +30,6 @@ public static class MessengerRelay
         soften ??= m => m;
 
         var emailAttachments = new List<(string Path, FileInfo Fi)>();
-        long emailBytes = 0;
         foreach (var path in attachments)
         {
             FileInfo fi;
@@ -48,7 +47,7 @@ public static class MessengerRelay
 
             // SMTP servers commonly cap message size at 25 MB, and base64 makes each attachment a
             // third larger — route files that would take the message past it through FTP instead.
-            if ((emailBytes + fi.Length) * 4 / 3 > EmailRelay.MaxAttachmentBytes)
+            if ((emailAttachments.Sum(a => a.Fi.Length) + fi.Length) * 4 / 3 > EmailRelay.MaxAttachmentBytes)
             {
                 var ftpEntry = new NetworkLogEntry
                 {
@@ -65,7 +64,6 @@ public static class MessengerRelay
                 changed();
                 continue;
             }
-            emailBytes += fi.Length;
             emailAttachments.Add((path, fi));
         }
 
